@@ -1,0 +1,3 @@
+namespace Ixdezo.Api.Selletor.DTOs;
+
+public record CancelContractRequest(string Reason);

@@ -1,0 +1,11 @@
+namespace Ixdezo.Api.DTOs;
+
+public record CreateContractDto(
+    int ClientId,
+    int DepartmentId,
+    int SignerId,
+    int TemplateId,
+    string ContractNumber,
+    string HtmlContent,
+    DateTime? ContractDate
+);
