@@ -191,7 +191,7 @@ public class AuthController : ControllerBase
         {
             Username = setup.Username,
             PasswordHash = BCrypt.Net.BCrypt.HashPassword(setup.Password),
-            Role = "admin",
+            Role = "superadmin",
             FullName = setup.Username,
             Position = "Администратор"
         };

@@ -4,8 +4,8 @@ namespace Ixdezo.Api.DTOs;
 public record TwoFactorRequiredDto(
     bool RequiresTwoFactor,
     string TwoFactorToken,
-    string PhoneMasked,
-    bool TestMode);
+    string MaskedPhone,
+    bool AllowSkip);
 
 public record TwoFactorVerifyDto(string TwoFactorToken, string? Code = null);
 

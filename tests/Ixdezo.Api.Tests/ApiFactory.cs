@@ -1,0 +1,61 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Npgsql;
+using Xunit;
+
+namespace Ixdezo.Api.Tests;
+
+[CollectionDefinition("api")]
+public class ApiCollection : ICollectionFixture<ApiFactory> { }
+
+/// <summary>The real Program on test databases of its own, created afresh for each run.</summary>
+public class ApiFactory : WebApplicationFactory<Program>
+{
+    private const string Conn = "Host=localhost;Port=5432;Username=ixdezo;Password=ixdezo;Database=";
+    private string? _adminToken;
+
+    public ApiFactory()
+    {
+        using var db = new NpgsqlConnection(Conn + "postgres");
+        db.Open();
+        foreach (var name in new[] { "ixdezo_test", "ixdezo_selletor_test" })
+            new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", db).ExecuteNonQuery();
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("ConnectionStrings:Default", Conn + "ixdezo_test");
+        builder.UseSetting("ConnectionStrings:Selletor", Conn + "ixdezo_selletor_test");
+    }
+
+    public HttpClient As(string? token)
+    {
+        var client = CreateClient();
+        if (token != null) client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    /// <summary>The first user, made by api/auth/setup, logged in.</summary>
+    public async Task<HttpClient> AdminAsync()
+    {
+        if (_adminToken == null)
+        {
+            var anon = CreateClient();
+            await anon.PostAsJsonAsync("/api/auth/setup", new { username = "root", password = "root-pass" });
+            _adminToken = (await Ok(await anon.PostAsJsonAsync("/api/auth/login", new { username = "root", password = "root-pass" })))
+                .GetProperty("token").GetString();
+        }
+        return As(_adminToken);
+    }
+
+    /// <summary>Asserts a success status and returns the JSON body.</summary>
+    public static async Task<JsonElement> Ok(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {body}");
+        return body.Length == 0 ? default : JsonSerializer.Deserialize<JsonElement>(body);
+    }
+}
