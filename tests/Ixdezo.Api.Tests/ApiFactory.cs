@@ -51,6 +51,16 @@ public class ApiFactory : WebApplicationFactory<Program>
         return As(_adminToken);
     }
 
+    /// <summary>Logs a user in; a two-factor challenge is passed with two-factor/skip (tests run in Development).</summary>
+    public async Task<HttpClient> LoginAsync(string username, string password)
+    {
+        var anon = CreateClient();
+        var login = await Ok(await anon.PostAsJsonAsync("/api/auth/login", new { username, password }));
+        if (login.TryGetProperty("twoFactorToken", out var challenge))
+            login = await Ok(await anon.PostAsJsonAsync("/api/auth/two-factor/skip", new { twoFactorToken = challenge.GetString() }));
+        return As(login.GetProperty("token").GetString());
+    }
+
     /// <summary>Asserts a success status and returns the JSON body.</summary>
     public static async Task<JsonElement> Ok(HttpResponseMessage response)
     {
