@@ -15,20 +15,21 @@ public class ApiCollection : ICollectionFixture<ApiFactory> { }
 public class ApiFactory : WebApplicationFactory<Program>
 {
     private const string Conn = "Host=localhost;Port=5432;Username=ixdezo;Password=ixdezo;Database=";
+    private static readonly string Db = Environment.GetEnvironmentVariable("IXDEZO_TEST_DB") ?? "ixdezo_test";
     private string? _adminToken;
 
     public ApiFactory()
     {
         using var db = new NpgsqlConnection(Conn + "postgres");
         db.Open();
-        foreach (var name in new[] { "ixdezo_test", "ixdezo_selletor_test" })
+        foreach (var name in new[] { Db, Db + "_selletor" })
             new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", db).ExecuteNonQuery();
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseSetting("ConnectionStrings:Default", Conn + "ixdezo_test");
-        builder.UseSetting("ConnectionStrings:Selletor", Conn + "ixdezo_selletor_test");
+        builder.UseSetting("ConnectionStrings:Default", Conn + Db);
+        builder.UseSetting("ConnectionStrings:Selletor", Conn + Db + "_selletor");
     }
 
     public HttpClient As(string? token)
