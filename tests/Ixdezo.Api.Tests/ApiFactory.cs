@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Npgsql;
@@ -17,6 +18,7 @@ public class ApiFactory : WebApplicationFactory<Program>
     private const string Conn = "Host=localhost;Port=5432;Username=ixdezo;Password=ixdezo;Database=";
     private static readonly string Db = Environment.GetEnvironmentVariable("IXDEZO_TEST_DB") ?? "ixdezo_test";
     private string? _adminToken;
+    private readonly WebApplication _sms = SmsGateway.Gateway.Create(["--urls", "http://127.0.0.1:0"]);
 
     public ApiFactory()
     {
@@ -24,13 +26,26 @@ public class ApiFactory : WebApplicationFactory<Program>
         db.Open();
         foreach (var name in new[] { Db, Db + "_selletor" })
             new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", db).ExecuteNonQuery();
+        _sms.StartAsync().GetAwaiter().GetResult();
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("ConnectionStrings:Default", Conn + Db);
         builder.UseSetting("ConnectionStrings:Selletor", Conn + Db + "_selletor");
+        builder.UseSetting("SMS_GATEWAY_URL", _sms.Urls.First() + "/message");
     }
+
+    /// <summary>The text of the newest SMS that the gateway stand-in received for a phone number (+7XXXXXXXXXX).</summary>
+    public async Task<string> LastSmsAsync(string phone)
+    {
+        var messages = await Ok(await new HttpClient().GetAsync(_sms.Urls.First() + "/messages"));
+        return messages.EnumerateArray().First(m => m.GetProperty("phoneNumbers")[0].GetString() == phone).GetProperty("text").GetString()!;
+    }
+
+    /// <summary>The six-digit code in the newest SMS to a phone number.</summary>
+    public async Task<string> LastSmsCodeAsync(string phone) =>
+        System.Text.RegularExpressions.Regex.Match(await LastSmsAsync(phone), @"\b\d{6}\b").Value;
 
     public HttpClient As(string? token)
     {

@@ -26,6 +26,29 @@ public class CoreTests(ApiFactory api)
     }
 
     [Fact]
+    public async Task A_user_with_a_phone_logs_in_with_the_sms_code()
+    {
+        var admin = await api.AdminAsync();
+        var dep = await DepartmentAsync(admin, "Вход");
+        await Ok(await admin.PostAsJsonAsync("/api/users", NewUser("twofactor", "head", dep, "+7 916 555-44-33")));
+        var anon = api.CreateClient();
+
+        var challenge = await Ok(await anon.PostAsJsonAsync("/api/auth/login", new { username = "twofactor", password = "secret1" }));
+        Assert.True(challenge.GetProperty("allowSkip").GetBoolean());
+        Assert.EndsWith("4433", challenge.GetProperty("maskedPhone").GetString());
+        var token = challenge.GetProperty("twoFactorToken").GetString();
+        var code = await api.LastSmsCodeAsync("+79165554433");
+        var wrong = code == "000000" ? "111111" : "000000";
+        Assert.Equal(HttpStatusCode.BadRequest, (await anon.PostAsJsonAsync("/api/auth/two-factor/verify", new { twoFactorToken = token, code = wrong })).StatusCode);
+
+        await Ok(await anon.PostAsJsonAsync("/api/auth/two-factor/resend", new { twoFactorToken = token }));
+        var resent = await api.LastSmsCodeAsync("+79165554433");
+        var login = await Ok(await anon.PostAsJsonAsync("/api/auth/two-factor/verify", new { twoFactorToken = token, code = resent }));
+        Assert.Equal("twofactor", login.GetProperty("user").GetProperty("username").GetString());
+        Assert.Equal(HttpStatusCode.BadRequest, (await anon.PostAsJsonAsync("/api/auth/two-factor/verify", new { twoFactorToken = token, code = resent })).StatusCode);
+    }
+
+    [Fact]
     public async Task A_custom_role_flag_grants_and_denies()
     {
         var admin = await api.AdminAsync();
