@@ -556,6 +556,34 @@ public static partial class DocxHtmlConverter
             Default = true
         };
 
+    /// <summary>
+    /// Заголовки Heading1..Heading6 (их ставит ConvertHeading): полужирные, размер по убыванию,
+    /// с OutlineLevel и именем "heading N" — по ним DetectHeadingLevel узнаёт заголовок при обратном чтении.
+    /// </summary>
+    internal static IEnumerable<Style> BuildHeadingStyles()
+    {
+        int[] sizesPt = { 16, 14, 13, 12, 12, 12 };
+        for (int level = 1; level <= 6; level++)
+        {
+            yield return new Style(
+                new StyleName { Val = $"heading {level}" },
+                new BasedOn { Val = "Normal" },
+                new NextParagraphStyle { Val = "Normal" },
+                new PrimaryStyle(),
+                new StyleParagraphProperties(
+                    new KeepNext(),
+                    new SpacingBetweenLines { Before = "240", After = "120" },
+                    new OutlineLevel { Val = level - 1 }),
+                new StyleRunProperties(
+                    new Bold(),
+                    new FontSize { Val = (sizesPt[level - 1] * 2).ToString() }))
+            {
+                Type = StyleValues.Paragraph,
+                StyleId = $"Heading{level}"
+            };
+        }
+    }
+
     /// <summary>Numbering part с двумя определениями: маркированный и нумерованный список.</summary>
     private static Numbering BuildDefaultNumbering()
     {
@@ -683,6 +711,124 @@ public static partial class DocxHtmlConverter
                     break;
             }
         }
+    }
+
+    // -----------------------------------------------------------------------
+    // Таблицы (обратная сторона RenderTable)
+    // -----------------------------------------------------------------------
+
+    /// <summary>
+    /// HTML-таблица → таблица Word: colspan → GridSpan, rowspan и data-vmerge → VerticalMerge,
+    /// background-color → заливка, vertical-align → выравнивание ячейки, th — полужирный.
+    /// В каждой ячейке есть хотя бы один абзац.
+    /// </summary>
+    internal static Table ConvertTable(IElement tableEl, MainDocumentPart mainPart)
+    {
+        var rows = tableEl.Children
+            .SelectMany(c => c.LocalName is "thead" or "tbody" or "tfoot" ? c.Children.AsEnumerable() : new[] { c })
+            .Where(r => r.LocalName == "tr");
+
+        var tableRows = new List<TableRow>();
+        var rowSpans = new Dictionary<int, (int Rows, int Span)>(); // колонка → оставшиеся строки rowspan
+        int gridColumns = 1;
+        foreach (var tr in rows)
+        {
+            var row = new TableRow();
+            int col = 0;
+            void ContinueRowSpans()
+            {
+                while (rowSpans.TryGetValue(col, out var rs))
+                {
+                    row.Append(BuildCell(new List<OpenXmlElement>(), rs.Span, MergedCellValues.Continue, null, null));
+                    rowSpans[col] = (rs.Rows - 1, rs.Span);
+                    if (rs.Rows - 1 == 0) rowSpans.Remove(col);
+                    col += rs.Span;
+                }
+            }
+
+            foreach (var td in tr.Children.Where(IsCell))
+            {
+                ContinueRowSpans();
+                int colSpan = ParseInt(td.GetAttribute("colspan"), 1);
+                int rowSpan = ParseInt(td.GetAttribute("rowspan"), 1);
+                MergedCellValues? vMerge = td.GetAttribute("data-vmerge") switch
+                {
+                    "restart" => MergedCellValues.Restart,
+                    "continue" => MergedCellValues.Continue,
+                    _ => rowSpan > 1 ? MergedCellValues.Restart : null
+                };
+                if (rowSpan > 1) rowSpans[col] = (rowSpan - 1, colSpan);
+
+                var styles = ParseStyleAttribute(td.GetAttribute("style"));
+                var blocks = new List<OpenXmlElement>();
+                if (td.Children.Any(c => c.LocalName is "p" or "div" or "ul" or "ol" or "table" or "h1" or "h2" or "h3" or "h4" or "h5" or "h6"))
+                {
+                    AppendBlocks(td, mainPart, blocks, listDepth: 0, ordered: null);
+                }
+                else
+                {
+                    var pPr = new ParagraphProperties();
+                    ApplyParagraphStyles(pPr, td);
+                    var paragraph = new Paragraph();
+                    AppendInlines(paragraph, td.ChildNodes, mainPart, new InlineProps { Bold = td.LocalName == "th" });
+                    if (pPr.HasChildren) paragraph.PrependChild(pPr);
+                    blocks.Add(paragraph);
+                }
+
+                var fill = styles.TryGetValue("background-color", out var bg) ? NormalizeColor(bg) : null;
+                TableVerticalAlignmentValues? vAlign = styles.TryGetValue("vertical-align", out var va)
+                    ? va.ToLowerInvariant() switch
+                    {
+                        "middle" => TableVerticalAlignmentValues.Center,
+                        "bottom" => TableVerticalAlignmentValues.Bottom,
+                        _ => TableVerticalAlignmentValues.Top
+                    }
+                    : null;
+                row.Append(BuildCell(blocks, colSpan, vMerge, fill, vAlign));
+                col += colSpan;
+            }
+            ContinueRowSpans();
+            gridColumns = Math.Max(gridColumns, col);
+            tableRows.Add(row);
+        }
+
+        const int contentWidth = 9355; // ширина страницы A4 за вычетом полей (twips)
+        var grid = new TableGrid();
+        for (int i = 0; i < gridColumns; i++)
+            grid.Append(new GridColumn { Width = (contentWidth / gridColumns).ToString() });
+
+        var table = new Table(
+            new TableProperties(
+                new TableWidth { Width = "5000", Type = TableWidthUnitValues.Pct },
+                new TableBorders(
+                    new TopBorder { Val = BorderValues.Single, Size = 4 },
+                    new LeftBorder { Val = BorderValues.Single, Size = 4 },
+                    new BottomBorder { Val = BorderValues.Single, Size = 4 },
+                    new RightBorder { Val = BorderValues.Single, Size = 4 },
+                    new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4 },
+                    new InsideVerticalBorder { Val = BorderValues.Single, Size = 4 })),
+            grid);
+        if (tableRows.Count == 0)
+            tableRows.Add(new TableRow(BuildCell(new List<OpenXmlElement>(), 1, null, null, null)));
+        table.Append(tableRows);
+        return table;
+    }
+
+    private static TableCell BuildCell(List<OpenXmlElement> blocks, int colSpan, MergedCellValues? vMerge,
+        string? fill, TableVerticalAlignmentValues? vAlign)
+    {
+        var tcPr = new TableCellProperties(new TableCellWidth { Type = TableWidthUnitValues.Auto });
+        if (colSpan > 1) tcPr.Append(new GridSpan { Val = colSpan });
+        if (vMerge != null) tcPr.Append(new VerticalMerge { Val = vMerge });
+        if (fill != null) tcPr.Append(new Shading { Val = ShadingPatternValues.Clear, Color = "auto", Fill = fill });
+        if (vAlign != null) tcPr.Append(new TableCellVerticalAlignment { Val = vAlign });
+
+        // Ячейка Word обязана заканчиваться абзацем
+        if (blocks.Count == 0 || blocks[^1] is not Paragraph)
+            blocks.Add(new Paragraph());
+        var cell = new TableCell(tcPr);
+        cell.Append(blocks);
+        return cell;
     }
 
     // -----------------------------------------------------------------------
