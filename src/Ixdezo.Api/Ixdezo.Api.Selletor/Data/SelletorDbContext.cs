@@ -33,6 +33,11 @@ public class SelletorDbContext : DbContext
     public DbSet<ActSigning> ActSignings => Set<ActSigning>();
     public DbSet<SignatureJournalEntry> SignatureJournal => Set<SignatureJournalEntry>();
 
+    protected override void ConfigureConventions(ModelConfigurationBuilder b)
+    {
+        b.Properties<DateTime>().HaveConversion<Ixdezo.Api.Data.UtcDateTimeConverter>();
+    }
+
     protected override void OnModelCreating(ModelBuilder b)
     {
         b.Entity<DocumentTemplate>().HasKey(t => t.FileName);

@@ -69,6 +69,11 @@ namespace Ixdezo.Api.Data
         public DbSet<SlotSpecialistProcedure> SlotSpecialistProcedures { get; set; }
         public DbSet<SlotWaitlistEntry> SlotWaitlistEntries { get; set; }
 
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            configurationBuilder.Properties<DateTime>().HaveConversion<UtcDateTimeConverter>();
+        }
+
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             base.OnModelCreating(modelBuilder);
