@@ -19,6 +19,7 @@ builder.Services.AddControllers()
 
 builder.Services.AddScoped<Ixdezo.Api.Services.PermissionService>();
 builder.Services.AddScoped<SmsService>();
+builder.Services.AddSingleton<NotificationService>();
 
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters

@@ -210,6 +210,32 @@ public class TemplatesController(AppDbContext context, PermissionService perm) :
         return NoContent();
     }
 
+    // DOCX-файл шаблона (templates/template_{id}.docx): по нему договор рендерится в DOCX и PDF
+    [HttpPost("{id}/docx")]
+    public async Task<IActionResult> UploadDocx(int id, IFormFile file)
+    {
+        if (!await _perm.Can(p => p.TemplatesEdit)) return Forbid();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        var tpl = await _context.DocumentTemplates.FindAsync(id);
+        if (tpl == null) return NotFound();
+        if (string.Equals(currentRole, "admin", StringComparison.OrdinalIgnoreCase) && tpl.DepartmentId != currentDeptId)
+            return BadRequest("Вы можете редактировать только шаблоны своего отделения");
+        if (file == null || file.Length == 0) return BadRequest("Файл не выбран");
+        if (!file.FileName.EndsWith(".docx", StringComparison.OrdinalIgnoreCase)) return BadRequest("Допустимы только файлы .docx");
+
+        var dir = Path.Combine(Directory.GetCurrentDirectory(), "templates");
+        Directory.CreateDirectory(dir);
+        tpl.DocxFilePath = $"template_{tpl.Id}.docx";
+        await using (var fs = new FileStream(Path.Combine(dir, tpl.DocxFilePath), FileMode.Create))
+        {
+            await file.CopyToAsync(fs);
+        }
+        tpl.UpdatedAt = DateTime.UtcNow;
+        await _context.SaveChangesAsync();
+        await Audit(tpl.Id, "upload_docx", JsonSerializer.Serialize(new { FileName = file.FileName }));
+        return Ok(new { Message = "Файл шаблона загружен", tpl.Id, HasDocx = true });
+    }
+
     /// <summary>Тип документа шаблона; всё, кроме act, считается договором.</summary>
     private static string NormalizeKind(string? kind) =>
         string.Equals(kind?.Trim(), "act", StringComparison.OrdinalIgnoreCase) ? "act" : "contract";

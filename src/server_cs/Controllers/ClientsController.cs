@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Ixdezo.Api.Data;
 using Ixdezo.Api.DTOs;
-using Ixdezo.Api.Mapping;
 using Ixdezo.Api.Models;
 using Ixdezo.Api.Services;
 
@@ -398,7 +397,7 @@ public class ClientsController : ControllerBase
 
             sharedStrings ??= new List<string>();
 
-            var sheet = workbookPart.Workbook.Elements<DocumentFormat.OpenXml.Spreadsheet.Sheet>().FirstOrDefault();
+            var sheet = workbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().FirstOrDefault();
             if (sheet == null || sheet.Id?.Value == null) return BadRequest("Лист не найден");
 
             var worksheetPart = (DocumentFormat.OpenXml.Packaging.WorksheetPart)workbookPart.GetPartById(sheet.Id.Value);

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Ixdezo.Api.Entities;
 
 namespace Ixdezo.Api.DTOs;
 
