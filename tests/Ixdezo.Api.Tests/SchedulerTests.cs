@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Ixdezo.Api.Data;
-using Ixdezo.Api.Models;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static Ixdezo.Api.Tests.ApiFactory;
 
@@ -223,15 +220,11 @@ public class SchedulerTests(ApiFactory api)
     public async Task The_patient_printout_and_the_daily_list_name_what_is_booked()
     {
         var (admin, dep, s1, s2, single, group, p1, p2, _) = await SetupAsync("Печать");
-        int clientId;
-        using (var scope = api.Services.CreateScope())
+        var clientId = await PostIdAsync(admin, "/api/clients", new
         {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            var client = new Client { LastName = "Клиентов", FirstName = "Гз", CarMake = "Лада", CarPlate = "А001АА77" };
-            db.Clients.Add(client);
-            await db.SaveChangesAsync();
-            clientId = client.Id;
-        }
+            lastName = "Клиентов", firstName = "Гз", birthDate = "1980-05-01", actualAddressSameAsRegistration = true,
+            phone = "+79001112233", gender = "male", carMake = "Лада", carPlate = "А001АА77"
+        });
         var gz = await PostIdAsync(admin, "/api/slot/patients", new { department_id = dep, full_name = "А Пациент ГЗ", notes = $"gz:{clientId}" });
         var room = await PostIdAsync(admin, "/api/slot/rooms", new { department_id = dep, name = "Зал" });
         await Ok(await admin.PostAsJsonAsync("/api/slot/schedules", Booking(dep, "2026-06-16", "10:00", "10:30", s2, group, p1)));
