@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using System.Threading.RateLimiting;
 using Ixdezo.Api.Data;
 using Ixdezo.Api.Models;
+using Ixdezo.Api.Selletor;
 using Ixdezo.Api.Services;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.EntityFrameworkCore;
@@ -19,6 +20,7 @@ builder.Services.AddControllers()
 
 builder.Services.AddScoped<Ixdezo.Api.Services.PermissionService>();
 builder.Services.AddScoped<SmsService>();
+SelletorModule.RegisterServices(builder);
 
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters
@@ -75,8 +77,10 @@ using (var scope = app.Services.CreateScope())
             db.RolePermissionsSet.Add(rp);
     await db.SaveChangesAsync();
 }
+await SelletorModule.InitializeAsync(app);
 
 app.UseAuthentication();
+app.UseMiddleware<SelletorAuthBridge>();
 app.UseAuthorization();
 app.UseRateLimiter();
 app.MapControllers();

@@ -349,7 +349,7 @@ public class ActSigningService
         var html = BuildSignatureSheetHtml(act, actDoc.FileName, kep, pep);
         var sheetPdf = await _conv.ConvertAsync(Encoding.UTF8.GetBytes(html), "html", "pdf");
 
-        var merged = PdfMerger.Merge(actPdf, sheetPdf);
+        var merged = PdfMerger.Merge(new[] { actPdf, sheetPdf });
 
         var dir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", act.ClientId.ToString());
         Directory.CreateDirectory(dir);

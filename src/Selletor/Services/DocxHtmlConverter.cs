@@ -9,6 +9,7 @@ using AngleSharp.Html.Parser;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using static Ixdezo.Api.Services.DocxHtmlConverter;
 
 namespace Ixdezo.Api.Selletor.Services;
 
@@ -578,7 +579,7 @@ public static partial class DocxHtmlConverter
         using (var wordDoc = WordprocessingDocument.Create(ms, WordprocessingDocumentType.Document))
         {
             var mainPart = wordDoc.AddMainDocumentPart();
-            mainPart.Document = new Document(new Body());
+            mainPart.Document = new(new Body());
 
             var stylesPart = mainPart.AddNewPart<StyleDefinitionsPart>();
             var styles = new List<OpenXmlElement> { BuildDocDefaults(), BuildNormalStyle() };

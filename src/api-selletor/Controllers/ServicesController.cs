@@ -803,14 +803,6 @@ public class ServicesController : ControllerBase
                 if (!byName.ContainsKey(byNameKey)) byName[byNameKey] = s;
             }
 
-            var byNameMulti = existing
-                .GroupBy(s => NormalizeName(s.Name ?? ""), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
-            var byCodeNormMulti = existing
-                .Where(s => !string.IsNullOrWhiteSpace(s.Code))
-                .GroupBy(s => NormalizeCode(s.Code!), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
-
             var updated = 0;
             var added = 0;
 
@@ -857,6 +849,14 @@ public class ServicesController : ControllerBase
                 if (r.DurationMinutes.HasValue) match.DurationMinutes = r.DurationMinutes.Value;
                 match.IsActive = true;
             }
+
+            var byNameMulti = _db.Services.Local
+                .GroupBy(s => NormalizeName(s.Name ?? ""), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
+            var byCodeNormMulti = _db.Services.Local
+                .Where(s => !string.IsNullOrWhiteSpace(s.Code))
+                .GroupBy(s => NormalizeCode(s.Code!), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
             // Пересобираем состав комплексов из Excel: удаляем все существующие комплексы и их компоненты, затем создаём по файлу.
             var existingItems = await _db.ServiceBundleItems.ToListAsync();

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Authorization;
 using System.Security.Claims;
-using Ixdezo.Api.Insurance.Data;
 
 namespace Ixdezo.Api.Selletor.Controllers;
 

@@ -25,7 +25,8 @@ public enum ContractStatus
     Draft,
     Active,
     Closed,
-    Cancelled
+    Cancelled,
+    Concluded
 }
 
 /// <summary>Статус акта</summary>
