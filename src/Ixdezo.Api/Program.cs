@@ -20,6 +20,10 @@ builder.Services.AddControllers()
 builder.Services.AddScoped<Ixdezo.Api.Services.PermissionService>();
 builder.Services.AddScoped<SmsService>();
 builder.Services.AddSingleton<NotificationService>();
+builder.Services.AddSingleton<CryptoProService>();
+builder.Services.AddScoped<SignatureJournalService>();
+builder.Services.AddScoped<Ixdezo.Api.Services.SigningService>();
+builder.Services.AddScoped<Ixdezo.Api.Services.ActSigningService>();
 
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters

@@ -22,7 +22,7 @@ public class ContractsTests(ApiFactory api)
     private const string ContractHtml = "<h1>Договор № {{Договор.Номер}}</h1><p>от {{Договор.Дата}}</p><p>Пациент: {{Пациент.ФИО}}</p>"
         + "<table><tr><td>{{Отделение.Название}}</td><td>{{Подписант.ФИО}}</td></tr></table>";
 
-    private static async Task<(int Dep, int Signer, string Name)> DepartmentAsync(HttpClient admin, string name, string code)
+    internal static async Task<(int Dep, int Signer, string Name)> DepartmentAsync(HttpClient admin, string name, string code)
     {
         var dep = (await Ok(await admin.PostAsJsonAsync("/api/departments", new { name, code }))).GetProperty("id").GetInt32();
         var signer = await Ok(await admin.PostAsJsonAsync($"/api/departments/{dep}/signers",
@@ -36,24 +36,24 @@ public class ContractsTests(ApiFactory api)
         actualAddressSameAsRegistration = true, phone = "+79001112233", gender = "male",
     };
 
-    private static async Task<int> ClientAsync(HttpClient admin, string lastName, string birthDate = "1980-05-01") =>
+    internal static async Task<int> ClientAsync(HttpClient admin, string lastName, string birthDate = "1980-05-01") =>
         (await Ok(await admin.PostAsJsonAsync("/api/clients", NewClient(lastName, birthDate)))).GetProperty("id").GetInt32();
 
-    private static async Task<int> TemplateAsync(HttpClient admin, int dep, string html = ContractHtml, string kind = "contract") =>
+    internal static async Task<int> TemplateAsync(HttpClient admin, int dep, string html = ContractHtml, string kind = "contract") =>
         (await Ok(await admin.PostAsJsonAsync("/api/templates", new { name = "Шаблон " + kind, departmentId = dep, htmlContent = html, kind })))
         .GetProperty("id").GetInt32();
 
-    private static object ContractBody(int client, (int Dep, int Signer, string Name) d, int template, string number) =>
+    internal static object ContractBody(int client, (int Dep, int Signer, string Name) d, int template, string number) =>
         new { clientId = client, departmentId = d.Dep, signerId = d.Signer, templateId = template, contractNumber = number, htmlContent = "", contractDate = "2026-07-01" };
 
-    private static MultipartFormDataContent Form(byte[] file, string fileName, params (string Name, string Value)[] fields)
+    internal static MultipartFormDataContent Form(byte[] file, string fileName, params (string Name, string Value)[] fields)
     {
         var form = new MultipartFormDataContent { { new ByteArrayContent(file), "file", fileName } };
         foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
         return form;
     }
 
-    private static byte[] Docx(params string[] paragraphs)
+    internal static byte[] Docx(params string[] paragraphs)
     {
         var ms = new MemoryStream();
         using (var doc = WordprocessingDocument.Create(ms, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
@@ -61,14 +61,14 @@ public class ContractsTests(ApiFactory api)
         return ms.ToArray();
     }
 
-    private static string DocxText(byte[] docx)
+    internal static string DocxText(byte[] docx)
     {
         using var doc = WordprocessingDocument.Open(new MemoryStream(docx), false);
         return string.Join("\n", doc.MainDocumentPart!.Document!.Body!.Elements<Paragraph>().Select(p => p.InnerText));
     }
 
     /// <summary>The words of a PDF: its text shows glyph numbers, the fonts' ToUnicode maps turn them back into letters.</summary>
-    private static string PdfText(byte[] pdf)
+    internal static string PdfText(byte[] pdf)
     {
         Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
         var streams = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.ReadOnly).Internals.GetAllObjects()

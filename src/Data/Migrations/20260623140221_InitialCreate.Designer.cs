@@ -1511,9 +1511,6 @@ namespace Ixdezo.Api.Data.Migrations
 
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
-                    b.Property<int?>("ActorId")
-                        .HasColumnType("integer");
-
                     b.Property<int?>("ActorUserId")
                         .HasColumnType("integer");
 
@@ -1610,8 +1607,6 @@ namespace Ixdezo.Api.Data.Migrations
                         .HasColumnType("text");
 
                     b.HasKey("Id");
-
-                    b.HasIndex("ActorId");
 
                     b.HasIndex("ActorUserId");
 
@@ -2298,7 +2293,8 @@ namespace Ixdezo.Api.Data.Migrations
                 {
                     b.HasOne("Ixdezo.Api.Models.User", "Actor")
                         .WithMany()
-                        .HasForeignKey("ActorId");
+                        .HasForeignKey("ActorUserId")
+                        .OnDelete(DeleteBehavior.SetNull);
 
                     b.Navigation("Actor");
                 });

@@ -813,7 +813,6 @@ namespace Ixdezo.Api.Data.Migrations
                     SignerName = table.Column<string>(type: "text", nullable: true),
                     SignerPosition = table.Column<string>(type: "text", nullable: true),
                     ActorUserId = table.Column<int>(type: "integer", nullable: true),
-                    ActorId = table.Column<int>(type: "integer", nullable: true),
                     PatientPhoneMasked = table.Column<string>(type: "text", nullable: true),
                     SigningId = table.Column<int>(type: "integer", nullable: true),
                     FailedAttempts = table.Column<int>(type: "integer", nullable: false),
@@ -839,10 +838,11 @@ namespace Ixdezo.Api.Data.Migrations
                 {
                     table.PrimaryKey("PK_SignatureJournal", x => x.Id);
                     table.ForeignKey(
-                        name: "FK_SignatureJournal_Users_ActorId",
-                        column: x => x.ActorId,
+                        name: "FK_SignatureJournal_Users_ActorUserId",
+                        column: x => x.ActorUserId,
                         principalTable: "Users",
-                        principalColumn: "Id");
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.SetNull);
                 });
 
             migrationBuilder.CreateTable(
@@ -1198,11 +1198,6 @@ namespace Ixdezo.Api.Data.Migrations
                 name: "IX_ServiceActs_TemplateId",
                 table: "ServiceActs",
                 column: "TemplateId");
-
-            migrationBuilder.CreateIndex(
-                name: "IX_SignatureJournal_ActorId",
-                table: "SignatureJournal",
-                column: "ActorId");
 
             migrationBuilder.CreateIndex(
                 name: "IX_SignatureJournal_ActorUserId",

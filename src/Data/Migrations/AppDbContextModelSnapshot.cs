@@ -1508,9 +1508,6 @@ namespace Ixdezo.Api.Data.Migrations
 
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
-                    b.Property<int?>("ActorId")
-                        .HasColumnType("integer");
-
                     b.Property<int?>("ActorUserId")
                         .HasColumnType("integer");
 
@@ -1607,8 +1604,6 @@ namespace Ixdezo.Api.Data.Migrations
                         .HasColumnType("text");
 
                     b.HasKey("Id");
-
-                    b.HasIndex("ActorId");
 
                     b.HasIndex("ActorUserId");
 
@@ -2295,7 +2290,8 @@ namespace Ixdezo.Api.Data.Migrations
                 {
                     b.HasOne("Ixdezo.Api.Models.User", "Actor")
                         .WithMany()
-                        .HasForeignKey("ActorId");
+                        .HasForeignKey("ActorUserId")
+                        .OnDelete(DeleteBehavior.SetNull);
 
                     b.Navigation("Actor");
                 });

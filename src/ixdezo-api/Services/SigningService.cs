@@ -63,7 +63,7 @@ public class SigningService
         };
 
         _db.ContractSignings.Add(signing);
-        contract.Status = "pending_signing";
+        contract.Status = "pending_signature";
         await _db.SaveChangesAsync();
 
         // Send SMS with signing URL
@@ -157,6 +157,7 @@ public class SigningService
     {
         return await _db.ContractSignings
             .Include(s => s.Contract)
+                .ThenInclude(c => c!.Client)
             .FirstOrDefaultAsync(s => s.Token == token);
     }
 

@@ -160,6 +160,8 @@ namespace Ixdezo.Api.Data
                 .HasIndex(j => new { j.EntityType, j.EntityId });
             modelBuilder.Entity<SignatureJournalEntry>()
                 .HasIndex(j => j.ActorUserId);
+            modelBuilder.Entity<SignatureJournalEntry>()
+                .HasOne(j => j.Actor).WithMany().HasForeignKey(j => j.ActorUserId).OnDelete(DeleteBehavior.SetNull);
 
             modelBuilder.Entity<SlotSpecialist>()
                 .HasIndex(s => s.DepartmentId);

@@ -441,7 +441,7 @@ public class ActSigningService
                 }
                 var sender = _config["SMS_SENDER"] ?? "";
                 var digits = new string(phone.Where(char.IsDigit).ToArray());
-                var normalized = digits.StartsWith("7") || digits.StartsWith("8") ? "+7" + digits.TrimStart('7', '8') : "+" + digits;
+                var normalized = digits.StartsWith("7") || digits.StartsWith("8") ? "+7" + digits.Substring(1) : "+" + digits;
                 var url = $"http://api.prostor-sms.ru/messages/v2/send/?login={Uri.EscapeDataString(parts[0])}&password={Uri.EscapeDataString(parts[1])}&phone={Uri.EscapeDataString(normalized)}&text={Uri.EscapeDataString(text)}";
                 if (!string.IsNullOrEmpty(sender)) url += $"&sender={Uri.EscapeDataString(sender)}";
                 var response = await httpClient.GetAsync(url);
@@ -463,7 +463,7 @@ public class ActSigningService
                     return;
                 }
                 var digits = new string(phone.Where(char.IsDigit).ToArray());
-                var normalized = digits.StartsWith("7") || digits.StartsWith("8") ? "+7" + digits.TrimStart('7', '8') : "+" + digits;
+                var normalized = digits.StartsWith("7") || digits.StartsWith("8") ? "+7" + digits.Substring(1) : "+" + digits;
                 var json = JsonSerializer.Serialize(new
                 {
                     message = text,

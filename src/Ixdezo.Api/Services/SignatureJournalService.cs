@@ -1,0 +1,45 @@
+using Microsoft.EntityFrameworkCore;
+using Ixdezo.Api.Data;
+using Ixdezo.Api.Models;
+
+namespace Ixdezo.Api.Services;
+
+/// <summary>
+/// Журнал электронного подписания (КЭП и ПЭП). Запись сохраняется сразу (вызывающий код уже сохранил своё);
+/// сбой записи в журнал не прерывает подписание.
+/// </summary>
+public class SignatureJournalService
+{
+    private readonly AppDbContext _db;
+
+    public SignatureJournalService(AppDbContext db)
+    {
+        _db = db;
+    }
+
+    public async Task LogAsync(SignatureJournalEntry entry)
+    {
+        entry.UserAgent = entry.UserAgent?.Length > 500 ? entry.UserAgent[..500] : entry.UserAgent;
+        _db.SignatureJournal.Add(entry);
+        try
+        {
+            await _db.SaveChangesAsync();
+        }
+        catch (Exception ex)
+        {
+            _db.Entry(entry).State = EntityState.Detached;
+            Console.WriteLine($"[Journal] Не удалось записать событие {entry.Event}: {ex.Message}");
+        }
+    }
+
+    /// <summary>Маска телефона для журнала (152-ФЗ): «+7916***4567».</summary>
+    public static string MaskPhone(string? phone)
+    {
+        if (string.IsNullOrEmpty(phone)) return "—";
+        var digits = new string(phone.Where(char.IsDigit).ToArray());
+        if (digits.Length < 7) return new string('*', phone.Length);
+        var prefix = digits.Length >= 11 ? digits[..4] : digits[..3];
+        var suffix = digits[^4..];
+        return "+" + prefix + "***" + suffix;
+    }
+}
