@@ -21,6 +21,10 @@ builder.Services.AddControllers()
 builder.Services.AddScoped<Ixdezo.Api.Services.PermissionService>();
 builder.Services.AddScoped<SmsService>();
 builder.Services.AddSingleton<NotificationService>();
+builder.Services.AddSingleton<CryptoProService>();
+builder.Services.AddScoped<SignatureJournalService>();
+builder.Services.AddScoped<Ixdezo.Api.Services.SigningService>();
+builder.Services.AddScoped<Ixdezo.Api.Services.ActSigningService>();
 SelletorModule.RegisterServices(builder);
 
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
