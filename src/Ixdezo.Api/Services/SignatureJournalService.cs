@@ -33,13 +33,5 @@ public class SignatureJournalService
     }
 
     /// <summary>Маска телефона для журнала (152-ФЗ): «+7916***4567».</summary>
-    public static string MaskPhone(string? phone)
-    {
-        if (string.IsNullOrEmpty(phone)) return "—";
-        var digits = new string(phone.Where(char.IsDigit).ToArray());
-        if (digits.Length < 7) return new string('*', phone.Length);
-        var prefix = digits.Length >= 11 ? digits[..4] : digits[..3];
-        var suffix = digits[^4..];
-        return "+" + prefix + "***" + suffix;
-    }
+    public static string MaskPhone(string? phone) => Selletor.Services.SigningService.MaskPhone(phone);
 }
