@@ -17,7 +17,7 @@ public class AutoBackupService : BackgroundService
 {
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly ILogger<AutoBackupService> _logger;
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    internal static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {
         ReferenceHandler = ReferenceHandler.IgnoreCycles,
         WriteIndented = true
@@ -77,9 +77,8 @@ public class AutoBackupService : BackgroundService
         }
     }
 
-    private static async Task<string> WriteBackupAsync(SelletorDbContext db, AppDbContext gz, AutoBackupSettings settings, CancellationToken ct)
-    {
-        var backup = new DatabaseBackup
+    /// <summary>Все данные модуля (пользователи — из ГЗ, с ролью ПУ); также для выгрузки api/selletor/data/export.</summary>
+    internal static async Task<DatabaseBackup> ExportAsync(SelletorDbContext db, AppDbContext gz, CancellationToken ct) => new DatabaseBackup
         {
             ExportDate = DateTime.UtcNow,
             Version = "1.0",
@@ -105,6 +104,9 @@ public class AutoBackupService : BackgroundService
             DocumentTemplates = await db.DocumentTemplates.AsNoTracking().ToListAsync(ct),
         };
 
+    private static async Task<string> WriteBackupAsync(SelletorDbContext db, AppDbContext gz, AutoBackupSettings settings, CancellationToken ct)
+    {
+        var backup = await ExportAsync(db, gz, ct);
         Directory.CreateDirectory(settings.BackupFolder);
         var path = Path.Combine(settings.BackupFolder, $"selletor_backup_{DateTime.Now:yyyyMMdd_HHmmss}.json");
         await using (var fs = File.Create(path))

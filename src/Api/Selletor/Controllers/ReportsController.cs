@@ -12,9 +12,6 @@ namespace Ixdezo.Api.Selletor.Controllers;
 /// Дашборд планово-экономического отдела.
 /// Try-it-out: GET /api/selletor/reports/dashboard?startDate=2026-01-01&endDate=2026-02-24
 /// </summary>
-[ApiController]
-[Route("api/selletor/reports")]
-[Authorize]
 public partial class ReportsController : ControllerBase
 {
     [HttpGet("dashboard")]
@@ -29,34 +26,7 @@ public partial class ReportsController : ControllerBase
         var end = endDate?.ToUniversalTime() ?? DateTime.UtcNow;
         end = end.Date.AddDays(1).AddTicks(-1);
 
-        var childTypeIds = await _db.ContractTypes
-            .Where(ct => ct.IsForChildren && !ct.IsDeleted)
-            .Select(ct => ct.Id)
-            .ToListAsync();
-
-        // Мобилизационный отдел: по prefix "МС"
-        var mobileDeptIds = await _db.Departments
-            .Where(d => d.NumberPrefix == "МС")
-            .Select(d => d.Id)
-            .ToListAsync();
-
-        // Отдел развития: по prefix "ДР"
-        var childrenDeptIds = await _db.Departments
-            .Where(d => d.NumberPrefix == "ДР")
-            .Select(d => d.Id)
-            .ToListAsync();
-
-        // Сотрудники мобилизационного отдела (IsActive = true)
-        var mobileSignerIds = await _db.Signers
-            .Where(s => s.IsActive && mobileDeptIds.Contains(s.DepartmentId))
-            .Select(s => s.Id)
-            .ToListAsync();
-
-        // Сотрудники отдела развития (IsActive = true)
-        var childrenSignerIds = await _db.Signers
-            .Where(s => s.IsActive && childrenDeptIds.Contains(s.DepartmentId))
-            .Select(s => s.Id)
-            .ToListAsync();
+        var (mobileDeptIds, childrenDeptIds, mobileSignerIds, childrenSignerIds, childTypeIds, _, _, _) = await GetDepartmentScopesAsync();
 
         // Договоры за период
         var contracts = await _db.Contracts
@@ -95,7 +65,7 @@ public partial class ReportsController : ControllerBase
             return new
             {
                 reports = groupContracts.Count + groupAdjustments.Sum(a => a.ReportsAdj),
-                protocols = groupActs.Count(a => a.Status == "done") + groupAdjustments.Sum(a => a.CompletedProtocolsAdj),
+                protocols = groupActs.Count(a => a.Status == ActStatus.Closed) + groupAdjustments.Sum(a => a.CompletedProtocolsAdj),
                 budget = groupContracts.Where(c => c.IsToBudget).Sum(c => c.NmcInt) + groupAdjustments.Sum(a => a.BudgetAdj),
                 acts = groupActs.Sum(a => (a.CostSmrInt > 0 ? a.CostSmrInt : null) ?? (int)((a.Items?.Sum(i => i.TotalInt) ?? 0) * 1.2m)) + groupAdjustments.Sum(a => a.ActsAdj),
             };
@@ -147,5 +117,40 @@ public partial class ReportsController : ControllerBase
             childrenDaily = Daily(IsChildrenContract, a => a.Contract != null && IsChildrenContract(a.Contract), IsChildrenAdjustment),
             otherDaily = Daily(IsOtherContract, a => a.Contract != null && IsOtherContract(a.Contract), IsOtherAdjustment),
         });
+    }
+
+    /// <summary>Сегменты дашбордов: мобильная служба (префикс «МС»), дети (префикс «ДР», детские типы договоров); последние три (widgets, funnel, adjustment) не заполняются.</summary>
+    private async Task<(List<Guid>, List<Guid>, List<Guid?>, List<Guid?>, List<int>, object?, object?, object?)> GetDepartmentScopesAsync()
+    {
+        var childTypeIds = await _db.ContractTypes
+            .Where(ct => ct.IsForChildren && !ct.IsDeleted)
+            .Select(ct => ct.Id)
+            .ToListAsync();
+
+        // Мобилизационный отдел: по prefix "МС"
+        var mobileDeptIds = await _db.Departments
+            .Where(d => d.NumberPrefix == "МС")
+            .Select(d => d.Id)
+            .ToListAsync();
+
+        // Отдел развития: по prefix "ДР"
+        var childrenDeptIds = await _db.Departments
+            .Where(d => d.NumberPrefix == "ДР")
+            .Select(d => d.Id)
+            .ToListAsync();
+
+        // Сотрудники мобилизационного отдела (IsActive = true)
+        var mobileSignerIds = await _db.Signers
+            .Where(s => s.IsActive && mobileDeptIds.Contains(s.DepartmentId))
+            .Select(s => (Guid?)s.Id)
+            .ToListAsync();
+
+        // Сотрудники отдела развития (IsActive = true)
+        var childrenSignerIds = await _db.Signers
+            .Where(s => s.IsActive && childrenDeptIds.Contains(s.DepartmentId))
+            .Select(s => (Guid?)s.Id)
+            .ToListAsync();
+
+        return (mobileDeptIds, childrenDeptIds, mobileSignerIds, childrenSignerIds, childTypeIds, null, null, null);
     }
 }

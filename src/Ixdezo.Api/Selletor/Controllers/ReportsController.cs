@@ -114,6 +114,8 @@ public partial class ReportsController : ControllerBase
         });
     }
 
+    private static string GetClientName(Client? cl) => cl?.FullName ?? "";
+
     internal static string PayerName(Client cl)
     {
         if (string.IsNullOrWhiteSpace(cl?.GuardianFullName))
