@@ -15,8 +15,8 @@ public class ApiCollection : ICollectionFixture<ApiFactory> { }
 /// <summary>The real Program on test databases of its own, created afresh for each run.</summary>
 public class ApiFactory : WebApplicationFactory<Program>
 {
-    private const string Conn = "Host=localhost;Port=5432;Username=ixdezo;Password=ixdezo;Database=";
-    private static readonly string Db = Environment.GetEnvironmentVariable("IXDEZO_TEST_DB") ?? "ixdezo_test";
+    internal const string Conn = "Host=localhost;Port=5432;Username=ixdezo;Password=ixdezo;Database=";
+    internal static readonly string Db = Environment.GetEnvironmentVariable("IXDEZO_TEST_DB") ?? "ixdezo_test";
     private string? _adminToken;
     private readonly WebApplication _sms = SmsGateway.Gateway.Create(["--urls", "http://127.0.0.1:0"]);
 
