@@ -27,7 +27,7 @@ public partial class ReportsController : ControllerBase
             .Where(a => a.Date.Date >= start && a.Date.Date <= end)
             .ToListAsync();
         var contracts = await _ctx.Contracts.AsNoTracking()
-            .Where(c => c.DeletedAt == null && c.DeleteLocked == false
+            .Where(c => !c.IsDeleted
                      && c.CreatedAt.Date >= start && c.CreatedAt.Date <= end
                      && c.Status != ContractStatus.Cancelled)
             .ToListAsync();

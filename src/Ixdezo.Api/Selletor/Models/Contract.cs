@@ -33,8 +33,6 @@ public class Contract
     public string? CancellationReason { get; set; }
 
     public bool IsDeleted { get; set; }
-    public DateTime? DeletedAt { get; set; }
-    public bool DeleteLocked { get; set; }
 
     public int? CreatedByUserId { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;

@@ -542,12 +542,6 @@ namespace Ixdezo.Api.Selletor.Migrations
                     b.Property<int?>("CreatedByUserId")
                         .HasColumnType("integer");
 
-                    b.Property<bool>("DeleteLocked")
-                        .HasColumnType("boolean");
-
-                    b.Property<DateTime?>("DeletedAt")
-                        .HasColumnType("timestamp with time zone");
-
                     b.Property<Guid?>("DepartmentId")
                         .HasColumnType("uuid");
 
