@@ -20,6 +20,8 @@ builder.Services.AddControllers()
 builder.Services.AddScoped<Ixdezo.Api.Services.PermissionService>();
 builder.Services.AddScoped<SmsService>();
 builder.Services.AddSingleton<NotificationService>();
+builder.Services.AddScoped<BackupService>();
+builder.Services.AddHostedService<BackupWorker>();
 
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(o => o.TokenValidationParameters = new TokenValidationParameters

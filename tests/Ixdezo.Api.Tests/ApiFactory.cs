@@ -16,23 +16,28 @@ public class ApiCollection : ICollectionFixture<ApiFactory> { }
 public class ApiFactory : WebApplicationFactory<Program>
 {
     private const string Conn = "Host=localhost;Port=5432;Username=ixdezo;Password=ixdezo;Database=";
-    private static readonly string Db = Environment.GetEnvironmentVariable("IXDEZO_TEST_DB") ?? "ixdezo_test";
+    protected static readonly string Db = Environment.GetEnvironmentVariable("IXDEZO_TEST_DB") ?? "ixdezo_test";
+    private readonly string _db;
     private string? _adminToken;
     private readonly WebApplication _sms = SmsGateway.Gateway.Create(["--urls", "http://127.0.0.1:0"]);
 
-    public ApiFactory()
+    public ApiFactory() : this(Db) { }
+
+    /// <summary>The program on databases of another name (for tests that must not share the common ones).</summary>
+    protected ApiFactory(string dbName)
     {
+        _db = dbName;
         using var db = new NpgsqlConnection(Conn + "postgres");
         db.Open();
-        foreach (var name in new[] { Db, Db + "_selletor" })
+        foreach (var name in new[] { _db, _db + "_selletor" })
             new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", db).ExecuteNonQuery();
         _sms.StartAsync().GetAwaiter().GetResult();
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseSetting("ConnectionStrings:Default", Conn + Db);
-        builder.UseSetting("ConnectionStrings:Selletor", Conn + Db + "_selletor");
+        builder.UseSetting("ConnectionStrings:Default", Conn + _db);
+        builder.UseSetting("ConnectionStrings:Selletor", Conn + _db + "_selletor");
         builder.UseSetting("SMS_GATEWAY_URL", _sms.Urls.First() + "/message");
     }
 

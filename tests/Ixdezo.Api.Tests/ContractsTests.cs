@@ -6,8 +6,6 @@ using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Ixdezo.Api.Data;
-using Microsoft.Extensions.DependencyInjection;
 using PdfSharpCore.Pdf;
 using PdfSharpCore.Pdf.IO;
 using Xunit;
@@ -22,7 +20,7 @@ public class ContractsTests(ApiFactory api)
     private const string ContractHtml = "<h1>Договор № {{Договор.Номер}}</h1><p>от {{Договор.Дата}}</p><p>Пациент: {{Пациент.ФИО}}</p>"
         + "<table><tr><td>{{Отделение.Название}}</td><td>{{Подписант.ФИО}}</td></tr></table>";
 
-    private static async Task<(int Dep, int Signer, string Name)> DepartmentAsync(HttpClient admin, string name, string code)
+    internal static async Task<(int Dep, int Signer, string Name)> DepartmentAsync(HttpClient admin, string name, string code)
     {
         var dep = (await Ok(await admin.PostAsJsonAsync("/api/departments", new { name, code }))).GetProperty("id").GetInt32();
         var signer = await Ok(await admin.PostAsJsonAsync($"/api/departments/{dep}/signers",
@@ -36,17 +34,17 @@ public class ContractsTests(ApiFactory api)
         actualAddressSameAsRegistration = true, phone = "+79001112233", gender = "male",
     };
 
-    private static async Task<int> ClientAsync(HttpClient admin, string lastName, string birthDate = "1980-05-01") =>
+    internal static async Task<int> ClientAsync(HttpClient admin, string lastName, string birthDate = "1980-05-01") =>
         (await Ok(await admin.PostAsJsonAsync("/api/clients", NewClient(lastName, birthDate)))).GetProperty("id").GetInt32();
 
-    private static async Task<int> TemplateAsync(HttpClient admin, int dep, string html = ContractHtml, string kind = "contract") =>
+    internal static async Task<int> TemplateAsync(HttpClient admin, int dep, string html = ContractHtml, string kind = "contract") =>
         (await Ok(await admin.PostAsJsonAsync("/api/templates", new { name = "Шаблон " + kind, departmentId = dep, htmlContent = html, kind })))
         .GetProperty("id").GetInt32();
 
-    private static object ContractBody(int client, (int Dep, int Signer, string Name) d, int template, string number) =>
+    internal static object ContractBody(int client, (int Dep, int Signer, string Name) d, int template, string number) =>
         new { clientId = client, departmentId = d.Dep, signerId = d.Signer, templateId = template, contractNumber = number, htmlContent = "", contractDate = "2026-07-01" };
 
-    private static MultipartFormDataContent Form(byte[] file, string fileName, params (string Name, string Value)[] fields)
+    internal static MultipartFormDataContent Form(byte[] file, string fileName, params (string Name, string Value)[] fields)
     {
         var form = new MultipartFormDataContent { { new ByteArrayContent(file), "file", fileName } };
         foreach (var (name, value) in fields) form.Add(new StringContent(value), name);
@@ -68,7 +66,7 @@ public class ContractsTests(ApiFactory api)
     }
 
     /// <summary>The words of a PDF: its text shows glyph numbers, the fonts' ToUnicode maps turn them back into letters.</summary>
-    private static string PdfText(byte[] pdf)
+    internal static string PdfText(byte[] pdf)
     {
         Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
         var streams = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.ReadOnly).Internals.GetAllObjects()
@@ -334,18 +332,17 @@ public class ContractsTests(ApiFactory api)
         Assert.Equal(kpiBefore.GetProperty("newContractsLastWeek").GetInt32() + 2, trends.GetProperty("kpi").GetProperty("newContractsLastWeek").GetInt32());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/dashboard/stats/999999")).StatusCode);
 
-        // Маршрутные листы — задача 5; закрытый лист подписанного договора кладём прямо в базу
-        using (var scope = api.Services.CreateScope())
+        // Закрытые маршрутные листы: лист закрывается после закрытия договора в учёте (дата закрытия → terminated);
+        // у второго договора дата закрытия снимается, он снова "signed" и попадает в список
+        foreach (var contract in new[] { draft, signed })
         {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            foreach (var contract in new[] { draft, signed })
-                db.RouteSheets.Add(new() { ContractId = contract, DepartmentId = d.Dep, StartDate = DateTime.UtcNow, Status = "closed", ClosedAt = DateTime.UtcNow.AddDays(3).AddHours(1) });
-            await db.SaveChangesAsync();
+            var sheet = (await Ok(await admin.PostAsJsonAsync("/api/routesheets", new { contractId = contract, departmentId = 0 }))).GetProperty("id").GetInt32();
+            await Ok(await admin.PutAsJsonAsync($"/api/contracts/{contract}/registry-extras", new { closeDate = "2026-07-30" }));
+            await Ok(await admin.PostAsync($"/api/routesheets/{sheet}/close", null));
         }
+        await Ok(await admin.PutAsJsonAsync($"/api/contracts/{signed}/registry-extras", new { closeDate = (string?)null }));
         var expiring = (await Ok(await admin.GetAsync("/api/notifications/expiring?daysAhead=7"))).GetProperty("contracts").EnumerateArray()
             .Where(c => c.GetProperty("departmentName").GetString() == d.Name).ToList();
-        Assert.Equal((signed, 3), (expiring.Single().GetProperty("contractId").GetInt32(), expiring.Single().GetProperty("daysUntilExpiry").GetInt32()));
-        Assert.DoesNotContain((await Ok(await admin.GetAsync("/api/notifications/expiring?daysAhead=2"))).GetProperty("contracts").EnumerateArray(),
-            c => c.GetProperty("contractId").GetInt32() == signed);
+        Assert.Equal((signed, 0), (expiring.Single().GetProperty("contractId").GetInt32(), expiring.Single().GetProperty("daysUntilExpiry").GetInt32()));
     }
 }
