@@ -21,6 +21,8 @@ builder.Services.AddControllers()
 builder.Services.AddScoped<Ixdezo.Api.Services.PermissionService>();
 builder.Services.AddScoped<SmsService>();
 builder.Services.AddSingleton<NotificationService>();
+builder.Services.AddScoped<BackupService>();
+builder.Services.AddHostedService<BackupWorker>();
 builder.Services.AddSingleton<CryptoProService>();
 builder.Services.AddScoped<SignatureJournalService>();
 builder.Services.AddScoped<Ixdezo.Api.Services.SigningService>();

@@ -6,8 +6,6 @@ using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using Ixdezo.Api.Data;
-using Microsoft.Extensions.DependencyInjection;
 using PdfSharpCore.Pdf;
 using PdfSharpCore.Pdf.IO;
 using Xunit;
@@ -334,18 +332,17 @@ public class ContractsTests(ApiFactory api)
         Assert.Equal(kpiBefore.GetProperty("newContractsLastWeek").GetInt32() + 2, trends.GetProperty("kpi").GetProperty("newContractsLastWeek").GetInt32());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/api/dashboard/stats/999999")).StatusCode);
 
-        // Маршрутные листы — задача 5; закрытый лист подписанного договора кладём прямо в базу
-        using (var scope = api.Services.CreateScope())
+        // Закрытые маршрутные листы: лист закрывается после закрытия договора в учёте (дата закрытия → terminated);
+        // у второго договора дата закрытия снимается, он снова "signed" и попадает в список
+        foreach (var contract in new[] { draft, signed })
         {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            foreach (var contract in new[] { draft, signed })
-                db.RouteSheets.Add(new() { ContractId = contract, DepartmentId = d.Dep, StartDate = DateTime.UtcNow, Status = "closed", ClosedAt = DateTime.UtcNow.AddDays(3).AddHours(1) });
-            await db.SaveChangesAsync();
+            var sheet = (await Ok(await admin.PostAsJsonAsync("/api/routesheets", new { contractId = contract, departmentId = 0 }))).GetProperty("id").GetInt32();
+            await Ok(await admin.PutAsJsonAsync($"/api/contracts/{contract}/registry-extras", new { closeDate = "2026-07-30" }));
+            await Ok(await admin.PostAsync($"/api/routesheets/{sheet}/close", null));
         }
+        await Ok(await admin.PutAsJsonAsync($"/api/contracts/{signed}/registry-extras", new { closeDate = (string?)null }));
         var expiring = (await Ok(await admin.GetAsync("/api/notifications/expiring?daysAhead=7"))).GetProperty("contracts").EnumerateArray()
             .Where(c => c.GetProperty("departmentName").GetString() == d.Name).ToList();
-        Assert.Equal((signed, 3), (expiring.Single().GetProperty("contractId").GetInt32(), expiring.Single().GetProperty("daysUntilExpiry").GetInt32()));
-        Assert.DoesNotContain((await Ok(await admin.GetAsync("/api/notifications/expiring?daysAhead=2"))).GetProperty("contracts").EnumerateArray(),
-            c => c.GetProperty("contractId").GetInt32() == signed);
+        Assert.Equal((signed, 0), (expiring.Single().GetProperty("contractId").GetInt32(), expiring.Single().GetProperty("daysUntilExpiry").GetInt32()));
     }
 }
