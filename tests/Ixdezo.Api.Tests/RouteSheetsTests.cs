@@ -21,7 +21,7 @@ public class RouteSheetsTests(ApiFactory api)
         (await Ok(await admin.PostAsJsonAsync("/api/contracts", ContractBody(await ClientAsync(admin, lastName), d, await TemplateAsync(admin, d.Dep), number))))
         .GetProperty("id").GetInt32();
 
-    private static async Task<int> SheetAsync(HttpClient admin, int contract, string? startDate = "2026-05-01") =>
+    internal static async Task<int> SheetAsync(HttpClient admin, int contract, string? startDate = "2026-05-01") =>
         (await Ok(await admin.PostAsJsonAsync("/api/routesheets", new { contractId = contract, departmentId = 0, startDate }))).GetProperty("id").GetInt32();
 
     private static List<JsonElement> Entries(JsonElement sheet) => sheet.GetProperty("entries").EnumerateArray().ToList();

@@ -198,16 +198,7 @@ public class SigningTests(ApiFactory api)
         Assert.Equal(2, (await Ok(await admin.GetAsync($"/api/signatures/contract/{contract}"))).GetArrayLength());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/signatures/{good.GetProperty("id").GetInt32()}")).StatusCode);
 
-        // Маршрутные листы — задача 5; лист кладём прямо в базу
-        int sheet;
-        using (var scope = api.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<AppDbContext>();
-            var row = new Ixdezo.Api.Models.RouteSheet { ContractId = contract, DepartmentId = d.Dep, StartDate = DateTime.UtcNow, Status = "draft" };
-            db.RouteSheets.Add(row);
-            await db.SaveChangesAsync();
-            sheet = row.Id;
-        }
+        var sheet = await RouteSheetsTests.SheetAsync(admin, contract);
         var sheetData = await Ok(await admin.GetAsync($"/api/signatures/routesheet/{sheet}/data"));
         Assert.Equal("Маршрутный_лист_1-ОТ.html", sheetData.GetProperty("fileName").GetString());
         Assert.True((await Ok(await SaveKepAsync(admin, $"routesheet/{sheet}", cert))).GetProperty("verified").GetBoolean());
