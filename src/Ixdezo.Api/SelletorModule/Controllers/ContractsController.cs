@@ -287,6 +287,28 @@ public class ContractsController : ControllerBase
         return Ok(new { message = "Договор отменён", cancelledAt = contract.CancelledAt });
     }
 
+    // Этапы договора: печать, подписание, сканирование
+    [HttpPut("{id}/workflow")]
+    public async Task<IActionResult> UpdateWorkflow(Guid id, [FromBody] WorkflowUpdateRequest req)
+    {
+        if (!await _permissionService.HasPermissionAsync(UserId, "edit_contracts"))
+            return Forbid();
+
+        var contract = await _db.Contracts.FindAsync(id);
+        if (contract == null || contract.IsDeleted) return NotFound();
+
+        var wf = await _db.ContractWorkflows.FirstOrDefaultAsync(w => w.ContractId == id);
+        if (wf == null) _db.ContractWorkflows.Add(wf = new ContractWorkflow { ContractId = id });
+
+        if (req.PrintedAt.HasValue) { wf.PrintedAt = req.PrintedAt.Value.ToUniversalTime(); wf.PrintedByUserId = UserId; }
+        if (req.SignedAt.HasValue) { wf.SignedAt = req.SignedAt.Value.ToUniversalTime(); wf.SignedByUserId = UserId; }
+        if (req.ScannedAt.HasValue) { wf.ScannedAt = req.ScannedAt.Value.ToUniversalTime(); wf.ScannedByUserId = UserId; }
+
+        await _db.SaveChangesAsync();
+        await _audit.LogAsync(UserId, UserName, "UpdateWorkflow", "Contract", contract.Id.ToString(), contract.ContractNumber);
+        return Ok(new { printedAt = wf.PrintedAt, signedAt = wf.SignedAt, scannedAt = wf.ScannedAt });
+    }
+
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(Guid id)
     {
@@ -556,7 +578,7 @@ public class ContractsController : ControllerBase
                 .FirstOrDefaultAsync(d => d.ContractId == contract.Id && d.Category == "generated");
             if (existingContract != null)
             {
-                if (!string.IsNullOrWhiteSpace(existingContract.FilePath) && System.IO.File.Exists(existingContract.FilePath))
+                if (!string.IsNullOrWhiteSpace(existingContract.FilePath) && existingContract.FilePath != contractPath && System.IO.File.Exists(existingContract.FilePath))
                     System.IO.File.Delete(existingContract.FilePath);
 
                 existingContract.FileName = contractFileName;
@@ -599,7 +621,7 @@ public class ContractsController : ControllerBase
                 .FirstOrDefaultAsync(d => d.ContractId == contract.Id && d.Category == "act-generated");
             if (existingAct != null)
             {
-                if (!string.IsNullOrWhiteSpace(existingAct.FilePath) && System.IO.File.Exists(existingAct.FilePath))
+                if (!string.IsNullOrWhiteSpace(existingAct.FilePath) && existingAct.FilePath != actPath && System.IO.File.Exists(existingAct.FilePath))
                     System.IO.File.Delete(existingAct.FilePath);
 
                 existingAct.FileName = actFileName;
