@@ -109,7 +109,9 @@ public static class DocxPdfConverter
         lock (FontLock)
         {
             if (_fontsReady) return;
-            PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new IxdezoFontResolver();
+            // ГЗ и ПУ в одном процессе: резолвер общий, после первого использования его не сменить
+            if (PdfSharpCore.Fonts.GlobalFontSettings.FontResolver.GetType().Name != nameof(IxdezoFontResolver))
+                PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new IxdezoFontResolver();
             _fontsReady = true;
         }
     }

@@ -20,7 +20,9 @@ public static class DocxPdfConverter
         lock (FontLock)
         {
             if (_fontsReady) return;
-            PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new IxdezoFontResolver();
+            // ГЗ и ПУ в одном процессе: резолвер общий, после первого использования его не сменить
+            if (PdfSharpCore.Fonts.GlobalFontSettings.FontResolver.GetType().Name != nameof(IxdezoFontResolver))
+                PdfSharpCore.Fonts.GlobalFontSettings.FontResolver = new IxdezoFontResolver();
             _fontsReady = true;
         }
     }
@@ -241,6 +243,7 @@ public static class DocxPdfConverter
     private static void CollectRunSegs(Run run, bool baseBold, double? baseSize, List<Seg> segs, bool underline = false)
     {
         var rpr = run.RunProperties;
+        if (IsOn(rpr?.Vanish)) return; // скрытый текст (маркеры отметок ЭП) в печатную форму не идёт
         bool b = baseBold || IsOn(rpr?.Bold);
         bool i = IsOn(rpr?.Italic);
         bool strike = IsOn(rpr?.Strike);

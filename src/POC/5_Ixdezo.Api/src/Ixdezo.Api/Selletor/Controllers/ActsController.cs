@@ -175,7 +175,7 @@ public class ActsController : ControllerBase
                 var oldFullPath = existingDoc.FilePath.Contains(":") || existingDoc.FilePath.StartsWith("/")
                     ? existingDoc.FilePath
                     : Path.Combine(uploadsDir, existingDoc.FilePath);
-                if (System.IO.File.Exists(oldFullPath))
+                if (oldFullPath != fullPath && System.IO.File.Exists(oldFullPath))
                     System.IO.File.Delete(oldFullPath);
 
                 existingDoc.FileName = fileName;
@@ -325,7 +325,7 @@ public class ActsController : ControllerBase
                     var oldPath = existingDoc.FilePath.Contains(":") || existingDoc.FilePath.StartsWith("/")
                         ? existingDoc.FilePath
                         : Path.Combine(uploadsDir, existingDoc.FilePath);
-                    if (System.IO.File.Exists(oldPath)) System.IO.File.Delete(oldPath);
+                    if (oldPath != fullPath && System.IO.File.Exists(oldPath)) System.IO.File.Delete(oldPath);
 
                     existingDoc.FileName = fileName;
                     existingDoc.OriginalFileName = fileName;
@@ -562,7 +562,7 @@ public class ActsController : ControllerBase
                     var oldPath = existingDoc.FilePath.Contains(":") || existingDoc.FilePath.StartsWith("/")
                         ? existingDoc.FilePath
                         : Path.Combine(uploadsDir, existingDoc.FilePath);
-                    if (System.IO.File.Exists(oldPath)) System.IO.File.Delete(oldPath);
+                    if (oldPath != fullPath && System.IO.File.Exists(oldPath)) System.IO.File.Delete(oldPath);
 
                     existingDoc.FileName = fileName;
                     existingDoc.OriginalFileName = fileName;
