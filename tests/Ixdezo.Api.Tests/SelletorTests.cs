@@ -17,13 +17,13 @@ namespace Ixdezo.Api.Tests;
 [Collection("api")]
 public class SelletorTests(ApiFactory api)
 {
-    private const int SysAdmin = 5, Accountant = 1, DeputyDirector = 3;
+    internal const int SysAdmin = 5, Accountant = 1, DeputyDirector = 3;
 
     private static object NewUser(string username, int departmentId, int? selletorRole) =>
         new { username, password = "secret1", role = "employee", fullName = "ФИО " + username, position = "Сотрудник", departmentId, phone = "+7 999 100-00-08", selletorRole };
 
     /// <summary>A ГЗ user with a Selletor role (or none), logged in.</summary>
-    private async Task<(HttpClient Client, JsonElement User)> UserAsync(string username, int? selletorRole)
+    internal static async Task<(HttpClient Client, JsonElement User)> UserAsync(ApiFactory api, string username, int? selletorRole)
     {
         var admin = await api.AdminAsync();
         var dep = (await Ok(await admin.PostAsJsonAsync("/api/departments", new { name = "ПУ " + username, code = "ПУ" }))).GetProperty("id").GetInt32();
@@ -34,7 +34,7 @@ public class SelletorTests(ApiFactory api)
     private static Task<HttpResponseMessage> SetPermissionAsync(HttpClient client, string role, string key, bool allowed) =>
         client.PutAsJsonAsync("/api/selletor/permissions", new { permissions = new[] { new { role, permissionKey = key, isAllowed = allowed } } });
 
-    private static async Task<HttpResponseMessage> PostFileAsync(HttpClient client, string url, byte[] bytes, string name)
+    internal static async Task<HttpResponseMessage> PostFileAsync(HttpClient client, string url, byte[] bytes, string name)
     {
         var form = new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", name } };
         return await client.PostAsync(url, form);
@@ -43,13 +43,13 @@ public class SelletorTests(ApiFactory api)
     [Fact]
     public async Task A_selletor_role_set_through_api_users_opens_the_module_and_the_matrix_grants_and_revokes()
     {
-        var (sys, _) = await UserAsync("sel_sys", SysAdmin);
+        var (sys, _) = await UserAsync(api, "sel_sys", SysAdmin);
         var matrix = await Ok(await sys.GetAsync("/api/selletor/permissions"));
         Assert.Contains(matrix.EnumerateArray(), p => p.GetProperty("role").GetString() == "SysAdmin"
             && p.GetProperty("permissionKey").GetString() == "manage_permissions" && p.GetProperty("isAllowed").GetBoolean());
 
         // Без роли ПУ — отказ; роль выдаётся через api/users
-        var (plain, user) = await UserAsync("sel_plain", null);
+        var (plain, user) = await UserAsync(api, "sel_plain", null);
         Assert.Equal(HttpStatusCode.Forbidden, (await plain.PostAsJsonAsync("/api/selletor/clients", new { lastName = "А", firstName = "Б" })).StatusCode);
         var admin = await api.AdminAsync();
         var u = user.EnumerateObject().ToDictionary(p => p.Name, p => (object?)p.Value);
@@ -66,7 +66,7 @@ public class SelletorTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.Forbidden, (await plain.PostAsJsonAsync("/api/selletor/clients", new { lastName = "А", firstName = "Б" })).StatusCode);
 
         // Отключённый пользователь отклоняется и со своим ещё действующим токеном
-        var (off, offUser) = await UserAsync("sel_off", SysAdmin);
+        var (off, offUser) = await UserAsync(api, "sel_off", SysAdmin);
         var o = offUser.EnumerateObject().ToDictionary(p => p.Name, p => (object?)p.Value);
         o["isActive"] = false;
         await Ok(await admin.PutAsJsonAsync($"/api/users/{offUser.GetProperty("id").GetInt32()}", o));
@@ -76,7 +76,7 @@ public class SelletorTests(ApiFactory api)
     [Fact]
     public async Task Reference_data_is_seeded_and_departments_with_numbering_and_signers_are_maintained()
     {
-        var (sys, _) = await UserAsync("sel_refs", SysAdmin);
+        var (sys, _) = await UserAsync(api, "sel_refs", SysAdmin);
         var types = await Ok(await sys.GetAsync("/api/selletor/contract-types"));
         Assert.Contains(types.EnumerateArray(), t => t.GetProperty("name").GetString() == "Платные соц. услуги (дети)"
             && t.GetProperty("isSocial").GetBoolean() && t.GetProperty("isForChildren").GetBoolean());
@@ -105,7 +105,7 @@ public class SelletorTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/signers/{signerId}")).StatusCode);
         Assert.Equal(0, (await Ok(await sys.GetAsync($"/api/selletor/departments/{depId}/signers"))).GetArrayLength());
 
-        var (acc, _) = await UserAsync("sel_refs_acc", Accountant);
+        var (acc, _) = await UserAsync(api, "sel_refs_acc", Accountant);
         Assert.Equal(HttpStatusCode.Forbidden, (await acc.PostAsJsonAsync("/api/selletor/departments", new { name = "x" })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await acc.PostAsJsonAsync("/api/selletor/contract-types", new { name = "x" })).StatusCode);
     }
@@ -113,8 +113,8 @@ public class SelletorTests(ApiFactory api)
     [Fact]
     public async Task Price_list_create_update_deactivate_import_csv_and_replace_from_xlsx_with_bundles()
     {
-        var (sys, _) = await UserAsync("sel_price", SysAdmin);
-        var (acc, _) = await UserAsync("sel_price_acc", Accountant);
+        var (sys, _) = await UserAsync(api, "sel_price", SysAdmin);
+        var (acc, _) = await UserAsync(api, "sel_price_acc", Accountant);
         using var scope = api.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<SelletorDbContext>();
         var activeBefore = await db.Services.Where(s => s.IsActive).Select(s => s.Id).ToListAsync();
@@ -168,7 +168,7 @@ public class SelletorTests(ApiFactory api)
     [Fact]
     public async Task Clients_adult_and_child_are_created_found_updated_and_deleted_with_audit_rows()
     {
-        var (sys, user) = await UserAsync("sel_clients", SysAdmin);
+        var (sys, user) = await UserAsync(api, "sel_clients", SysAdmin);
         var adult = await Ok(await sys.PostAsJsonAsync("/api/selletor/clients", new
         {
             lastName = "Клиентов", firstName = "Аудит", middleName = "Тестович", dateOfBirth = "1980-01-02", phone = "+79990001122",
@@ -190,7 +190,7 @@ public class SelletorTests(ApiFactory api)
         Assert.Equal("775533", cleared.GetProperty("birthCertificateNumber").GetString());
         Assert.Empty((await Ok(await sys.GetAsync("/api/selletor/clients?search=" + Uri.EscapeDataString("опекунова")))).EnumerateArray());
 
-        var (acc, _) = await UserAsync("sel_clients_acc", Accountant);
+        var (acc, _) = await UserAsync(api, "sel_clients_acc", Accountant);
         Assert.Equal(HttpStatusCode.Forbidden, (await acc.DeleteAsync($"/api/selletor/clients/{childId}")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await acc.PutAsJsonAsync($"/api/selletor/clients/{childId}", new { lastName = "X", firstName = "Y" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/clients/{childId}")).StatusCode);
