@@ -2,12 +2,10 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using ClosedXML.Excel;
 using Ixdezo.Api.Selletor.Services;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using Npgsql;
 using Xunit;
 using static Ixdezo.Api.Tests.ApiFactory;
 using static Ixdezo.Api.Tests.SelletorTests;
@@ -18,9 +16,112 @@ namespace Ixdezo.Api.Tests;
 [Collection("api")]
 public class SelletorReportsTests(ApiFactory api)
 {
-    /// <summary>A Selletor department of its own: no «МС»/«ДР» prefix, so the dashboards count it as «organic».</summary>
-    private static async Task<Guid> DepartmentAsync(HttpClient sys, string name) =>
-        (await Ok(await sys.PostAsJsonAsync("/api/selletor/departments", new { name, address = "ул. Отчётная, 1", numberPrefix = "ОТ" }))).GetProperty("id").GetGuid();
+    private static readonly string Today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+
+    /// <summary>A Selletor department of its own with a signer; without the «МС»/«ДР» prefix the dashboards count it as «organic».</summary>
+    private static async Task<Guid> DepartmentAsync(HttpClient sys, string name, string prefix = "ОТ")
+    {
+        var dep = (await Ok(await sys.PostAsJsonAsync("/api/selletor/departments", new { name, address = "ул. Отчётная, 1", numberPrefix = prefix }))).GetProperty("id").GetGuid();
+        await Ok(await sys.PostAsJsonAsync("/api/selletor/signers", new { departmentId = dep, fullName = "Отчётов О.О.", position = "Заведующий" }));
+        return dep;
+    }
+
+    /// <summary>Today's sale in a department: a client, a contract for two services (19 000 ₽, 15 procedures), its act, closed once the contract is signed.</summary>
+    private static async Task<Guid> SaleAsync(HttpClient sys, Guid dep, string lastName)
+    {
+        var client = (await Ok(await sys.PostAsJsonAsync("/api/selletor/clients", new { lastName, firstName = "Анна" }))).GetProperty("id").GetGuid();
+        var signer = (await Ok(await sys.GetAsync($"/api/selletor/departments/{dep}/signers")))[0].GetProperty("id").GetGuid();
+        var items = new[] { new { serviceName = "Массаж отчётный", quantity = 10, unitPrice = 1500 }, new { serviceName = "ЛФК отчётная", quantity = 5, unitPrice = 800 } };
+        var contract = (await Ok(await sys.PostAsJsonAsync("/api/selletor/contracts", new { clientId = client, contractTypeId = 1, departmentId = dep, signerId = signer, items })))
+            .GetProperty("id").GetGuid();
+        var act = (await Ok(await sys.PostAsync($"/api/selletor/acts/from-contract/{contract}", null))).GetProperty("act").GetProperty("id").GetGuid();
+        await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{contract}/workflow", new { printedAt = DateTime.UtcNow, signedAt = DateTime.UtcNow }));
+        await Ok(await sys.PutAsync($"/api/selletor/acts/{act}/close", null));
+        return contract;
+    }
+
+    /// <summary>A number in a report by a dotted path ("mobile.revenue", "0.totalAmount"); 0 where the report has no such row.</summary>
+    private static decimal Figure(JsonElement report, string path) => path.Split('.').Aggregate((JsonElement?)report, (e, key) =>
+        e is not { } x ? null : x.ValueKind == JsonValueKind.Array ? (int.Parse(key) < x.GetArrayLength() ? x[int.Parse(key)] : null) : x.GetProperty(key))?.GetDecimal() ?? 0;
+
+    [Fact]
+    public async Task Report_figures_count_a_closed_sale_in_its_department_and_dashboard_segment()
+    {
+        var (sys, _) = await UserAsync(api, "rep_fig", SysAdmin);
+        var dep = await DepartmentAsync(sys, "Выездная отчётная служба", "МС");
+        string[] reports = ["summary", "dashboard", "dashboard-kpi", "workflow-funnel", "by-day", "by-month"];
+        async Task<Dictionary<string, JsonElement>> Snapshot() => (await Task.WhenAll(reports.Select(async r =>
+            (r, await Ok(await sys.GetAsync($"/api/selletor/reports/{r}?startDate={Today}&endDate={Today}")))))).ToDictionary(x => x.r, x => x.Item2);
+
+        var before = await Snapshot();
+        var contract = await SaleAsync(sys, dep, "Отчётова");
+        var after = await Snapshot();
+        (string Report, string Path, decimal Delta)[] expected =
+        [
+            ("summary", "contractsCount", 1), ("summary", "totalBudget", 19000), ("summary", "uniqueClients", 1), ("summary", "actsCount", 1),
+            ("summary", "totalActsQuantity", 15), ("summary", "waitingScan", 1),
+            ("dashboard", "mobile.reports", 1), ("dashboard", "mobile.protocols", 1), ("dashboard", "other.reports", 0),
+            ("dashboard-kpi", "mobile.contracts", 1), ("dashboard-kpi", "mobile.revenue", 19000), ("dashboard-kpi", "mobile.patients", 1),
+            ("dashboard-kpi", "mobile.acts", 1), ("dashboard-kpi", "mobile.itemsSold", 15), ("dashboard-kpi", "organic.contracts", 0),
+            ("workflow-funnel", "total", 1), ("workflow-funnel", "scanned", 1),
+            ("by-day", "0.contractCount", 1), ("by-day", "0.totalAmount", 19000), ("by-day", "0.itemCount", 15),
+            ("by-month", "0.contracts", 1), ("by-month", "0.revenue", 19000), ("by-month", "0.procedures", 15),
+        ];
+        Assert.Equal(expected, expected.Select(e => (e.Report, e.Path, Figure(after[e.Report], e.Path) - Figure(before[e.Report], e.Path))));
+
+        var row = (await Ok(await sys.GetAsync($"/api/selletor/reports/by-department?startDate={Today}&endDate={Today}"))).EnumerateArray().Single(r => r.GetProperty("departmentId").GetGuid() == dep);
+        Assert.Equal((1, 1, 19000m, 1, 15), (row.GetProperty("contractCount").GetInt32(), row.GetProperty("uniqueClients").GetInt32(),
+            row.GetProperty("totalActAmount").GetDecimal(), row.GetProperty("actCount").GetInt32(), row.GetProperty("actItemCount").GetInt32()));
+        var detail = (await Ok(await sys.GetAsync($"/api/selletor/reports/department-detail?startDate={Today}&endDate={Today}"))).EnumerateArray()
+            .Single(r => r.GetProperty("departmentId").GetGuid() == dep).GetProperty("summary");
+        Assert.Equal((1, 1, 15, 19000m), (detail.GetProperty("totalContracts").GetInt32(), detail.GetProperty("totalClients").GetInt32(),
+            detail.GetProperty("totalProcedures").GetInt32(), detail.GetProperty("totalRevenue").GetDecimal()));
+        var procedures = await Ok(await sys.GetAsync($"/api/selletor/reports/by-procedure?startDate={Today}&endDate={Today}&departmentId={dep}"));
+        Assert.Equal([("Массаж отчётный", 10, 15000m), ("ЛФК отчётная", 5, 4000m)], procedures.EnumerateArray()
+            .Select(p => (p.GetProperty("serviceName").GetString(), p.GetProperty("totalQuantity").GetInt32(), p.GetProperty("revenue").GetDecimal())));
+
+        // Удалённый договор (с его актами) выпадает из показателей, и из dashboard-kpi тоже
+        Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/contracts/{contract}")).StatusCode);
+        var kpi = await Ok(await sys.GetAsync($"/api/selletor/reports/dashboard-kpi?startDate={Today}&endDate={Today}"));
+        Assert.Equal((0m, 0m), (Figure(kpi, "mobile.contracts") - Figure(before["dashboard-kpi"], "mobile.contracts"), Figure(kpi, "mobile.patients") - Figure(before["dashboard-kpi"], "mobile.patients")));
+    }
+
+    [Fact]
+    public async Task Exports_in_xlsx_and_pdf_and_the_daily_and_head_of_department_sheets_hold_headers_rows_and_totals()
+    {
+        var (sys, _) = await UserAsync(api, "rep_exp", SysAdmin);
+        var dep = await DepartmentAsync(sys, "Отд. выгрузок");
+        await SaleAsync(sys, dep, "Выгрузкина");
+        Task<byte[]> Get(string path) => sys.GetByteArrayAsync($"/api/selletor/reports/{path}");
+        static List<string[]> Rows(byte[] xlsx) => new XLWorkbook(new MemoryStream(xlsx)).Worksheet(1).RowsUsed()
+            .Select(r => r.Cells(1, 14).Select(c => c.GetFormattedString().Replace('\u00A0', ' ')).ToArray()).ToList();
+
+        var period = $"startDate={Today}&endDate={Today}&departmentId={dep}";
+        foreach (var (type, header) in new[] { ("summary", "Показатель"), ("by-department", "Отделение"), ("by-day", "Дата"), ("by-month", "Месяц"), ("by-procedure", "Услуга") })
+        {
+            var rows = Rows(await Get($"export/{type}?format=excel&{period}"));
+            var pdf = ContractsTests.PdfText(await Get($"export/{type}?format=pdf&{period}"));
+            Assert.Contains(header, rows[1]);
+            Assert.Contains(header, pdf);
+            Assert.Contains(type == "summary" ? "Выручка, ₽" : "ИТОГО", string.Join(" ", rows.SelectMany(r => r)));
+            Assert.Contains(type == "summary" ? "Выручка" : "ИТОГО", pdf);
+        }
+        var byProcedure = Rows(await Get($"export/by-procedure?format=excel&{period}"));
+        Assert.Equal(["1", "Массаж отчётный", "10", "1 500,00", "15 000,00"], byProcedure[2][..5]);
+        Assert.Equal(["", "ИТОГО", "15", "—", "19 000,00"], byProcedure[^1][..5]);
+        Assert.Contains(Rows(await Get($"export/by-department?format=excel&{period}")), r => r[..6].SequenceEqual(["Отд. выгрузок", "1", "1", "1", "15", "19 000,00"]));
+        Assert.Equal(HttpStatusCode.BadRequest, (await sys.GetAsync($"/api/selletor/reports/export/unknown?format=excel")).StatusCode);
+
+        var daily = Rows(await Get($"daily-summary/{dep}?date={Today}"));
+        Assert.Equal("Получатель услуг", daily[2][4]);
+        Assert.Equal(["Массаж отчётный", "ЛФК отчётная"], daily.Where(r => r[0] is "1" or "2").Select(r => r[5]));
+        Assert.Equal(("Итого", "19,000.00"), (daily[^1][1], daily[^1][10])); // числовая ячейка, формат #,##0.00
+
+        var head = Rows(await Get($"head-of-department?departmentId={dep}&startDate={Today}&endDate={Today}"));
+        Assert.Contains(head, r => r[1].StartsWith("Итого за "));
+        Assert.Equal(("ИТОГО", "15", "19,000.00"), (head[^1][1], head[^1][6], head[^1][10]));
+        Assert.Equal(2, head.Count(r => r[3] == "Выгрузкина Анна"));
+    }
 
     [Fact]
     public async Task Manual_adjustments_are_listed_with_department_and_author_updated_deleted_and_move_the_report_figures()
@@ -100,30 +201,16 @@ public class SelletorReportsTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.NotFound, (await deputy.GetAsync($"{url}/{id}/download")).StatusCode);
     }
 
-    /// <summary>The program on the test ГЗ database (the same users and tokens) with a Selletor database of its own.</summary>
-    private class ImportFactory : WebApplicationFactory<Program>
-    {
-        public ImportFactory()
-        {
-            using var pg = new NpgsqlConnection(Conn + "postgres");
-            pg.Open();
-            new NpgsqlCommand($"DROP DATABASE IF EXISTS {Db}_import_selletor WITH (FORCE)", pg).ExecuteNonQuery();
-        }
-
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.UseSetting("ConnectionStrings:Default", Conn + Db);
-            builder.UseSetting("ConnectionStrings:Selletor", Conn + Db + "_import_selletor");
-        }
-    }
+    /// <summary>The program on empty databases of its own.</summary>
+    private class ImportFactory() : ApiFactory(Db + "_import");
 
     [Fact]
     public async Task Exported_data_imported_into_an_empty_module_database_come_back()
     {
         var (sys, _) = await UserAsync(api, "rep_bkp", SysAdmin);
         var (acc, _) = await UserAsync(api, "rep_bkp_acc", Accountant);
-        var client = (await Ok(await sys.PostAsJsonAsync("/api/selletor/clients", new { lastName = "Резервов", firstName = "Копий" }))).GetProperty("id").GetGuid();
         var dep = await DepartmentAsync(sys, "Отд. резервных копий");
+        var contract = await SaleAsync(sys, dep, "Резервова");
 
         Assert.Equal(HttpStatusCode.Forbidden, (await acc.GetAsync("/api/selletor/data/export")).StatusCode);
         var export = await sys.GetAsync("/api/selletor/data/export");
@@ -132,13 +219,16 @@ public class SelletorReportsTests(ApiFactory api)
         Assert.Contains(JsonSerializer.Deserialize<JsonElement>(json).GetProperty("users").EnumerateArray(), u => u.GetProperty("login").GetString() == "rep_bkp");
 
         await using var empty = new ImportFactory();
-        var target = empty.CreateClient();
-        target.DefaultRequestHeaders.Authorization = sys.DefaultRequestHeaders.Authorization;
-        Assert.Equal(HttpStatusCode.NotFound, (await target.GetAsync($"/api/selletor/clients/{client}")).StatusCode);
+        var (target, _) = await UserAsync(empty, "rep_bkp", SysAdmin);
+        Assert.Equal(HttpStatusCode.NotFound, (await target.GetAsync($"/api/selletor/contracts/{contract}")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await target.PostAsync("/api/selletor/data/import", ContractsTests.Form("{}"u8.ToArray(), "b.json"))).StatusCode);
 
         await Ok(await target.PostAsync("/api/selletor/data/import", ContractsTests.Form(json, "b.json")));
-        Assert.Equal("Резервов", (await Ok(await target.GetAsync($"/api/selletor/clients/{client}"))).GetProperty("lastName").GetString());
+        var restored = await Ok(await target.GetAsync($"/api/selletor/contracts/{contract}"));
+        Assert.Equal((19000m, 2), (restored.GetProperty("totalAmount").GetDecimal(), restored.GetProperty("items").GetArrayLength()));
+        var client = restored.GetProperty("clientId").GetGuid();
+        Assert.Equal("Резервова", (await Ok(await target.GetAsync($"/api/selletor/clients/{client}"))).GetProperty("lastName").GetString());
+        Assert.Equal(2, Assert.Single((await Ok(await target.GetAsync($"/api/selletor/acts?clientId={client}"))).EnumerateArray()).GetProperty("status").GetInt32());
         var departments = await Ok(await target.GetAsync("/api/selletor/departments"));
         Assert.Equal((await Ok(await sys.GetAsync("/api/selletor/departments"))).GetArrayLength(), departments.GetArrayLength());
         Assert.Contains(departments.EnumerateArray(), d => d.GetProperty("id").GetGuid() == dep);
