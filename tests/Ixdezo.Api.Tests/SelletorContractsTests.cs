@@ -15,14 +15,14 @@ namespace Ixdezo.Api.Tests;
 [Collection("api")]
 public class SelletorContractsTests(ApiFactory api)
 {
-    private static async Task<Guid> ClientAsync(HttpClient sys, string lastName, string? guardian = null) =>
+    internal static async Task<Guid> ClientAsync(HttpClient sys, string lastName, string? guardian = null) =>
         (await Ok(await sys.PostAsJsonAsync("/api/selletor/clients", new { lastName, firstName = "Иван", middleName = "Петрович", passportSeries = "4501", passportNumber = "123456",
             guardianFullName = guardian, guardianRelation = guardian == null ? null : "мать" }))).GetProperty("id").GetGuid();
 
-    private static async Task<Guid> DepartmentAsync(HttpClient sys, string prefix) =>
+    internal static async Task<Guid> DepartmentAsync(HttpClient sys, string prefix) =>
         (await Ok(await sys.GetAsync("/api/selletor/departments"))).EnumerateArray().First(d => d.GetProperty("numberPrefix").GetString() == prefix).GetProperty("id").GetGuid();
 
-    private static async Task<Guid> ContractAsync(HttpClient sys, Guid client, Guid dept, int type = 1)
+    internal static async Task<Guid> ContractAsync(HttpClient sys, Guid client, Guid dept, int type = 1)
     {
         var signer = (await Ok(await sys.GetAsync($"/api/selletor/departments/{dept}/signers")))[0].GetProperty("id").GetGuid();
         var items = new[] { new { serviceName = "Массаж спины", quantity = 10, unitPrice = 1500 }, new { serviceName = "ЛФК групповая", quantity = 5, unitPrice = 800 } };

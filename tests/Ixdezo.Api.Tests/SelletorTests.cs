@@ -31,7 +31,7 @@ public class SelletorTests(ApiFactory api)
         return (await api.LoginAsync(username, "secret1"), user);
     }
 
-    private static Task<HttpResponseMessage> SetPermissionAsync(HttpClient client, string role, string key, bool allowed) =>
+    internal static Task<HttpResponseMessage> SetPermissionAsync(HttpClient client, string role, string key, bool allowed) =>
         client.PutAsJsonAsync("/api/selletor/permissions", new { permissions = new[] { new { role, permissionKey = key, isAllowed = allowed } } });
 
     internal static async Task<HttpResponseMessage> PostFileAsync(HttpClient client, string url, byte[] bytes, string name)

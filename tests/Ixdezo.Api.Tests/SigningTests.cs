@@ -34,7 +34,7 @@ public class SigningTests(ApiFactory api)
         return (admin, d, async number => (await Ok(await admin.PostAsJsonAsync("/api/contracts", ContractBody(client, d, tpl, number)))).GetProperty("id").GetInt32());
     }
 
-    private static X509Certificate2 Certificate(string name)
+    internal static X509Certificate2 Certificate(string name)
     {
         using var rsa = RSA.Create(2048);
         return new CertificateRequest($"CN={name}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
@@ -42,7 +42,7 @@ public class SigningTests(ApiFactory api)
     }
 
     /// <summary>A detached CMS over the bytes, as the CryptoPro browser plug-in sends it.</summary>
-    private static string Cms(byte[] data, X509Certificate2 cert)
+    internal static string Cms(byte[] data, X509Certificate2 cert)
     {
         var cms = new SignedCms(new ContentInfo(data), detached: true);
         cms.ComputeSignature(new CmsSigner(cert));

@@ -393,6 +393,14 @@ public static class DocxPdfConverter
                     Strike = incoming.Strike, Sup = incoming.Sup, Sub = incoming.Sub, Color = incoming.Color };
                 double wordW = r.Gfx.MeasureString(word, seg.GetFont()).Width;
                 double spaceW = r.Gfx.MeasureString(" ", seg.GetFont()).Width;
+                if (wordW > width && word.Length > 1)
+                {   // слово шире строки (хэш документа) переносится по знакам, остаток — следующим словом
+                    int n = word.Length - 1;
+                    while (n > 1 && r.Gfx.MeasureString(word[..n], seg.GetFont()).Width > width) n--;
+                    parts[pi--] = word[n..];
+                    seg.Text = word = word[..n];
+                    wordW = r.Gfx.MeasureString(word, seg.GetFont()).Width;
+                }
 
                 if (current.Segs.Count > 0 && current.Width + (wantSpace ? spaceW : 0) + wordW > available)
                 {
