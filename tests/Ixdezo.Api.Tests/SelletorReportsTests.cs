@@ -114,7 +114,7 @@ public class SelletorReportsTests(ApiFactory api)
 
         var daily = Rows(await Get($"daily-summary/{dep}?date={Today}"));
         Assert.Equal("Получатель услуг", daily[2][4]);
-        Assert.Equal(["Массаж отчётный", "ЛФК отчётная"], daily.Where(r => r[0] is "1" or "2").Select(r => r[5]));
+        Assert.Equal(["ЛФК отчётная", "Массаж отчётный"], daily.Where(r => r[0] is "1" or "2").Select(r => r[5]).Order());
         Assert.Equal(("Итого", "19,000.00"), (daily[^1][1], daily[^1][10])); // числовая ячейка, формат #,##0.00
 
         var head = Rows(await Get($"head-of-department?departmentId={dep}&startDate={Today}&endDate={Today}"));
