@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 using static Ixdezo.Api.Tests.ApiFactory;
 using static Ixdezo.Api.Tests.ContractsTests;
+using static Ixdezo.Api.Tests.RouteSheetsTests;
 
 namespace Ixdezo.Api.Tests;
 
@@ -46,6 +47,11 @@ public class BackupsTests(BackupsFactory api) : IClassFixture<BackupsFactory>
     {
         var root = await api.AdminAsync();
         var kept = (await Ok(await root.PostAsJsonAsync("/api/clients", NewClient("Сохранёнов")))).GetProperty("id").GetInt32();
+        var d = await DepartmentAsync(root, "Маршрутное", "МР");
+        await ProcedureAsync(root, d.Dep, "ЛФК", 1);
+        var contract = await ContractAsync(root, d, "Листов", "МР-1");
+        var sheet = await Ok(await root.GetAsync($"/api/routesheets/{await SheetAsync(root, contract)}/detail"));
+        await Ok(await root.PutAsync($"/api/routesheets/entries/{sheet.GetProperty("entries")[0].GetProperty("id")}/toggle", null));
         var file = (await Ok(await root.PostAsync("/api/backups/run", null))).GetProperty("fileName").GetString();
         Assert.Contains((await Ok(await root.GetAsync("/api/backups"))).EnumerateArray(), f => f.GetProperty("fileName").GetString() == file);
         var bytes = await root.GetByteArrayAsync($"/api/backups/{file}");
@@ -60,6 +66,9 @@ public class BackupsTests(BackupsFactory api) : IClassFixture<BackupsFactory>
         Assert.DoesNotContain("Потерянов", names);
         Assert.DoesNotContain("Изменёнов", names);
         Assert.Single((await Ok(await root.GetAsync("/api/audit-log?entity=backup&action=restore"))).EnumerateArray());
+        // листов в копии нет: их отметки уходят вместе с ними, и новый лист (id снова 1) начинается пустым
+        var fresh = await Ok(await root.GetAsync($"/api/routesheets/{await SheetAsync(root, contract)}/detail"));
+        Assert.DoesNotContain(fresh.GetProperty("entries").EnumerateArray(), e => e.GetProperty("completed").GetBoolean());
 
         Assert.Equal(HttpStatusCode.NoContent, (await root.DeleteAsync($"/api/backups/{file}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await root.GetAsync($"/api/backups/{file}")).StatusCode);

@@ -149,8 +149,8 @@ public class ContractsTests(ApiFactory api)
         var admin = await api.AdminAsync();
         var client = await ClientAsync(admin, "Сканов");
         var pdf = "%PDF-1.4 паспорт"u8.ToArray();
-        var doc = await Ok(await admin.PostAsync("/api/clientdocuments", Form(pdf, "passport.pdf", ("clientId", $"{client}"), ("category", "unknown"), ("subject", "client"))));
-        Assert.Equal("other", doc.GetProperty("category").GetString());
+        var doc = await Ok(await admin.PostAsync("/api/clientdocuments", Form(pdf, "passport.pdf", ("clientId", $"{client}"))));
+        Assert.Equal(("other", "client"), (doc.GetProperty("category").GetString(), doc.GetProperty("subject").GetString()));
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/clientdocuments", Form(pdf, "run.exe", ("clientId", $"{client}"), ("category", "passport"), ("subject", "client")))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync("/api/clientdocuments", Form(pdf, "p.pdf", ("clientId", "999999"), ("category", "passport"), ("subject", "client")))).StatusCode);
 
@@ -298,7 +298,8 @@ public class ContractsTests(ApiFactory api)
         var doc = await Ok(await admin.PostAsJsonAsync("/api/legal-docs/generate", generate));
         Assert.Equal(("adult", "ИДС-2_Согласиев.docx"), (doc.GetProperty("variant").GetString(), doc.GetProperty("fileName").GetString()));
         var token = doc.GetProperty("token").GetString();
-        Assert.Equal("ИДС-2: Согласиев Иван Иванович, договор 5-ЮР", DocxText(await admin.GetByteArrayAsync($"/api/legal-docs/{token}/download?name=ids2.docx")));
+        Assert.Equal("ИДС-2: Согласиев Иван Иванович, договор 5-ЮР", DocxText(await admin.GetByteArrayAsync($"/api/legal-docs/{token}/download")));
+        Assert.Equal("Документ.docx", (await admin.GetAsync($"/api/legal-docs/{token}/download")).Content.Headers.ContentDisposition?.FileNameStar);
         var forChild = await admin.PostAsJsonAsync("/api/legal-docs/generate", generate with { clientId = child });
         Assert.Contains("(дети) не загружен", await forChild.Content.ReadAsStringAsync());
 

@@ -14,10 +14,10 @@ namespace Ixdezo.Api.Tests;
 [Collection("api")]
 public class RouteSheetsTests(ApiFactory api)
 {
-    private static async Task<int> ProcedureAsync(HttpClient admin, int dep, string name, int sortOrder) =>
+    internal static async Task<int> ProcedureAsync(HttpClient admin, int dep, string name, int sortOrder) =>
         (await Ok(await admin.PostAsJsonAsync("/api/procedures", new { departmentId = dep, name, sortOrder }))).GetProperty("id").GetInt32();
 
-    private static async Task<int> ContractAsync(HttpClient admin, (int Dep, int Signer, string Name) d, string lastName, string number) =>
+    internal static async Task<int> ContractAsync(HttpClient admin, (int Dep, int Signer, string Name) d, string lastName, string number) =>
         (await Ok(await admin.PostAsJsonAsync("/api/contracts", ContractBody(await ClientAsync(admin, lastName), d, await TemplateAsync(admin, d.Dep), number))))
         .GetProperty("id").GetInt32();
 
@@ -165,7 +165,7 @@ public class RouteSheetsTests(ApiFactory api)
         var d = await DepartmentAsync(admin, "Своё", "СВЕ");
         var other = await DepartmentAsync(admin, "Соседнее", "СС");
         var contract = await ContractAsync(admin, d, "Чужаков", "81");
-        var scan = (await Ok(await admin.PostAsync("/api/scans", Form("%PDF"u8.ToArray(), "a.pdf", ("kind", "contract"), ("contractId", $"{contract}"))))).GetProperty("id").GetInt32();
+        var scan = (await Ok(await admin.PostAsync("/api/scans", Form("%PDF"u8.ToArray(), "a.pdf", ("contractId", $"{contract}"))))).GetProperty("id").GetInt32();
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/scans", Form("MZ"u8.ToArray(), "a.exe", ("kind", "contract"), ("contractId", $"{contract}")))).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/scans", Form("%PDF"u8.ToArray(), "a.pdf", ("kind", "routesheet")))).StatusCode);
 

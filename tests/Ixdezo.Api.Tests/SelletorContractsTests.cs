@@ -50,8 +50,8 @@ public class SelletorContractsTests(ApiFactory api)
         Assert.Equal(JsonValueKind.Null, listed.GetProperty("workflow").GetProperty("scannedAt").ValueKind);
         Assert.Equal(2, (await Ok(await sys.GetAsync($"/api/selletor/contracts/{id}"))).GetProperty("items").GetArrayLength());
 
-        var updated = await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{id}", new { contractNumber = "ДГ-0001", notes = "Новое примечание", status = 1 }));
-        Assert.Equal((1, "Новое примечание"), (updated.GetProperty("status").GetInt32(), updated.GetProperty("notes").GetString()));
+        var updated = await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{id}", new { notes = "Новое примечание", status = 1 }));
+        Assert.Equal((1, "Новое примечание", "ДГ-0001"), (updated.GetProperty("status").GetInt32(), updated.GetProperty("notes").GetString(), updated.GetProperty("contractNumber").GetString()));
         Assert.Empty((await Ok(await sys.GetAsync($"/api/selletor/contracts?clientId={client}&status=0"))).EnumerateArray());
 
         // Этапы: скан отмечается, остальные даты не трогаются; право edit_contracts
@@ -150,6 +150,7 @@ public class SelletorContractsTests(ApiFactory api)
         var hand = await Ok(await sys.PostAsJsonAsync("/api/selletor/acts", new { clientId = client, notes = "вручную", items = new[] { new { serviceName = "Озонотерапия", quantity = 3, unitPrice = 2000 } } }));
         Assert.Equal(("ACT-0002", 6000m), (hand.GetProperty("actNumber").GetString(), hand.GetProperty("totalAmount").GetDecimal()));
         var handId = hand.GetProperty("id").GetGuid();
+        Assert.Equal(6000m, (await Ok(await sys.PutAsJsonAsync($"/api/selletor/acts/{handId}/update-fact", new { closingDate = "2026-08-01" }))).GetProperty("totalAmount").GetDecimal());
         var fact = await Ok(await sys.PutAsJsonAsync($"/api/selletor/acts/{handId}/update-fact", new { closingDate = "2026-08-01", items = new[] { new { serviceName = "Озонотерапия", quantity = 2, unitPrice = 2000 } } }));
         Assert.Equal((4000m, 2), (fact.GetProperty("totalAmount").GetDecimal(), fact.GetProperty("status").GetInt32()));
 
@@ -192,7 +193,7 @@ public class SelletorContractsTests(ApiFactory api)
         var (deputy, _) = await UserAsync(api, "selc_consents_dep", DeputyDirector);
         var client = await ClientAsync(sys, "Согласова");
         Assert.Equal(HttpStatusCode.Forbidden, (await deputy.PostAsJsonAsync("/api/selletor/consents", new { clientId = client, consentType = "PD", method = "PaperSigned" })).StatusCode);
-        var id = (await Ok(await sys.PostAsJsonAsync("/api/selletor/consents", new { clientId = client, consentType = "PD", method = "PaperSigned" }))).GetProperty("id").GetGuid();
+        var id = (await Ok(await sys.PostAsJsonAsync("/api/selletor/consents", new { clientId = client, consentType = "PD" }))).GetProperty("id").GetGuid();
         Assert.True(Assert.Single((await Ok(await sys.GetAsync($"/api/selletor/consents?clientId={client}"))).EnumerateArray()).GetProperty("isActive").GetBoolean());
         var revoked = await Ok(await sys.PutAsJsonAsync($"/api/selletor/consents/{id}/revoke", "Отозвано клиентом"));
         Assert.Equal((false, "Отозвано клиентом"), (revoked.GetProperty("isActive").GetBoolean(), revoked.GetProperty("revokeReason").GetString()));
@@ -201,7 +202,7 @@ public class SelletorContractsTests(ApiFactory api)
 
         foreach (var (type, title) in new[] { ("CONSENT", "персональных данных"), ("IDS", "на виды медицинских"), ("IDS2", "на медицинское вмешательство"), ("PHOTO_VIDEO", "видеосъёмку"), ("ESIGN", "электронной подписи") })
         {
-            var pdf = PdfText(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type={type}&format=pdf"));
+            var pdf = PdfText(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type={type}"));
             Assert.Contains(title, pdf);
             Assert.Contains("Согласова Иван Петрович", pdf);
             Assert.Contains(title, DocxText(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type={type}&format=docx")));
@@ -241,6 +242,8 @@ public class SelletorContractsTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.BadRequest, (await PostFileAsync(sys, $"/api/selletor/templates/{custom}/upload-word", Docx("x"), "old.doc")).StatusCode);
         await Ok(await PostFileAsync(sys, $"/api/selletor/templates/{custom}/upload-word", Docx("Из Word: {{m.customer_full_name}}"), "t.docx"));
         Assert.Contains("Из Word: {{m.customer_full_name}}", (await Ok(await sys.GetAsync($"/api/selletor/templates/{custom}"))).GetProperty("content").GetString());
+        await Ok(await sys.PutAsJsonAsync($"/api/selletor/templates/{custom}", new { content = "<p>Правка после Word</p>" }));
+        Assert.Contains("Правка после Word", DocxText(await sys.GetByteArrayAsync($"/api/selletor/templates/{custom}/download")));
 
         // Встроенный редактор: открыть, сохранить, открыть снова — и генерация по сохранённому
         const string esign = "paid-contract-esign.html";

@@ -60,7 +60,7 @@ public class SelletorReportsTests(ApiFactory api)
         [
             ("summary", "contractsCount", 1), ("summary", "totalBudget", 19000), ("summary", "uniqueClients", 1), ("summary", "actsCount", 1),
             ("summary", "totalActsQuantity", 15), ("summary", "waitingScan", 1),
-            ("dashboard", "mobile.reports", 1), ("dashboard", "mobile.protocols", 1), ("dashboard", "other.reports", 0),
+            ("dashboard", "mobile.reports", 1), ("dashboard", "mobile.protocols", 1), ("dashboard", "mobile.acts", 22800), ("dashboard", "other.reports", 0),
             ("dashboard-kpi", "mobile.contracts", 1), ("dashboard-kpi", "mobile.revenue", 19000), ("dashboard-kpi", "mobile.patients", 1),
             ("dashboard-kpi", "mobile.acts", 1), ("dashboard-kpi", "mobile.itemsSold", 15), ("dashboard-kpi", "organic.contracts", 0),
             ("workflow-funnel", "total", 1), ("workflow-funnel", "scanned", 1),
@@ -100,7 +100,7 @@ public class SelletorReportsTests(ApiFactory api)
         foreach (var (type, header) in new[] { ("summary", "Показатель"), ("by-department", "Отделение"), ("by-day", "Дата"), ("by-month", "Месяц"), ("by-procedure", "Услуга") })
         {
             var rows = Rows(await Get($"export/{type}?format=excel&{period}"));
-            var pdf = ContractsTests.PdfText(await Get($"export/{type}?format=pdf&{period}"));
+            var pdf = ContractsTests.PdfText(await Get($"export/{type}?{period}"));
             Assert.Contains(header, rows[1]);
             Assert.Contains(header, pdf);
             Assert.Contains(type == "summary" ? "Выручка, ₽" : "ИТОГО", string.Join(" ", rows.SelectMany(r => r)));
@@ -211,6 +211,7 @@ public class SelletorReportsTests(ApiFactory api)
         var (acc, _) = await UserAsync(api, "rep_bkp_acc", Accountant);
         var dep = await DepartmentAsync(sys, "Отд. резервных копий");
         var contract = await SaleAsync(sys, dep, "Резервова");
+        await Ok(await sys.PostAsJsonAsync("/api/selletor/contract-types", new { name = "Тип резервной копии" }));
 
         Assert.Equal(HttpStatusCode.Forbidden, (await acc.GetAsync("/api/selletor/data/export")).StatusCode);
         var export = await sys.GetAsync("/api/selletor/data/export");
@@ -232,6 +233,10 @@ public class SelletorReportsTests(ApiFactory api)
         var departments = await Ok(await target.GetAsync("/api/selletor/departments"));
         Assert.Equal((await Ok(await sys.GetAsync("/api/selletor/departments"))).GetArrayLength(), departments.GetArrayLength());
         Assert.Contains(departments.EnumerateArray(), d => d.GetProperty("id").GetGuid() == dep);
+        // новый тип договора получает id после загруженных
+        var type = await Ok(await target.PostAsJsonAsync("/api/selletor/contract-types", new { name = "Тип после загрузки" }));
+        var types = JsonSerializer.Deserialize<JsonElement>(json).GetProperty("contractTypes").EnumerateArray();
+        Assert.True(type.GetProperty("id").GetInt32() > types.Max(t => t.GetProperty("id").GetInt32()));
     }
 
     [Fact]

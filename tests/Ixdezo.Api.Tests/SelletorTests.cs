@@ -120,7 +120,7 @@ public class SelletorTests(ApiFactory api)
         var activeBefore = await db.Services.Where(s => s.IsActive).Select(s => s.Id).ToListAsync();
         Assert.True(activeBefore.Count >= 225);
 
-        var plain = await Ok(await sys.PostAsJsonAsync("/api/selletor/services", new { code = "", name = "ЛФК цена-тест", price = 1600, durationMinutes = 30, category = "ЛФК" }));
+        var plain = await Ok(await sys.PostAsJsonAsync("/api/selletor/services", new { name = "ЛФК цена-тест", price = 1600, durationMinutes = 30, category = "ЛФК" }));
         Assert.StartsWith("SRV-", plain.GetProperty("code").GetString());
         var bundle = await Ok(await sys.PostAsJsonAsync("/api/selletor/services", new { code = "", name = "Комплекс цена-тест", price = 5000, durationMinutes = 60, category = "К" }));
         Assert.StartsWith("KPLX-", bundle.GetProperty("code").GetString());
@@ -135,28 +135,39 @@ public class SelletorTests(ApiFactory api)
         await Ok(await PostFileAsync(sys, "/api/selletor/services/import-csv", "Озон цена-тест;2500;CSV-PT\nКоктейль цена-тест;300\n"u8.ToArray(), "p.csv"));
         Assert.Contains((await Ok(await sys.GetAsync("/api/selletor/services"))).EnumerateArray(), s => s.GetProperty("code").GetString() == "CSV-PT");
 
-        // Прайс: две услуги и комплекс с ними же ниже заголовка
-        using var wb = new XLWorkbook();
-        var ws = wb.Worksheets.Add("Прайс");
-        object[][] rows = [["Код", "Наименование услуги", "Цена"], ["P1001", "Массаж прайс-тест", 1500], ["P1002", "ЛФК прайс-тест", 800],
-            ["P1003", "Комплекс «Прайс-тест»", 2100], ["P1001", "Массаж прайс-тест", 1500], ["P1002", "ЛФК прайс-тест", 800]];
-        for (var r = 0; r < rows.Length; r++)
-            for (var c = 0; c < 3; c++) ws.Cell(r + 1, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
-        using var ms = new MemoryStream();
-        wb.SaveAs(ms);
+        // Прайс: две услуги и комплекс с ними же ниже заголовка (массаж в нём без кода)
+        static byte[] Price(int massage, int lfk)
+        {
+            using var wb = new XLWorkbook();
+            var ws = wb.Worksheets.Add("Прайс");
+            object[][] rows = [["Код", "Наименование услуги", "Цена"], ["P1001", "Массаж прайс-тест", massage], ["P1002", "ЛФК прайс-тест", lfk],
+                ["P1003", "Комплекс «Прайс-тест»", 2100], ["", "Массаж прайс-тест", massage], ["P1002", "ЛФК прайс-тест", lfk]];
+            for (var r = 0; r < rows.Length; r++)
+                for (var c = 0; c < 3; c++) ws.Cell(r + 1, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
+            using var ms = new MemoryStream();
+            wb.SaveAs(ms);
+            return ms.ToArray();
+        }
+        var xlsx = Price(1500, 800);
 
-        Assert.Equal(HttpStatusCode.Forbidden, (await PostFileAsync(acc, "/api/selletor/services/analyze-xlsx", ms.ToArray(), "p.xlsx")).StatusCode);
-        var analysis = await Ok(await PostFileAsync(sys, "/api/selletor/services/analyze-xlsx", ms.ToArray(), "p.xlsx"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await PostFileAsync(acc, "/api/selletor/services/analyze-xlsx", xlsx, "p.xlsx")).StatusCode);
+        var analysis = await Ok(await PostFileAsync(sys, "/api/selletor/services/analyze-xlsx", xlsx, "p.xlsx"));
         Assert.Equal(5, analysis.GetProperty("notFoundCount").GetInt32());
         try
         {
-            var import = await Ok(await PostFileAsync(sys, "/api/selletor/services/import-xlsx-replace", ms.ToArray(), "p.xlsx"));
+            var import = await Ok(await PostFileAsync(sys, "/api/selletor/services/import-xlsx-replace", xlsx, "p.xlsx"));
             Assert.Equal(3, import.GetProperty("added").GetInt32());
             var active = await Ok(await sys.GetAsync("/api/selletor/services"));
             Assert.Equal(["P1001", "P1002", "P1003"], active.EnumerateArray().Select(s => s.GetProperty("code").GetString()).Order());
             var kplx = active.EnumerateArray().First(s => s.GetProperty("code").GetString() == "P1003").GetProperty("id").GetGuid();
             var items = await Ok(await sys.GetAsync($"/api/selletor/services/{kplx}/bundle-items"));
             Assert.Equal(["P1001", "P1002"], items.EnumerateArray().Select(i => i.GetProperty("code").GetString()));
+
+            // Новые цены: комплекс собирается из действующих услуг, а не из только что снятых
+            await Ok(await PostFileAsync(sys, "/api/selletor/services/import-xlsx-replace", Price(1400, 900), "p.xlsx"));
+            kplx = (await Ok(await sys.GetAsync("/api/selletor/services"))).EnumerateArray().First(s => s.GetProperty("code").GetString() == "P1003").GetProperty("id").GetGuid();
+            items = await Ok(await sys.GetAsync($"/api/selletor/services/{kplx}/bundle-items"));
+            Assert.Equal([1400m, 900m], items.EnumerateArray().Select(i => i.GetProperty("price").GetDecimal()));
         }
         finally
         {

@@ -79,7 +79,7 @@ public class SigningTests(ApiFactory api)
             var listed = (await Ok(await admin.GetAsync("/api/signings/certificates"))).EnumerateArray().Single(c => c.GetProperty("thumbprint").GetString() == cert.Thumbprint);
             Assert.Equal(cert.GetNameInfo(X509NameType.SimpleName, false), listed.GetProperty("commonName").GetString());
 
-            var signed = await Ok(await admin.PostAsJsonAsync($"/api/signings/contracts/{contract}/sign-employee", new { certificateThumbprint = cert.Thumbprint }));
+            var signed = await Ok(await admin.PostAsJsonAsync($"/api/signings/contracts/{contract}/sign-employee", new { })); // без отпечатка: первый сертификат хранилища
             Assert.Equal((false, "CAdES-BES (SHA-256, RSA)"), (signed.GetProperty("isTestSignature").GetBoolean(), signed.GetProperty("algorithm").GetString()));
         }
         finally

@@ -2246,6 +2246,12 @@ namespace Ixdezo.Api.Data.Migrations
                         .OnDelete(DeleteBehavior.Cascade)
                         .IsRequired();
 
+                    b.HasOne("Ixdezo.Api.Models.RouteSheet", null)
+                        .WithMany()
+                        .HasForeignKey("RouteSheetId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
                     b.Navigation("Procedure");
                 });
 

@@ -2243,6 +2243,12 @@ namespace Ixdezo.Api.Data.Migrations
                         .OnDelete(DeleteBehavior.Cascade)
                         .IsRequired();
 
+                    b.HasOne("Ixdezo.Api.Models.RouteSheet", null)
+                        .WithMany()
+                        .HasForeignKey("RouteSheetId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
                     b.Navigation("Procedure");
                 });
 

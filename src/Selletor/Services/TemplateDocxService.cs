@@ -21,8 +21,8 @@ public class TemplateDocxService
         {
             var db = scope.ServiceProvider.GetRequiredService<SelletorDbContext>();
             var tpl = await db.DocumentTemplates.FindAsync(new object[] { fileName }, ct);
-            if (tpl?.DocxData is { Length: > 0 }) return tpl.DocxData;
             if (!string.IsNullOrWhiteSpace(tpl?.Content)) return DocxHtmlConverter.HtmlToDocx(tpl.Content);
+            if (tpl?.DocxData is { Length: > 0 }) return tpl.DocxData;
         }
 
         var path = Path.Combine(Directory.GetCurrentDirectory(), "Templates", Path.GetFileName(fileName));

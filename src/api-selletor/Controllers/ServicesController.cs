@@ -851,10 +851,11 @@ public class ServicesController : ControllerBase
             }
 
             var byNameMulti = _db.Services.Local
+                .Where(s => s.IsActive)
                 .GroupBy(s => NormalizeName(s.Name ?? ""), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
             var byCodeNormMulti = _db.Services.Local
-                .Where(s => !string.IsNullOrWhiteSpace(s.Code))
+                .Where(s => s.IsActive && !string.IsNullOrWhiteSpace(s.Code))
                 .GroupBy(s => NormalizeCode(s.Code!), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 

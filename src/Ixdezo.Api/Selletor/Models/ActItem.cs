@@ -14,7 +14,7 @@ public class ActItem
     public decimal? OriginalUnitPrice { get; set; }
     public decimal? DiscountPercentage { get; set; }
 
-    // Поле, читаемое только дашбордом reports/dashboard (в БД не хранится).
+    // Сумма позиции для дашборда reports/dashboard (в БД не хранится).
     [NotMapped]
-    public int TotalInt { get; set; }
+    public int TotalInt => (int)(Quantity * UnitPrice);
 }

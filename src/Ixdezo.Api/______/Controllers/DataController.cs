@@ -129,6 +129,9 @@ public class DataController : ControllerBase
         await _db.Database.ExecuteSqlRawAsync($"TRUNCATE {string.Join(", ", tables)} CASCADE");
         _db.AddRange(sets.SelectMany(set => set));
         await _db.SaveChangesAsync();
+        // Счётчики целочисленных ключей продолжаются после загруженных id.
+        foreach (var type in _db.Model.GetEntityTypes().Where(t => t.FindPrimaryKey()?.Properties[0].ClrType == typeof(int)))
+            await _db.Database.ExecuteSqlRawAsync($"SELECT setval(pg_get_serial_sequence('\"{type.GetTableName()}\"', 'Id'), COALESCE(MAX(\"Id\"), 0) + 1, false) FROM \"{type.GetTableName()}\"");
         await tx.CommitAsync();
 
         return Ok(new { imported = sets.Sum(set => set.Count()) });

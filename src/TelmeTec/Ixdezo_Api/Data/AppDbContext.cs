@@ -115,6 +115,8 @@ namespace Ixdezo.Api.Data
             modelBuilder.Entity<RouteSheetEntry>()
                 .HasIndex(e => new { e.RouteSheetId, e.ProcedureId, e.Date })
                 .IsUnique();
+            modelBuilder.Entity<RouteSheetEntry>()
+                .HasOne<RouteSheet>().WithMany().HasForeignKey(e => e.RouteSheetId);
             modelBuilder.Entity<ContractSigning>()
                 .HasIndex(s => s.Token).IsUnique();
             modelBuilder.Entity<ContractSigning>()
