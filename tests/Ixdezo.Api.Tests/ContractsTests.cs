@@ -298,8 +298,9 @@ public class ContractsTests(ApiFactory api)
         var doc = await Ok(await admin.PostAsJsonAsync("/api/legal-docs/generate", generate));
         Assert.Equal(("adult", "ИДС-2_Согласиев.docx"), (doc.GetProperty("variant").GetString(), doc.GetProperty("fileName").GetString()));
         var token = doc.GetProperty("token").GetString();
-        Assert.Equal("ИДС-2: Согласиев Иван Иванович, договор 5-ЮР", DocxText(await admin.GetByteArrayAsync($"/api/legal-docs/{token}/download")));
-        Assert.Equal("Документ.docx", (await admin.GetAsync($"/api/legal-docs/{token}/download")).Content.Headers.ContentDisposition?.FileNameStar);
+        var download = await admin.GetAsync($"/api/legal-docs/{token}/download");
+        Assert.Equal(("ИДС-2: Согласиев Иван Иванович, договор 5-ЮР", "Документ.docx"),
+            (DocxText(await download.Content.ReadAsByteArrayAsync()), download.Content.Headers.ContentDisposition?.FileNameStar));
         var forChild = await admin.PostAsJsonAsync("/api/legal-docs/generate", generate with { clientId = child });
         Assert.Contains("(дети) не загружен", await forChild.Content.ReadAsStringAsync());
 

@@ -123,14 +123,15 @@ public class DataController : ControllerBase
         IEnumerable<object>[] sets = { backup.Clients, backup.Contracts, backup.ContractWorkflows, backup.ContractItems, backup.Acts,
             backup.ActItems, backup.Consents, backup.Documents, backup.Services, backup.ContractTypes, backup.Departments, backup.Signers,
             backup.RolePermissions, backup.AuditLogs, backup.AutoBackupSettings, backup.AccountingReports, backup.DocumentTemplates };
-        var tables = sets.Select(set => $"\"{_db.Model.FindEntityType(set.GetType().GetGenericArguments()[0])!.GetTableName()}\"");
+        var types = sets.Select(set => _db.Model.FindEntityType(set.GetType().GetGenericArguments()[0])!).ToList();
+        var tables = types.Select(type => $"\"{type.GetTableName()}\"");
 
         await using var tx = await _db.Database.BeginTransactionAsync();
         await _db.Database.ExecuteSqlRawAsync($"TRUNCATE {string.Join(", ", tables)} CASCADE");
         _db.AddRange(sets.SelectMany(set => set));
         await _db.SaveChangesAsync();
         // Счётчики целочисленных ключей продолжаются после загруженных id.
-        foreach (var type in _db.Model.GetEntityTypes().Where(t => t.FindPrimaryKey()?.Properties[0].ClrType == typeof(int)))
+        foreach (var type in types.Where(t => t.FindPrimaryKey()!.Properties[0].ClrType == typeof(int)))
             await _db.Database.ExecuteSqlRawAsync($"SELECT setval(pg_get_serial_sequence('\"{type.GetTableName()}\"', 'Id'), COALESCE(MAX(\"Id\"), 0) + 1, false) FROM \"{type.GetTableName()}\"");
         await tx.CommitAsync();
 
