@@ -4,7 +4,7 @@ namespace Ixdezo.Api.Selletor.DTOs;
 
 public record CreateActRequest(Guid ClientId, Guid? ContractId, string? Notes, List<ActItemDto> Items);
 
-public record UpdateActRequest(DateTime? ClosingDate, List<ActItemDto> Items);
+public record UpdateActRequest(DateTime? ClosingDate, List<ActItemDto>? Items);
 
 public record ActItemDto(
     Guid? ServiceId,
@@ -24,7 +24,7 @@ public record ActCorrectionItemDto(
     decimal UnitPrice);
 
 public record CreateServiceRequest(
-    string Code,
+    string? Code,
     string Name,
     decimal? Price,
     int DurationMinutes,

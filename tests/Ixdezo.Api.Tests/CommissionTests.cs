@@ -39,6 +39,7 @@ public class CommissionTests(ApiFactory api)
         var list = (await Ok(await admin.GetAsync($"/api/commission-slots/department/{dep}"))).EnumerateArray().Select(Id);
         Assert.Equal([Id(ok), Id(vk)], list);
 
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/commission-slots", new { departmentId = dep, name = "Без времени" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/commission-slots/{Id(vk)}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync($"/api/commission-slots/{Id(vk)}")).StatusCode);
     }
@@ -172,6 +173,7 @@ public class CommissionTests(ApiFactory api)
         Assert.Equal(("Сидоров С.", "ждёт"), (black.GetProperty("fullName").GetString(), black.GetProperty("reason").GetString()));
         Assert.Empty(await EntriesAsync(admin, dep));
 
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/blacklist", new { departmentId = dep, fullName = "Без причины" })).StatusCode);
         var b = Id(await Ok(await admin.PostAsJsonAsync("/api/blacklist", new { departmentId = dep, fullName = " Кузнецов ", reason = "неявка" })));
         var bu = await Ok(await admin.PutAsJsonAsync($"/api/blacklist/{b}", new { departmentId = dep, fullName = "Кузнецов К.", reason = "неявки", comment = "дважды" }));
         Assert.Equal("неявки", bu.GetProperty("reason").GetString());

@@ -56,7 +56,7 @@ public class ClientDocumentsController : ControllerBase
     [HttpPost]
     [Authorize(Roles = "superadmin,admin,head")]
     [RequestSizeLimit(MaxFileSize + 5 * 1024 * 1024)]
-    public async Task<IActionResult> Upload(IFormFile file, [FromForm] int clientId, [FromForm] string category, [FromForm] string subject)
+    public async Task<IActionResult> Upload(IFormFile file, [FromForm] int clientId, [FromForm] string? category, [FromForm] string? subject)
     {
         var (_, userId, username) = GetCurrentUserInfo();
         if (file == null || file.Length == 0)

@@ -157,7 +157,7 @@ namespace Ixdezo.Api.Controllers
         }
 
         [HttpGet("{token}/download")]
-        public IActionResult Download(string token, [FromQuery] string name)
+        public IActionResult Download(string token, [FromQuery] string? name)
         {
             if (!IsPreviewToken(token)) return NotFound("Документ не найден или истёк срок хранения");
             var filePath = Path.Combine(PreviewsDir, $"preview_{token}.docx");

@@ -41,7 +41,7 @@ namespace Ixdezo.Api.Controllers
         [HttpPost]
         [Authorize(Roles = "superadmin,admin,head")]
         [RequestSizeLimit(31 * 1024 * 1024)]
-        public async Task<IActionResult> Upload(IFormFile file, [FromForm] string kind, [FromForm] int? contractId, [FromForm] int? routeSheetId)
+        public async Task<IActionResult> Upload(IFormFile file, [FromForm] string? kind, [FromForm] int? contractId, [FromForm] int? routeSheetId)
         {
             var (role, userId, deptId, username) = GetCurrentUserInfo();
 

@@ -4,5 +4,5 @@ public record SigningStatusDto(int SigningId, int ContractId, string ContractNum
 public record VerifyOtpDto(string OtpCode);
 public record SignDocumentDto(string OtpCode);
 public record PublicSigningPageDto(int ContractId, string ContractNumber, string HtmlContent, string ClientFullName, string Status, DateTime ExpiresAt);
-public record SignEmployeeDto(string CertificateThumbprint);
+public record SignEmployeeDto(string? CertificateThumbprint);
 public record LoginDto(string Username, string Password);

@@ -1,4 +1,4 @@
 namespace Ixdezo.Api.Selletor.DTOs;
 using System;
 
-public record CreateConsentRequest(Guid ClientId, string ConsentType, string Method);
+public record CreateConsentRequest(Guid ClientId, string ConsentType, string? Method);

@@ -3,7 +3,7 @@ using System;
 namespace Ixdezo.Api.Selletor.DTOs;
 
 public record UpdateContractRequest(
-    string ContractNumber,
+    string? ContractNumber,
     int? ContractTypeId,
     Guid? DepartmentId,
     Guid? SignerId,

@@ -11,7 +11,7 @@ public partial class ReportsController : ControllerBase
     [HttpGet("export/{reportType}")]
     public async Task<IActionResult> Export(
         [FromRoute] string reportType,
-        [FromQuery] string format,
+        [FromQuery] string? format,
         [FromQuery] DateTime? startDate,
         [FromQuery] DateTime? endDate,
         [FromQuery] Guid? departmentId)

@@ -88,7 +88,7 @@ public class ConsentsController : ControllerBase
     }
 
     [HttpGet("{clientId}/generate")]
-    public async Task<IActionResult> Generate(Guid clientId, [FromQuery] string type, [FromQuery] string format) // format: pdf or docx
+    public async Task<IActionResult> Generate(Guid clientId, [FromQuery] string type, [FromQuery] string? format) // format: pdf or docx
     {
         var client = await _db.Clients.FindAsync(clientId);
         if (client == null) return NotFound();
