@@ -205,6 +205,16 @@ public class ContractsTests(ApiFactory api)
 
         Assert.Contains("Договоров Иван Иванович", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));
         Assert.Contains("Договоров Иван Иванович", PdfText(await admin.GetByteArrayAsync($"/api/contracts/{id}/pdf")));
+        var other = await DepartmentAsync(admin, "Смежное", "СМЖ");
+        await Ok(await admin.PostAsJsonAsync("/api/users", new { username = "contract_stranger", password = "secret1", role = "admin", fullName = "Админ", position = "Админ", departmentId = other.Dep, phone = "+7 999 600-00-03" }));
+        var stranger = await api.LoginAsync("contract_stranger", "secret1");
+        Func<Task<HttpResponseMessage>>[] foreign = [() => stranger.GetAsync($"/api/contracts/{id}/docx"), () => stranger.GetAsync($"/api/contracts/{id}/pdf"),
+            () => stranger.PatchAsJsonAsync($"/api/contracts/{id}/status", new { status = "signed" }), () => stranger.PostAsync($"/api/contracts/{id}/regenerate-docx", null),
+            () => stranger.PutAsJsonAsync($"/api/contracts/{id}/registry-extras", new { referredBy = "МСЭ" }),
+            () => stranger.PutAsJsonAsync($"/api/contracts/{id}/mobile-services", new { rehabType = "", mobilityRestrictionDegree = "", movesUsing = "", clinicAttachment = "", servicesLast2Years = "" }),
+            () => stranger.DeleteAsync($"/api/contracts/{id}")];
+        foreach (var call in foreign)
+            Assert.Equal(HttpStatusCode.Forbidden, (await call()).StatusCode);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PatchAsJsonAsync($"/api/contracts/{id}/status", new { status = "archived" })).StatusCode);
         await Ok(await admin.PatchAsJsonAsync($"/api/contracts/{id}/status", new { status = "signed" }));

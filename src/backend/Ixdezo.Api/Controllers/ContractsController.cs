@@ -159,6 +159,9 @@ public class ContractsController : ControllerBase
         if (!await _perm.Can(p => p.ContractsCreate)) return Forbid();
         var contract = await _context.Contracts.FindAsync(id);
         if (contract == null) return NotFound();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        if (!string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase) && currentDeptId.HasValue && contract.DepartmentId != currentDeptId.Value)
+            return Forbid();
 
         var validStatuses = new[] { "draft", "pending_signature", "signed", "terminated" };
         if (!validStatuses.Contains(dto.Status))
@@ -318,6 +321,9 @@ public class ContractsController : ControllerBase
         if (!await _perm.Can(p => p.ContractsDelete)) return Forbid();
         var contract = await _context.Contracts.FindAsync(id);
         if (contract == null) return NotFound();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        if (!string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase) && currentDeptId.HasValue && contract.DepartmentId != currentDeptId.Value)
+            return Forbid();
 
         // Удаляем DOCX-файл если есть
         if (!string.IsNullOrWhiteSpace(contract.DocxFilePath))
@@ -357,6 +363,9 @@ public class ContractsController : ControllerBase
         if (!await _perm.Can(p => p.ContractsView)) return Forbid();
         var contract = await _context.Contracts.FindAsync(id);
         if (contract == null) return NotFound();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        if (!string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase) && currentDeptId.HasValue && contract.DepartmentId != currentDeptId.Value)
+            return Forbid();
         if (string.IsNullOrWhiteSpace(contract.DocxFilePath))
             return NotFound("DOCX file not generated for this contract");
 
@@ -376,6 +385,9 @@ public class ContractsController : ControllerBase
         if (!await _perm.Can(p => p.ContractsView)) return Forbid();
         var contract = await _context.Contracts.FindAsync(id);
         if (contract == null) return NotFound();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        if (!string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase) && currentDeptId.HasValue && contract.DepartmentId != currentDeptId.Value)
+            return Forbid();
         if (string.IsNullOrWhiteSpace(contract.DocxFilePath))
             return NotFound("DOCX file not generated for this contract");
 
@@ -561,6 +573,9 @@ public class ContractsController : ControllerBase
             .FirstOrDefaultAsync(c => c.Id == id);
 
         if (contract == null) return NotFound();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        if (!string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase) && currentDeptId.HasValue && contract.DepartmentId != currentDeptId.Value)
+            return Forbid();
         if (contract.Client == null || contract.Department == null || contract.Signer == null || contract.Template == null)
             return BadRequest("Missing related data");
 
@@ -767,6 +782,9 @@ public class ContractsController : ControllerBase
         if (!await _perm.Can(p => p.ContractsCreate)) return Forbid();
         var contract = await _context.Contracts.FindAsync(id);
         if (contract == null) return NotFound();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        if (!string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase) && currentDeptId.HasValue && contract.DepartmentId != currentDeptId.Value)
+            return Forbid();
 
         var extra = await _context.ContractRegistryExtras.FirstOrDefaultAsync(e => e.ContractId == id);
         if (extra == null)
@@ -813,6 +831,9 @@ public class ContractsController : ControllerBase
         if (!await _perm.Can(p => p.ContractsCreate)) return Forbid();
         var contract = await _context.Contracts.FindAsync(id);
         if (contract == null) return NotFound();
+        var (currentRole, _, currentDeptId) = GetCurrentUserInfo();
+        if (!string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase) && currentDeptId.HasValue && contract.DepartmentId != currentDeptId.Value)
+            return Forbid();
 
         var record = await _context.MobileServiceRecords.FirstOrDefaultAsync(x => x.ContractId == id);
         if (record == null)
