@@ -61,10 +61,13 @@ public class CoreTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.Forbidden, (await auditor.GetAsync("/api/users")).StatusCode);
 
         var flags = typeof(Ixdezo.Api.Controllers.RolePermissionsDto).GetConstructors()[0].GetParameters()
-            .Where(p => p.ParameterType == typeof(bool)).ToDictionary(p => p.Name!, p => p.Name == "UsersView");
+            .Where(p => p.ParameterType == typeof(bool)).ToDictionary(p => p.Name!, p => p.Name is "UsersView" or "UsersEdit");
         var updated = await Ok(await admin.PutAsJsonAsync("/api/permissions/auditor", flags));
         Assert.True(updated.GetProperty("usersView").GetBoolean());
         await Ok(await auditor.GetAsync("/api/users"));
+        var root2 = (await Ok(await admin.PostAsJsonAsync("/api/users", NewUser("root2", "superadmin", null)))).GetProperty("id").GetInt32();
+        Assert.Equal(HttpStatusCode.BadRequest, (await auditor.PutAsJsonAsync($"/api/users/{root2}", NewUser("root2", "head", dep))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await auditor.DeleteAsync($"/api/users/{root2}")).StatusCode);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync("/api/permissions/auditor")).StatusCode);
         await Ok(await admin.DeleteAsync($"/api/users/{user.GetProperty("id").GetInt32()}"));

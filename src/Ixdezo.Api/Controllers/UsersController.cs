@@ -192,6 +192,9 @@ public class UsersController : ControllerBase
         if (string.Equals(role, "superadmin", StringComparison.OrdinalIgnoreCase)
             && !string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase))
             return BadRequest("Только системный администратор может назначать системных администраторов");
+        if (string.Equals(user.Role, "superadmin", StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase))
+            return BadRequest("Только системный администратор может изменять системного администратора");
 
         if (dto.DepartmentId == null && !string.Equals(role, "superadmin", StringComparison.OrdinalIgnoreCase))
             return BadRequest("Пользователи без отделения должны иметь роль системного администратора");
@@ -317,6 +320,9 @@ public class UsersController : ControllerBase
             if (string.Equals(user.Role, "superadmin", StringComparison.OrdinalIgnoreCase))
                 return BadRequest("Администратор не может удалить системного администратора");
         }
+        if (string.Equals(user.Role, "superadmin", StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(currentRole, "superadmin", StringComparison.OrdinalIgnoreCase))
+            return BadRequest("Только системный администратор может удалить системного администратора");
 
         if (string.Equals(user.Role, "superadmin", StringComparison.OrdinalIgnoreCase))
         {
