@@ -180,6 +180,9 @@ public class ContractsTests(ApiFactory api)
         var list = (await Ok(await admin.GetAsync($"/api/templates?departmentId={d.Dep}"))).EnumerateArray().ToList();
         Assert.True(list.Single(t => t.GetProperty("id").GetInt32() == contract).GetProperty("hasDocx").GetBoolean());
 
+        await Ok(await admin.PostAsJsonAsync("/api/users", new { username = "tpl_admin", password = "secret1", role = "admin", fullName = "Админ", position = "Админ", departmentId = d.Dep, phone = "+7 999 600-00-02" }));
+        var depAdmin = await api.LoginAsync("tpl_admin", "secret1");
+        Assert.Equal(HttpStatusCode.BadRequest, (await depAdmin.PutAsJsonAsync($"/api/templates/{act}", new { name = "Акт общий", htmlContent = "" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/templates/{act}")).StatusCode);
         Assert.Single((await Ok(await admin.GetAsync($"/api/templates?departmentId={d.Dep}"))).EnumerateArray());
     }

@@ -137,7 +137,7 @@ public class TemplatesController(AppDbContext context, PermissionService perm) :
             {
                 return BadRequest("Вы можете редактировать только шаблоны своего отделения");
             }
-            if (dto.DepartmentId != null && dto.DepartmentId != currentDeptId)
+            if (dto.DepartmentId != currentDeptId)
             {
                 return BadRequest("Нельзя перенести шаблон в другое отделение");
             }
