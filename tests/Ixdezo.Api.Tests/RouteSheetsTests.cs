@@ -123,12 +123,18 @@ public class RouteSheetsTests(ApiFactory api)
         var entry = Entries(detail)[0].GetProperty("id").GetInt32();
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsync($"/api/routesheets/entries/{entry}/toggle", null)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/routesheets/entries/batch", new { routeSheetId = id, entries = new[] { new { entryId = entry, completed = true } } })).StatusCode);
+        var open = await SheetAsync(admin, await ContractAsync(admin, d, "Открытов", "62"));
+        var batch = await Ok(await admin.PostAsJsonAsync("/api/routesheets/entries/batch", new { routeSheetId = open, entries = new[] { new { entryId = entry, completed = true } } }));
+        Assert.Equal(0, batch.GetProperty("updated").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/routesheets/{id}/close", null)).StatusCode);
 
         var head = await UserAsync(admin, "rs_head", "head", d.Dep, "+7 999 500-00-02");
         Assert.Equal(HttpStatusCode.Forbidden, (await head.PostAsync($"/api/routesheets/{id}/reopen", null)).StatusCode);
         var employee = await UserAsync(admin, "rs_employee", "employee", d.Dep, "+7 999 500-00-03");
         Assert.Equal(HttpStatusCode.Forbidden, (await employee.PostAsJsonAsync("/api/routesheets", new { contractId = contract, departmentId = 0 })).StatusCode);
+        await Ok(await admin.PostAsJsonAsync("/api/permissions", new { role = "rs_none", label = "Без прав" }));
+        var none = await UserAsync(admin, "rs_none", "rs_none", d.Dep, "+7 999 500-00-08");
+        Assert.Equal(HttpStatusCode.Forbidden, (await none.GetAsync($"/api/routesheets/{id}/pdf")).StatusCode);
     }
 
     [Fact]

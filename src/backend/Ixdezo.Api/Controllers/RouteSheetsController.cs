@@ -311,7 +311,7 @@ public class RouteSheetsController : ControllerBase
 
         var entryIds = dto.Entries.Select(e => e.EntryId).ToList();
         var entries = await _context.RouteSheetEntries
-            .Where(e => entryIds.Contains(e.Id))
+            .Where(e => entryIds.Contains(e.Id) && e.RouteSheetId == sheet.Id)
             .ToListAsync();
 
         foreach (var entry in entries)
@@ -480,6 +480,7 @@ public class RouteSheetsController : ControllerBase
     [HttpGet("{id}/pdf")]
     public async Task<IActionResult> DownloadPdf(int id)
     {
+        if (!await _perm.Can(p => p.RouteSheetsView)) return Forbid();
         var sheet = await _context.RouteSheets
             .Include(r => r.Contract)
             .ThenInclude(c => c.Client)
