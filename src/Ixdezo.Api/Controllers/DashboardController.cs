@@ -225,7 +225,7 @@ public class DashboardController : ControllerBase
             ContractsTerminated = terminated,
             CompletedRouteEntries = completedRouteEntries,
             ProceduresTotal = proceduresList.Count,
-            RouteSheetsTotal = routeEntries.Count,
+            RouteSheetsTotal = routeSheetIds.Count,
             RecentContracts = recentContracts,
             Procedures = proceduresList.Select(p => new { p.Id, p.Name, p.SortOrder }),
             Signers = signers
