@@ -128,7 +128,11 @@ public class SelletorContractsTests(ApiFactory api)
 
         // Закрытие — только после подписания договора
         Assert.Equal(HttpStatusCode.BadRequest, (await sys.PutAsync($"/api/selletor/acts/{actId}/close", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await sys.PutAsJsonAsync($"/api/selletor/acts/{actId}/update-fact", new { closingDate = "2026-08-01" })).StatusCode);
         await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{contract}/workflow", new { signedAt = "2026-07-02T10:00:00Z" }));
+        await Ok(await SetPermissionAsync(sys, "DeputyDirector", "create_acts", true)); // update-fact закрывает акт — нужно и право закрытия
+        Assert.Equal(HttpStatusCode.Forbidden, (await deputy.PutAsJsonAsync($"/api/selletor/acts/{actId}/update-fact", new { closingDate = "2026-08-01" })).StatusCode);
+        await Ok(await SetPermissionAsync(sys, "DeputyDirector", "create_acts", false));
         Assert.Equal(2, (await Ok(await sys.PutAsync($"/api/selletor/acts/{actId}/close", null))).GetProperty("status").GetInt32());
 
         // Корректировка: фактическое количество не больше оплаченного, каждая строка акта обязательна

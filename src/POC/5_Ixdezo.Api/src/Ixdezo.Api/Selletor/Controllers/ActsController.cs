@@ -256,7 +256,7 @@ public class ActsController : ControllerBase
     [HttpPut("{id}/update-fact")]
     public async Task<IActionResult> UpdateFact(Guid id, [FromBody] UpdateActRequest req)
     {
-        if (!await _permissionService.HasPermissionAsync(UserId, "create_acts"))
+        if (!await _permissionService.HasPermissionAsync(UserId, "create_acts") || !await _permissionService.HasPermissionAsync(UserId, "close_acts"))
             return Forbid();
 
         var act = await _db.WorkCompletionActs
@@ -264,6 +264,10 @@ public class ActsController : ControllerBase
             .FirstOrDefaultAsync(a => a.Id == id);
             
         if (act == null) return NotFound();
+
+        // Require signed contract before closing act (as Close does)
+        if (act.ContractId.HasValue && !await _db.ContractWorkflows.AnyAsync(w => w.ContractId == act.ContractId.Value && w.SignedAt != null))
+            return BadRequest(new { error = "Договор должен быть подписан перед закрытием акта" });
         
         // Update ClosingDate if provided
         if (req.ClosingDate.HasValue)
