@@ -160,6 +160,11 @@ public class SelletorContractsTests(ApiFactory api)
 
         Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/acts/{handId}")).StatusCode);
         Assert.Equal([actId], (await Ok(await sys.GetAsync($"/api/selletor/acts?clientId={client}"))).EnumerateArray().Select(a => a.GetProperty("id").GetGuid()));
+
+        // Номер нового акта — после наибольшего, а не по числу актов клиента: прежний удалён
+        await Ok(await sys.PostAsJsonAsync("/api/selletor/acts", new { clientId = client, items = Array.Empty<object>() }));
+        Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/acts/{actId}")).StatusCode);
+        Assert.Equal("ACT-0003", (await Ok(await sys.PostAsJsonAsync("/api/selletor/acts", new { clientId = client, items = Array.Empty<object>() }))).GetProperty("actNumber").GetString());
     }
 
     [Fact]

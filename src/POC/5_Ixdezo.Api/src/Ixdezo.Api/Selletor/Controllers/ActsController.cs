@@ -58,12 +58,13 @@ public class ActsController : ControllerBase
                 return BadRequest(new { error = "Указанный договор не найден" });
         }
 
-        var count = await _db.WorkCompletionActs.CountAsync(a => a.ClientId == req.ClientId);
+        var last = (await _db.WorkCompletionActs.Where(a => a.ClientId == req.ClientId).Select(a => a.ActNumber).ToListAsync())
+            .Select(n => int.TryParse(n.Replace("ACT-", ""), out var k) ? k : 0).DefaultIfEmpty().Max();
         var act = new WorkCompletionAct
         {
             ClientId = req.ClientId,
             ContractId = req.ContractId,
-            ActNumber = $"ACT-{count + 1:D4}",
+            ActNumber = $"ACT-{last + 1:D4}",
             ActDate = DateTime.UtcNow,
             Status = ActStatus.Draft,
             Notes = req.Notes,
@@ -124,12 +125,13 @@ public class ActsController : ControllerBase
         if (existingAct != null)
             return Ok(new { act = existingAct, created = false });
 
-        var count = await _db.WorkCompletionActs.CountAsync(a => a.ClientId == contract.ClientId);
+        var last = (await _db.WorkCompletionActs.Where(a => a.ClientId == contract.ClientId).Select(a => a.ActNumber).ToListAsync())
+            .Select(n => int.TryParse(n.Replace("ACT-", ""), out var k) ? k : 0).DefaultIfEmpty().Max();
         var act = new WorkCompletionAct
         {
             ClientId = contract.ClientId,
             ContractId = contract.Id,
-            ActNumber = $"ACT-{count + 1:D4}",
+            ActNumber = $"ACT-{last + 1:D4}",
             ActDate = DateTime.UtcNow,
             Status = ActStatus.Draft,
             CreatedByUserId = UserId,
