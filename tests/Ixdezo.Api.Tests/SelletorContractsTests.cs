@@ -96,6 +96,15 @@ public class SelletorContractsTests(ApiFactory api)
         Assert.StartsWith("Пакетова_Пакет_ВР-", zip.Content.Headers.ContentDisposition!.FileNameStar);
         using var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync());
         Assert.Equal(["act", "contract", "medcard"], archive.Entries.Select(e => e.Name.Split('_')[0]).Order());
+
+        // Второй акт по договору — документы по последнему; номер с косой чертой — часть имени файла
+        await Ok(await sys.PostAsJsonAsync("/api/selletor/acts", new { clientId = client, contractId = id, items = Array.Empty<object>() }));
+        await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{id}", new { contractNumber = "ВР-12/2026" }));
+        await Ok(await sys.PostAsync($"/api/selletor/contracts/{id}/generate-documents", null));
+        await Ok(await sys.PostAsync($"/api/selletor/documents/medcard/{client}/generate", null));
+        var actDoc = Assert.Single((await Ok(await sys.GetAsync($"/api/selletor/documents?clientId={client}&category=act-generated"))).EnumerateArray());
+        Assert.StartsWith("act_ВР-12_2026_", actDoc.GetProperty("fileName").GetString());
+        Assert.Contains("ACT-0002", DocxText(await sys.GetByteArrayAsync($"/api/selletor/documents/{actDoc.GetProperty("id")}/download")));
     }
 
     [Fact]

@@ -241,7 +241,7 @@ public class DocumentsController : ControllerBase
 
         var medcardBytes = await _docGen.GenerateMedCard(firstContract, firstContract.Client!, firstContract.Signer!, firstContract.Department!);
 
-        var medcardName = $"medcard_{firstContract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+        var medcardName = $"medcard_{string.Join("_", (firstContract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
         var medcardPath = Path.Combine(uploadsDir, medcardName);
         await System.IO.File.WriteAllBytesAsync(medcardPath, medcardBytes);
 

@@ -361,6 +361,8 @@ public class ContractsController : ControllerBase
             var currentDir = Directory.GetCurrentDirectory();
             var uploadsDir = Path.Combine(currentDir, "uploads", contract.ClientId.ToString());
             Directory.CreateDirectory(uploadsDir);
+            // Номер договора в имени файла — без разделителей пути
+            var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
 
             // ✅ Удаляем старые файлы generated для этого договора перед генерацией новых
             var oldGenerated = await _db.Documents
@@ -387,6 +389,7 @@ public class ContractsController : ControllerBase
             Console.WriteLine("[GenerateDocuments] Loading act items...");
             var act = await _db.WorkCompletionActs
                 .Include(a => a.Items)
+                .OrderByDescending(a => a.ActDate)
                 .FirstOrDefaultAsync(a => a.ContractId == contract.Id);
             var actItems = act?.Items != null && act.Items.Any()
                 ? act.Items.ToList()
@@ -400,7 +403,7 @@ public class ContractsController : ControllerBase
             Console.WriteLine($"[GenerateDocuments] Contract docx generated ({docxBytes.Length} bytes)");
 
             // Сохраняем docx
-            var contractFileName = $"contract_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+            var contractFileName = $"contract_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
             var contractPath = Path.Combine(uploadsDir, contractFileName);
             await System.IO.File.WriteAllBytesAsync(contractPath, docxBytes);
 
@@ -428,7 +431,7 @@ public class ContractsController : ControllerBase
 
                 Console.WriteLine($"[GenerateDocuments] Act docx generated ({actBytes.Length} bytes)");
 
-                actFileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+                actFileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
                 var actDocPath = Path.Combine(uploadsDir, actFileName);
                 await System.IO.File.WriteAllBytesAsync(actDocPath, actBytes);
 
@@ -470,7 +473,7 @@ public class ContractsController : ControllerBase
                 var medCardBytes = await _docGen.GenerateMedCard(contract, contract.Client!, contract.Signer, contract.Department);
                 Console.WriteLine($"[GenerateDocuments] Medcard docx generated ({medCardBytes.Length} bytes)");
 
-                var medFileName = $"medcard_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+                var medFileName = $"medcard_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
                 var medPath = Path.Combine(uploadsDir, medFileName);
                 await System.IO.File.WriteAllBytesAsync(medPath, medCardBytes);
 
@@ -550,6 +553,7 @@ public class ContractsController : ControllerBase
         var uploadsBaseDir = Path.Combine(Directory.GetCurrentDirectory(), "uploads");
         var uploadsDir = Path.Combine(uploadsBaseDir, contract.ClientId.ToString());
         Directory.CreateDirectory(uploadsDir);
+        var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
 
         // Договор перегенерируется для всех scope, кроме "act"; акт — для всех, кроме "contract"
         bool needContractGenerate = scope != "act";
@@ -569,7 +573,7 @@ public class ContractsController : ControllerBase
                 contract, contract.Client!, contract.Signer, contract.Department,
                 contract.Items.ToList(), actItems, isSocial);
 
-            var contractFileName = $"contract_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+            var contractFileName = $"contract_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
             var contractPath = Path.Combine(uploadsDir, contractFileName);
             await System.IO.File.WriteAllBytesAsync(contractPath, contractBytes);
 
@@ -612,7 +616,7 @@ public class ContractsController : ControllerBase
                 contract, act, contract.Client!, contract.Signer, contract.Department,
                 act.Items.ToList(), isSocial);
 
-            var actFileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+            var actFileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
             var actPath = Path.Combine(uploadsDir, actFileName);
             await System.IO.File.WriteAllBytesAsync(actPath, actBytes);
 

@@ -163,7 +163,8 @@ public class ActsController : ControllerBase
             var uploadsDir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", act.ClientId.ToString());
             Directory.CreateDirectory(uploadsDir);
 
-            var fileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+            var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
+            var fileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
             var fullPath = Path.Combine(uploadsDir, fileName);
 
             await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
@@ -321,7 +322,8 @@ public class ActsController : ControllerBase
                 var existingDoc = await _db.Documents
                     .FirstOrDefaultAsync(d => d.ContractId == contract.Id && d.Category == "act-generated");
 
-                var fileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
+                var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
+                var fileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
                 var fullPath = Path.Combine(uploadsDir, fileName);
 
                 await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
@@ -539,7 +541,8 @@ public class ActsController : ControllerBase
                 var uploadsDir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", act.ClientId.ToString());
                 Directory.CreateDirectory(uploadsDir);
 
-                var fileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
+                var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
+                var fileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
                 var fullPath = Path.Combine(uploadsDir, fileName);
 
                 await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
