@@ -224,6 +224,8 @@ public class DocumentsController : ControllerBase
         var uploadsDir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", clientId.ToString());
         Directory.CreateDirectory(uploadsDir);
 
+        var medcardBytes = await _docGen.GenerateMedCard(firstContract, firstContract.Client!, firstContract.Signer!, firstContract.Department!);
+
         var existingMedcards = await _db.Documents
             .Where(d => d.ClientId == clientId && d.Category == "medcard-generated" 
                 && d.CreatedAt.Year == currentYear)
@@ -238,8 +240,6 @@ public class DocumentsController : ControllerBase
         }
         _db.Documents.RemoveRange(existingMedcards);
         await _db.SaveChangesAsync();
-
-        var medcardBytes = await _docGen.GenerateMedCard(firstContract, firstContract.Client!, firstContract.Signer!, firstContract.Department!);
 
         var medcardName = $"medcard_{string.Join("_", (firstContract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
         var medcardPath = Path.Combine(uploadsDir, medcardName);

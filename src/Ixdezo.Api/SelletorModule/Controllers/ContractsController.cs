@@ -379,6 +379,7 @@ public class ContractsController : ControllerBase
                 if (System.IO.File.Exists(oldPath)) System.IO.File.Delete(oldPath);
             }
             _db.Documents.RemoveRange(oldGenerated);
+            await _db.SaveChangesAsync();
 
             // Передаём ключ отделения для адаптации документов под тип отделения
             var deptKey = contract.Department?.NumberPrefix == "ДР" ? "children"
@@ -468,12 +469,13 @@ public class ContractsController : ControllerBase
                 .OrderByDescending(d => d.CreatedAt)
                 .FirstOrDefaultAsync();
 
+            string? medFileName = null;
             if (existingMedcardDoc == null)
             {
                 var medCardBytes = await _docGen.GenerateMedCard(contract, contract.Client!, contract.Signer, contract.Department);
                 Console.WriteLine($"[GenerateDocuments] Medcard docx generated ({medCardBytes.Length} bytes)");
 
-                var medFileName = $"medcard_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+                medFileName = $"medcard_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
                 var medPath = Path.Combine(uploadsDir, medFileName);
                 await System.IO.File.WriteAllBytesAsync(medPath, medCardBytes);
 
@@ -520,7 +522,7 @@ public class ContractsController : ControllerBase
             await _audit.LogAsync(UserId, UserName, "GenerateDocuments", "Contract", contract.Id.ToString(), contract.ContractNumber);
 
             Console.WriteLine("[GenerateDocuments] DONE");
-            return Ok(new { message = "Documents generated", files = new[] { contractFileName, actFileName, existingMedcardDoc?.FileName ?? "medcard (reused)" } });
+            return Ok(new { message = "Documents generated", files = new[] { contractFileName, actFileName, medFileName ?? "medcard (reused)" } });
         }
         catch (Exception ex)
         {
@@ -764,8 +766,8 @@ public class ContractsController : ControllerBase
         {
             foreach (var doc in documents)
             {
-                // Исключаем только ИДС — он подписывается отдельно на бумаге
-                if (doc.Category == "ids-generated") continue;
+                // Исключаем ИДС — он подписывается отдельно на бумаге; сканы и подписанные — ниже, в scans/
+                if (doc.Category == "ids-generated" || doc.Category == "scan" || doc.Category == "signed") continue;
 
                 var fullPath = doc.FilePath.Contains(":") || doc.FilePath.StartsWith("/")
                     ? doc.FilePath

@@ -451,7 +451,7 @@ public class ActsController : ControllerBase
             if (itemCorrection.ActualQuantity > actItem.Quantity)
                 return BadRequest(new { error = $"Фактическое количество не может превышать оплаченного: {actItem.ServiceName}" });
 
-            var unitPrice = itemCorrection.UnitPrice > 0 ? itemCorrection.UnitPrice : actItem.UnitPrice;
+            var unitPrice = actItem.UnitPrice;
             var paidQuantity = actItem.Quantity;
             var actualQuantity = itemCorrection.ActualQuantity;
             var returnQuantity = paidQuantity - actualQuantity;
