@@ -96,6 +96,15 @@ public class SelletorContractsTests(ApiFactory api)
         Assert.StartsWith("Пакетова_Пакет_ВР-", zip.Content.Headers.ContentDisposition!.FileNameStar);
         using var archive = new ZipArchive(await zip.Content.ReadAsStreamAsync());
         Assert.Equal(["act", "contract", "medcard"], archive.Entries.Select(e => e.Name.Split('_')[0]).Order());
+
+        // Второй акт по договору — документы по последнему; номер с косой чертой — часть имени файла
+        await Ok(await sys.PostAsJsonAsync("/api/selletor/acts", new { clientId = client, contractId = id, items = Array.Empty<object>() }));
+        await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{id}", new { contractNumber = "ВР-12/2026" }));
+        await Ok(await sys.PostAsync($"/api/selletor/contracts/{id}/generate-documents", null));
+        await Ok(await sys.PostAsync($"/api/selletor/documents/medcard/{client}/generate", null));
+        var actDoc = Assert.Single((await Ok(await sys.GetAsync($"/api/selletor/documents?clientId={client}&category=act-generated"))).EnumerateArray());
+        Assert.StartsWith("act_ВР-12_2026_", actDoc.GetProperty("fileName").GetString());
+        Assert.Contains("ACT-0002", DocxText(await sys.GetByteArrayAsync($"/api/selletor/documents/{actDoc.GetProperty("id")}/download")));
     }
 
     [Fact]
@@ -128,7 +137,11 @@ public class SelletorContractsTests(ApiFactory api)
 
         // Закрытие — только после подписания договора
         Assert.Equal(HttpStatusCode.BadRequest, (await sys.PutAsync($"/api/selletor/acts/{actId}/close", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await sys.PutAsJsonAsync($"/api/selletor/acts/{actId}/update-fact", new { closingDate = "2026-08-01" })).StatusCode);
         await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{contract}/workflow", new { signedAt = "2026-07-02T10:00:00Z" }));
+        await Ok(await SetPermissionAsync(sys, "DeputyDirector", "create_acts", true)); // update-fact закрывает акт — нужно и право закрытия
+        Assert.Equal(HttpStatusCode.Forbidden, (await deputy.PutAsJsonAsync($"/api/selletor/acts/{actId}/update-fact", new { closingDate = "2026-08-01" })).StatusCode);
+        await Ok(await SetPermissionAsync(sys, "DeputyDirector", "create_acts", false));
         Assert.Equal(2, (await Ok(await sys.PutAsync($"/api/selletor/acts/{actId}/close", null))).GetProperty("status").GetInt32());
 
         // Корректировка: фактическое количество не больше оплаченного, каждая строка акта обязательна
@@ -156,6 +169,11 @@ public class SelletorContractsTests(ApiFactory api)
 
         Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/acts/{handId}")).StatusCode);
         Assert.Equal([actId], (await Ok(await sys.GetAsync($"/api/selletor/acts?clientId={client}"))).EnumerateArray().Select(a => a.GetProperty("id").GetGuid()));
+
+        // Номер нового акта — после наибольшего, а не по числу актов клиента: прежний удалён
+        await Ok(await sys.PostAsJsonAsync("/api/selletor/acts", new { clientId = client, items = Array.Empty<object>() }));
+        Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/acts/{actId}")).StatusCode);
+        Assert.Equal("ACT-0003", (await Ok(await sys.PostAsJsonAsync("/api/selletor/acts", new { clientId = client, items = Array.Empty<object>() }))).GetProperty("actNumber").GetString());
     }
 
     [Fact]

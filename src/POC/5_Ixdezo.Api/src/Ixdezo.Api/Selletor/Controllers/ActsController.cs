@@ -58,12 +58,13 @@ public class ActsController : ControllerBase
                 return BadRequest(new { error = "Указанный договор не найден" });
         }
 
-        var count = await _db.WorkCompletionActs.CountAsync(a => a.ClientId == req.ClientId);
+        var last = (await _db.WorkCompletionActs.Where(a => a.ClientId == req.ClientId).Select(a => a.ActNumber).ToListAsync())
+            .Select(n => int.TryParse(n.Replace("ACT-", ""), out var k) ? k : 0).DefaultIfEmpty().Max();
         var act = new WorkCompletionAct
         {
             ClientId = req.ClientId,
             ContractId = req.ContractId,
-            ActNumber = $"ACT-{count + 1:D4}",
+            ActNumber = $"ACT-{last + 1:D4}",
             ActDate = DateTime.UtcNow,
             Status = ActStatus.Draft,
             Notes = req.Notes,
@@ -124,12 +125,13 @@ public class ActsController : ControllerBase
         if (existingAct != null)
             return Ok(new { act = existingAct, created = false });
 
-        var count = await _db.WorkCompletionActs.CountAsync(a => a.ClientId == contract.ClientId);
+        var last = (await _db.WorkCompletionActs.Where(a => a.ClientId == contract.ClientId).Select(a => a.ActNumber).ToListAsync())
+            .Select(n => int.TryParse(n.Replace("ACT-", ""), out var k) ? k : 0).DefaultIfEmpty().Max();
         var act = new WorkCompletionAct
         {
             ClientId = contract.ClientId,
             ContractId = contract.Id,
-            ActNumber = $"ACT-{count + 1:D4}",
+            ActNumber = $"ACT-{last + 1:D4}",
             ActDate = DateTime.UtcNow,
             Status = ActStatus.Draft,
             CreatedByUserId = UserId,
@@ -161,7 +163,8 @@ public class ActsController : ControllerBase
             var uploadsDir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", act.ClientId.ToString());
             Directory.CreateDirectory(uploadsDir);
 
-            var fileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+            var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
+            var fileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
             var fullPath = Path.Combine(uploadsDir, fileName);
 
             await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
@@ -256,7 +259,7 @@ public class ActsController : ControllerBase
     [HttpPut("{id}/update-fact")]
     public async Task<IActionResult> UpdateFact(Guid id, [FromBody] UpdateActRequest req)
     {
-        if (!await _permissionService.HasPermissionAsync(UserId, "create_acts"))
+        if (!await _permissionService.HasPermissionAsync(UserId, "create_acts") || !await _permissionService.HasPermissionAsync(UserId, "close_acts"))
             return Forbid();
 
         var act = await _db.WorkCompletionActs
@@ -264,6 +267,10 @@ public class ActsController : ControllerBase
             .FirstOrDefaultAsync(a => a.Id == id);
             
         if (act == null) return NotFound();
+
+        // Require signed contract before closing act (as Close does)
+        if (act.ContractId.HasValue && !await _db.ContractWorkflows.AnyAsync(w => w.ContractId == act.ContractId.Value && w.SignedAt != null))
+            return BadRequest(new { error = "Договор должен быть подписан перед закрытием акта" });
         
         // Update ClosingDate if provided
         if (req.ClosingDate.HasValue)
@@ -315,7 +322,8 @@ public class ActsController : ControllerBase
                 var existingDoc = await _db.Documents
                     .FirstOrDefaultAsync(d => d.ContractId == contract.Id && d.Category == "act-generated");
 
-                var fileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
+                var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
+                var fileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
                 var fullPath = Path.Combine(uploadsDir, fileName);
 
                 await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
@@ -443,7 +451,7 @@ public class ActsController : ControllerBase
             if (itemCorrection.ActualQuantity > actItem.Quantity)
                 return BadRequest(new { error = $"Фактическое количество не может превышать оплаченного: {actItem.ServiceName}" });
 
-            var unitPrice = itemCorrection.UnitPrice > 0 ? itemCorrection.UnitPrice : actItem.UnitPrice;
+            var unitPrice = actItem.UnitPrice;
             var paidQuantity = actItem.Quantity;
             var actualQuantity = itemCorrection.ActualQuantity;
             var returnQuantity = paidQuantity - actualQuantity;
@@ -533,7 +541,8 @@ public class ActsController : ControllerBase
                 var uploadsDir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", act.ClientId.ToString());
                 Directory.CreateDirectory(uploadsDir);
 
-                var fileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
+                var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
+                var fileName = $"act_{safeNumber}_{DateTime.Now:yyyyMMdd_HHmmss}_updated.docx";
                 var fullPath = Path.Combine(uploadsDir, fileName);
 
                 await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
