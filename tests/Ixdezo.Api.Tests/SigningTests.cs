@@ -145,6 +145,11 @@ public class SigningTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.BadRequest, (await anon.PostAsJsonAsync($"/api/signings/public/{token}/verify", new { otpCode = "000000" })).StatusCode);
         await Ok(await anon.PostAsJsonAsync($"/api/signings/public/{token}/verify", new { otpCode = code }));
         Assert.Equal("viewed", (await Ok(await anon.GetAsync($"/api/signings/public/{token}"))).GetProperty("status").GetString());
+        await Ok(await admin.PatchAsJsonAsync($"/api/contracts/{contract}/status", new { status = "draft" })); // повторная отправка гасит открытую ссылку
+        await Ok(await admin.PostAsJsonAsync($"/api/signings/contracts/{contract}/send-for-signing", new { patientPhone = "+7 777 100-00-02" }));
+        Assert.Contains("Ссылка истекла", await (await anon.PostAsJsonAsync($"/api/signings/public/{token}/sign", new { otpCode = code })).Content.ReadAsStringAsync());
+        sms = await api.LastSmsAsync("+77771000002");
+        (token, code) = (sms[(sms.LastIndexOf('/') + 1)..], await api.LastSmsCodeAsync("+77771000002"));
         await Ok(await anon.PostAsJsonAsync($"/api/signings/public/{token}/sign", new { otpCode = code }));
 
         Assert.Contains("Подписант: Ссылочноеов Иван Иванович", await HtmlAsync(admin, contract));
@@ -232,6 +237,9 @@ public class SigningTests(ApiFactory api)
         Assert.Equal(("signed", true, "+77777770004"), (state.GetProperty("act").GetProperty("status").GetString(),
             state.GetProperty("hasEmployeeSigning").GetBoolean(), state.GetProperty("otp").GetProperty("patientPhone").GetString()));
         Assert.Contains("Вид подписи: простая (ПЭП)", DocxText(await admin.GetByteArrayAsync($"/api/acts/{act}/download")));
+        var pep = (await Ok(await admin.GetAsync($"/api/signature-journal?entityType=act&entityId={act}&eventType=pep_signed"))).EnumerateArray().Single();
+        var signedFile = Path.Combine("contracts", pep.GetProperty("documentFileName").GetString()!); // подписанный файл не перезаписан штампами
+        Assert.Equal(pep.GetProperty("documentHash").GetString(), Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(signedFile))).ToLowerInvariant());
 
         var journal = (await Ok(await admin.GetAsync($"/api/signature-journal?entityType=act&entityId={act}&signatureType=PEP"))).EnumerateArray()
             .Select(e => (e.GetProperty("event").GetString(), e.GetProperty("patientPhoneMasked").GetString(), e.GetProperty("failedAttempts").GetInt32(), e.GetProperty("success").GetBoolean()));

@@ -40,9 +40,9 @@ public class SigningService
         var contract = await _db.Contracts.FindAsync(contractId);
         if (contract == null) return null;
 
-        // Expire any existing pending signings for this contract
+        // Expire any existing pending or viewed signings for this contract
         var existing = await _db.ContractSignings
-            .Where(s => s.ContractId == contractId && s.Status == "pending")
+            .Where(s => s.ContractId == contractId && (s.Status == "pending" || s.Status == "viewed"))
             .ToListAsync();
         foreach (var ex in existing)
             ex.Status = "expired";

@@ -284,13 +284,13 @@ public class ActSigningService
                 act.Contract.Signer, act.ActNumber, DateTime.UtcNow,
                 act.CreatedAt, sigCtx);
 
-            // Перезаписать тот же файл (или создать новый если записи DocxFilePath нет)
+            // Записать в новый файл: подписанный файл остаётся, его хэш и отсоединённая подпись сходятся с ним
             if (!Directory.Exists(ContractsDir)) Directory.CreateDirectory(ContractsDir);
             var fileName = act.DocxFilePath;
-            if (string.IsNullOrWhiteSpace(fileName))
+            if (string.IsNullOrWhiteSpace(fileName) || File.Exists(Path.Combine(ContractsDir, fileName)))
             {
                 var safeNumber = string.Join("_", act.ActNumber.Split(Path.GetInvalidFileNameChars()));
-                fileName = $"act_{safeNumber}_{DateTime.UtcNow:yyyyMMddHHmmss}.docx";
+                fileName = $"act_{safeNumber}_{DateTime.UtcNow:yyyyMMddHHmmssfff}.docx";
                 act.DocxFilePath = fileName;
                 await _db.SaveChangesAsync();
             }
