@@ -132,13 +132,17 @@ public class ContractsTests(ApiFactory api)
                 ["Импортова", "Анна", "1977-07-08", "ж"], ["", "Безфамильный", "", ""]];
             for (var r = 0; r < rows.Length; r++)
                 for (var c = 0; c < rows[r].Length; c++) ws.Cell(r + 1, c + 1).Value = rows[r][c];
+            ws.Cell(5, 1).GetRichText().AddText("Импорт").SetBold().AddText("ин"); // форматированная фамилия и дата-ячейка
+            ws.Cell(5, 2).Value = "Олег";
+            ws.Cell(5, 3).Value = new DateTime(1990, 2, 3);
             wb.SaveAs(ms);
         }
 
         var result = await Ok(await admin.PostAsync("/api/clients/import-excel", Form(ms.ToArray(), "clients.xlsx")));
-        Assert.Equal((3, 1, 2), (result.GetProperty("total").GetInt32(), result.GetProperty("imported").GetInt32(), result.GetProperty("skipped").GetInt32()));
+        Assert.Equal((4, 2, 2), (result.GetProperty("total").GetInt32(), result.GetProperty("imported").GetInt32(), result.GetProperty("skipped").GetInt32()));
         var anna = (await Ok(await admin.GetAsync("/api/clients?q=Импортова"))).EnumerateArray().Single();
         Assert.Equal(("female", "1977-07-08"), (anna.GetProperty("gender").GetString(), anna.GetProperty("birthDate").GetString()![..10]));
+        Assert.Equal("1990-02-03", (await Ok(await admin.GetAsync("/api/clients?q=Импортин"))).EnumerateArray().Single().GetProperty("birthDate").GetString()![..10]);
         Assert.Equal(0, (await Ok(await admin.PostAsync("/api/clients/import-excel", Form(ms.ToArray(), "clients.xlsx")))).GetProperty("imported").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync("/api/clients/import-excel", Form("не xlsx"u8.ToArray(), "x.xlsx"))).StatusCode);
     }

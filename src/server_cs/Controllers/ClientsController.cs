@@ -393,7 +393,7 @@ public class ClientsController : ControllerBase
 
             var sharedStrings = workbookPart.SharedStringTablePart?.SharedStringTable?
                 .Elements<DocumentFormat.OpenXml.Spreadsheet.SharedStringItem>()
-                .Select(s => s.Text?.Text ?? "").ToList();
+                .Select(s => s.Text?.Text ?? string.Concat(s.Elements<DocumentFormat.OpenXml.Spreadsheet.Run>().Select(r => r.Text?.Text))).ToList();
 
             sharedStrings ??= new List<string>();
 
@@ -456,6 +456,8 @@ public class ClientsController : ControllerBase
                     DateTime? birthDate = null;
                     if (!string.IsNullOrWhiteSpace(dobRaw) && DateTime.TryParse(dobRaw, out var dt))
                         birthDate = dt;
+                    else if (double.TryParse(dobRaw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var serial))
+                        birthDate = DateTime.FromOADate(serial); // ячейка-дата хранит порядковый номер дня
 
                     var key = $"{lastName.ToLower()}|{firstName.ToLower()}|{birthDate:yyyy-MM-dd}";
                     if (existingKeys.Contains(key))
