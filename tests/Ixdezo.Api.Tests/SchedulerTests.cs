@@ -214,6 +214,10 @@ public class SchedulerTests(ApiFactory api)
         var cleared = await Ok(await admin.DeleteAsync($"/api/slot/schedules/day?date={from}&department_id={dep}&date_to={to}"));
         Assert.Equal(4, cleared.GetProperty("deleted").GetInt32());
         Assert.Empty(await ListAsync(admin, $"/api/slot/schedules/range?date_from={from}&date_to={to}&department_id={dep}"));
+
+        await Ok(await admin.PostAsJsonAsync("/api/slot/schedules", Booking(dep, from, "09:00", "09:30", s1, single, p1)));
+        await Ok(await admin.PostAsJsonAsync("/api/slot/schedules", Booking(dep, to, "09:15", "09:45", s1, single, p2))); // специалист занят с другим началом
+        Assert.Equal(0, (await Ok(await admin.PostAsJsonAsync("/api/slot/schedules/copy-day", new { department_id = dep, date_from = from, date_to = to }))).GetProperty("copied").GetInt32());
     }
 
     [Fact]

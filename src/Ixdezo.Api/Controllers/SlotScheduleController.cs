@@ -646,7 +646,9 @@ namespace Ixdezo.Api.Controllers
                 var exists = await _context.SlotBlockedSlots
                     .AnyAsync(b => b.DepartmentId == dto.department_id
                         && b.SpecialistId == dto.specialist_id
-                        && b.Date == dto.date && b.StartTime == dto.start_time);
+                        && b.Date == dto.date && b.StartTime == dto.start_time)
+                    || _context.SlotBlockedSlots.Local.Any(b => b.DepartmentId == dto.department_id
+                        && b.SpecialistId == dto.specialist_id && b.Date == dto.date && b.StartTime == dto.start_time);
                 if (exists) continue;
                 _context.SlotBlockedSlots.Add(new SlotBlockedSlot
                 {
@@ -1022,6 +1024,16 @@ namespace Ixdezo.Api.Controllers
                 if (blockedTarget.Any(b => b.SpecialistId == s.SpecialistId
                     && TimeToMinutes(b.StartTime) < end && TimeToMinutes(b.StartTime) + 30 > start))
                 { skipped++; continue; }
+
+                // Пересечение у специалиста с другим началом — по правилам FindConflict
+                var overlappingSpec = target.Where(e => e.SpecialistId == s.SpecialistId
+                    && TimeToMinutes(e.StartTime) < end && TimeToMinutes(e.EndTime) > start).ToList();
+                if (overlappingSpec.Any(e => e.StartTime != s.StartTime))
+                {
+                    var max = (await _context.SlotProcedures.FindAsync(s.ProcedureId))?.MaxParticipants ?? 1;
+                    if (max <= 1 || overlappingSpec.Any(e => e.ProcedureId != s.ProcedureId) || overlappingSpec.Count >= max)
+                    { skipped++; continue; }
+                }
 
                 var key = new { s.SpecialistId, s.StartTime };
                 var maxPerSlot = maxBySpec[key];
