@@ -160,13 +160,14 @@ public class ActsController : ControllerBase
             CreatedAt = now
         };
         _db.ServiceActs.Add(act);
+        await _db.SaveChangesAsync();
 
         var actorUserId = GetCurrentUserId();
         _db.AuditLogs.Add(new AuditLog
         {
             Action = "create",
             Entity = "act",
-            EntityId = 0,
+            EntityId = act.Id,
             DiffJson = JsonSerializer.Serialize(new { dto.ContractId, dto.TemplateId, fileName }),
             ActorUserId = actorUserId,
             IpAddress = HttpContext.Connection.RemoteIpAddress?.ToString(),

@@ -99,11 +99,12 @@ public class ClientDocumentsController : ControllerBase
             CreatedAt = DateTime.UtcNow
         };
         _context.ClientDocuments.Add(doc);
+        await _context.SaveChangesAsync();
         _context.AuditLogs.Add(new AuditLog
         {
             Action = "upload_client_document",
             Entity = "client_document",
-            EntityId = 0,
+            EntityId = doc.Id,
             DiffJson = JsonSerializer.Serialize(new { clientId, category = cat, subject = subj, fileName = doc.OriginalFileName }),
             ActorUserId = userId > 0 ? userId : (int?)null,
             CreatedAt = DateTime.UtcNow

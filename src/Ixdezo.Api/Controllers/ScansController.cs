@@ -102,11 +102,12 @@ namespace Ixdezo.Api.Controllers
                 CreatedAt = DateTime.UtcNow
             };
             _context.ScanDocuments.Add(doc);
+            await _context.SaveChangesAsync();
             _context.AuditLogs.Add(new AuditLog
             {
                 Action = "upload_scan",
                 Entity = "scan",
-                EntityId = 0,
+                EntityId = doc.Id,
                 DiffJson = JsonSerializer.Serialize(new { kind, contractId = resolvedContractId, routeSheetId = doc.RouteSheetId, fileName = doc.OriginalFileName }),
                 ActorUserId = userId > 0 ? userId : null,
                 CreatedAt = DateTime.UtcNow

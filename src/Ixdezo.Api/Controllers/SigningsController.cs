@@ -234,7 +234,7 @@ public class SigningsController : ControllerBase
         if (signing == null || signing.Contract == null)
             return NotFound(new { error = "Ссылка недействительна" });
 
-        if (signing.ExpiresAt < DateTime.UtcNow)
+        if (signing.ExpiresAt < DateTime.UtcNow && signing.Status != "signed")
             return Ok(new PublicSigningPageDto(
                 signing.ContractId,
                 signing.Contract.ContractNumber,

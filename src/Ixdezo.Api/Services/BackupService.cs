@@ -245,7 +245,8 @@ public class BackupService
         var sql = $"""
                    SELECT setval(
                        pg_get_serial_sequence('"{tableName}"', 'Id'),
-                       COALESCE((SELECT MAX("Id") FROM "{tableName}"), 1)
+                       COALESCE((SELECT MAX("Id") FROM "{tableName}"), 1),
+                       EXISTS (SELECT 1 FROM "{tableName}")
                    );
                    """;
         await _db.Database.ExecuteSqlRawAsync(sql, ct);
