@@ -214,6 +214,7 @@ public class SelletorContractsTests(ApiFactory api)
     public async Task Templates_listed_read_previewed_edited_reset_created_downloaded_uploaded_and_used_by_generation()
     {
         var (sys, _) = await UserAsync(api, "selc_templates", SysAdmin);
+        var (acc, _) = await UserAsync(api, "selc_templates_acc", Accountant);
         var client = await ClientAsync(sys, "Шаблонова");
         const string photo = "paid-contract-photo-video.html";
         var builtIn = (await Ok(await sys.GetAsync("/api/selletor/templates"))).EnumerateArray().Where(t => t.GetProperty("builtIn").GetBoolean()).ToList();
@@ -223,7 +224,9 @@ public class SelletorContractsTests(ApiFactory api)
         Assert.Contains("Пробный", PdfText(await (await sys.PostAsJsonAsync("/api/selletor/templates/preview-pdf", new { content = "<p>Пробный шаблон</p>" })).Content.ReadAsByteArrayAsync()));
         Assert.Equal(HttpStatusCode.BadRequest, (await sys.PostAsJsonAsync("/api/selletor/templates/preview-pdf", new { content = " " })).StatusCode);
 
-        // Правка HTML — генерация идёт по ней; сброс — снова встроенный
+        // Правка HTML — генерация идёт по ней; сброс — снова встроенный. Без права на справочники — отказ
+        Assert.Equal((HttpStatusCode.Forbidden, HttpStatusCode.Forbidden), ((await acc.PutAsJsonAsync($"/api/selletor/templates/{photo}", new { content = "<p>x</p>" })).StatusCode,
+            (await acc.DeleteAsync($"/api/selletor/templates/{photo}")).StatusCode));
         async Task<string> Photo() => DocxText(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type=PHOTO_VIDEO&format=docx"));
         await Ok(await sys.PutAsJsonAsync($"/api/selletor/templates/{photo}", new { content = "<h1>Съёмка разрешена: {{m.customer_full_name}}</h1>" }));
         Assert.Contains("Съёмка разрешена: Шаблонова Иван Петрович", await Photo());

@@ -84,6 +84,8 @@ public class SelletorReportsTests(ApiFactory api)
         Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/contracts/{contract}")).StatusCode);
         var kpi = await Ok(await sys.GetAsync($"/api/selletor/reports/dashboard-kpi?startDate={Today}&endDate={Today}"));
         Assert.Equal((0m, 0m), (Figure(kpi, "mobile.contracts") - Figure(before["dashboard-kpi"], "mobile.contracts"), Figure(kpi, "mobile.patients") - Figure(before["dashboard-kpi"], "mobile.patients")));
+        var (plain, _) = await UserAsync(api, "rep_fig_plain", null);
+        Assert.Equal(HttpStatusCode.Forbidden, (await plain.GetAsync($"/api/selletor/reports/dashboard-kpi?startDate={Today}&endDate={Today}")).StatusCode);
     }
 
     [Fact]
@@ -127,6 +129,7 @@ public class SelletorReportsTests(ApiFactory api)
     public async Task Manual_adjustments_are_listed_with_department_and_author_updated_deleted_and_move_the_report_figures()
     {
         var (sys, _) = await UserAsync(api, "rep_adj", SysAdmin);
+        var (deputy, _) = await UserAsync(api, "rep_adj_dd", DeputyDirector);
         var dep = await DepartmentAsync(sys, "Отд. корректировок");
         const string url = "/api/selletor/dashboard-adjustments", period = "startDate=2031-03-10&endDate=2031-03-11";
         async Task<JsonElement> Report(string name) => await Ok(await sys.GetAsync($"/api/selletor/reports/{name}?{period}"));
@@ -153,6 +156,7 @@ public class SelletorReportsTests(ApiFactory api)
         Assert.Equal((-700m, 0), ((await Row("by-department")).GetProperty("totalActAmount").GetDecimal(), (await Row("by-department")).GetProperty("contractCount").GetInt32()));
 
         Assert.Equal(HttpStatusCode.BadRequest, (await sys.PostAsJsonAsync(url, new { departmentId = dep, reason = "пусто", date = "2031-03-11" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await deputy.PostAsJsonAsync(url, new { departmentId = dep, revenueDelta = 1, reason = "только просмотр", date = "2031-03-11" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await sys.PostAsJsonAsync(url, new { departmentId = Guid.NewGuid(), revenueDelta = 1 })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"{url}/{id}")).StatusCode);
         Assert.Equal(0m, (await Row("by-department")).GetProperty("totalActAmount").GetDecimal());

@@ -105,7 +105,7 @@ public class DashboardAdjustmentsController : ControllerBase
     [HttpPost]
     public async Task<IActionResult> Create([FromBody] DashboardAdjustmentRequest req)
     {
-        if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
+        if (!await _permissionService.HasPermissionAsync(UserId, "upload_accounting_reports"))
             return Forbid();
 
         var department = await _db.Departments.FindAsync(req.DepartmentId);
@@ -146,7 +146,7 @@ public class DashboardAdjustmentsController : ControllerBase
     [HttpPut("{id}")]
     public async Task<IActionResult> Update(Guid id, [FromBody] DashboardAdjustmentRequest req)
     {
-        if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
+        if (!await _permissionService.HasPermissionAsync(UserId, "upload_accounting_reports"))
             return Forbid();
 
         var adjustment = await _db.DashboardAdjustments.FindAsync(id);
@@ -179,7 +179,7 @@ public class DashboardAdjustmentsController : ControllerBase
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(Guid id)
     {
-        if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
+        if (!await _permissionService.HasPermissionAsync(UserId, "upload_accounting_reports"))
             return Forbid();
 
         var adjustment = await _db.DashboardAdjustments

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using System.Security.Claims;
 using Ixdezo.Api.Selletor.Data;
 using Ixdezo.Api.Selletor.Models;
 using Ixdezo.Api.Selletor.Services;
@@ -29,6 +30,8 @@ public class TemplatesController : ControllerBase
         _conv = conv;
         _templateDocx = templateDocx;
     }
+
+    private int UserId => int.TryParse(User.FindFirstValue(ClaimTypes.NameIdentifier), out var id) ? id : 0;
 
     [HttpGet]
     public async Task<IActionResult> List()
@@ -191,6 +194,7 @@ public class TemplatesController : ControllerBase
     [HttpPut("{fileName}")]
     public async Task<IActionResult> Save(string fileName, [FromBody] TemplateUpdateRequest model)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         var tpl = await _db.DocumentTemplates.FindAsync(fileName);
         if (tpl == null)
         {
@@ -209,6 +213,7 @@ public class TemplatesController : ControllerBase
     [HttpDelete("{fileName}")]
     public async Task<IActionResult> ResetToDefault(string fileName)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         var tpl = await _db.DocumentTemplates.FindAsync(fileName);
         if (tpl != null)
         {
@@ -221,6 +226,7 @@ public class TemplatesController : ControllerBase
     [HttpPost]
     public async Task<IActionResult> Create([FromBody] TemplateCreateRequest req)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         var title = string.IsNullOrWhiteSpace(req.Title) ? null : req.Title.Trim();
         string fileName;
         if (string.Equals(req.Mode, "slot", StringComparison.OrdinalIgnoreCase))
@@ -338,6 +344,7 @@ public class TemplatesController : ControllerBase
     [HttpPost("{fileName}/upload-word")]
     public async Task<IActionResult> UploadWord(string fileName, IFormFile file)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         if (file == null || file.Length == 0)
             return BadRequest(new { error = "Файл не выбран" });
         var ext = System.IO.Path.GetExtension(file.FileName).TrimStart('.').ToLowerInvariant();

@@ -13,6 +13,9 @@ public partial class ReportsController : ControllerBase
     [HttpGet("dashboard-kpi")]
     public async Task<IActionResult> DashboardKpi([FromQuery] DateTime? startDate, [FromQuery] DateTime? endDate)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
+            return Forbid();
+
         var today = DateTime.UtcNow.Date;
         var start = startDate?.Date ?? new DateTime(today.Year, today.Month, 1);
         var end = endDate?.Date ?? today;
