@@ -160,7 +160,7 @@ public class TemplatesController : ControllerBase
             if (!string.IsNullOrWhiteSpace(html))
                 return Ok(new { fileName = tpl.FileName, content = html, updatedAt = tpl.UpdatedAt });
         }
-        string filePath = Path.Combine(Directory.GetCurrentDirectory(), "Templates", fileName);
+        string filePath = Path.Combine(Directory.GetCurrentDirectory(), "Templates", Path.GetFileName(fileName));
         if (!System.IO.File.Exists(filePath)) return NotFound(new { error = "Шаблон не найден" });
         string content = await System.IO.File.ReadAllTextAsync(filePath);
         return Ok(new { fileName, content, updatedAt = System.IO.File.GetLastWriteTimeUtc(filePath) });
