@@ -17,8 +17,8 @@ public partial class ReportsController : ControllerBase
         if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
             return Forbid();
 
-        var start = (startDate ?? DateTime.UtcNow.AddMonths(-12)).ToUniversalTime();
-        var end = (endDate ?? DateTime.UtcNow).ToUniversalTime();
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddMonths(-12), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
 
         // Приводим конец периода к концу дня, чтобы включить все записи этого дня
         end = end.Date.AddDays(1).AddTicks(-1);
@@ -87,8 +87,8 @@ public partial class ReportsController : ControllerBase
         if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
             return Forbid();
 
-        var start = (startDate ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc)).ToUniversalTime();
-        var end = (endDate ?? DateTime.UtcNow).ToUniversalTime();
+        var start = DateTime.SpecifyKind(startDate ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
 
         // Приводим конец периода к концу дня
         end = end.Date.AddDays(1).AddTicks(-1);

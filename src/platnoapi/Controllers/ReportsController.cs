@@ -20,8 +20,8 @@ public partial class ReportsController : ControllerBase
         if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
             return Forbid();
 
-        var start = startDate.HasValue ? startDate.Value.ToUniversalTime() : DateTime.UtcNow.AddDays(-30);
-        var end = endDate.HasValue ? endDate.Value.ToUniversalTime() : DateTime.UtcNow;
+        var start = startDate.HasValue ? DateTime.SpecifyKind(startDate.Value, DateTimeKind.Utc) : DateTime.UtcNow.AddDays(-30);
+        var end = endDate.HasValue ? DateTime.SpecifyKind(endDate.Value, DateTimeKind.Utc) : DateTime.UtcNow;
         end = end.Date.AddDays(1).AddTicks(-1);
 
         Department? department = null;

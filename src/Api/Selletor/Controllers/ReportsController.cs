@@ -22,8 +22,8 @@ public partial class ReportsController : ControllerBase
         var permDash = await _permissionService.HasPermissionAsync(UserId, "view_reports");
         if (!permDash) return Forbid();
 
-        var start = startDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-        var end = endDate?.ToUniversalTime() ?? DateTime.UtcNow;
+        var start = DateTime.SpecifyKind(startDate ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         var (mobileDeptIds, childrenDeptIds, mobileSignerIds, childrenSignerIds, childTypeIds, _, _, _) = await GetDepartmentScopesAsync();

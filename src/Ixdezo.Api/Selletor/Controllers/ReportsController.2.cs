@@ -19,8 +19,8 @@ public partial class ReportsController : ControllerBase
     {
         if (!await _permissionService.HasPermissionAsync(UserId, "view_reports")) return Forbid();
 
-        var start = startDate?.ToUniversalTime() ?? DateTime.UtcNow.AddDays(-30);
-        var end = endDate?.ToUniversalTime() ?? DateTime.UtcNow;
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         // Включим полные дни
         end = end.Date.AddDays(1).AddTicks(-1);
 

@@ -15,8 +15,8 @@ public partial class ReportsController : ControllerBase
         if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
             return Forbid();
 
-        var start = startDate?.ToUniversalTime() ?? DateTime.UtcNow.AddDays(-30);
-        var end = endDate?.ToUniversalTime() ?? DateTime.UtcNow;
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         IQueryable<WorkCompletionAct> query = _db.WorkCompletionActs

@@ -54,8 +54,8 @@ public partial class ReportsController : ControllerBase
         if (!hasPermission)
             return Forbid();
 
-        var start = (startDate ?? DateTime.UtcNow.AddDays(-30)).ToUniversalTime();
-        var end = (endDate ?? DateTime.UtcNow).ToUniversalTime();
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         var departments = await _db.Departments.Where(d => d.IsActive).ToListAsync();
@@ -128,8 +128,8 @@ public partial class ReportsController : ControllerBase
         if (!hasPermission)
             return Forbid();
 
-        var start = (startDate ?? DateTime.UtcNow.AddDays(-30)).ToUniversalTime();
-        var end = (endDate ?? DateTime.UtcNow).ToUniversalTime();
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         var acts = await _db.WorkCompletionActs

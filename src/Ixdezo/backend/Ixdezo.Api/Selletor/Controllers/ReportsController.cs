@@ -19,8 +19,8 @@ public partial class ReportsController : ControllerBase
         if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
             return Forbid();
 
-        var start = (startDate ?? DateTime.UtcNow.AddDays(-30)).ToUniversalTime();
-        var end = (endDate ?? DateTime.UtcNow).ToUniversalTime();
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         var rows = new List<string[]>();
