@@ -27,7 +27,7 @@ public class SelletorReportsTests(ApiFactory api)
     }
 
     /// <summary>Today's sale in a department: a client, a contract for two services (19 000 ₽, 15 procedures), its act, closed once the contract is signed.</summary>
-    private static async Task<Guid> SaleAsync(HttpClient sys, Guid dep, string lastName)
+    private static async Task<Guid> SaleAsync(HttpClient sys, Guid dep, string lastName, bool close = true)
     {
         var client = (await Ok(await sys.PostAsJsonAsync("/api/selletor/clients", new { lastName, firstName = "Анна" }))).GetProperty("id").GetGuid();
         var signer = (await Ok(await sys.GetAsync($"/api/selletor/departments/{dep}/signers")))[0].GetProperty("id").GetGuid();
@@ -36,7 +36,7 @@ public class SelletorReportsTests(ApiFactory api)
             .GetProperty("id").GetGuid();
         var act = (await Ok(await sys.PostAsync($"/api/selletor/acts/from-contract/{contract}", null))).GetProperty("act").GetProperty("id").GetGuid();
         await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{contract}/workflow", new { printedAt = DateTime.UtcNow, signedAt = DateTime.UtcNow }));
-        await Ok(await sys.PutAsync($"/api/selletor/acts/{act}/close", null));
+        if (close) await Ok(await sys.PutAsync($"/api/selletor/acts/{act}/close", null));
         return contract;
     }
 
@@ -86,6 +86,12 @@ public class SelletorReportsTests(ApiFactory api)
         Assert.Equal((0m, 0m), (Figure(kpi, "mobile.contracts") - Figure(before["dashboard-kpi"], "mobile.contracts"), Figure(kpi, "mobile.patients") - Figure(before["dashboard-kpi"], "mobile.patients")));
         var (plain, _) = await UserAsync(api, "rep_fig_plain", null);
         Assert.Equal(HttpStatusCode.Forbidden, (await plain.GetAsync($"/api/selletor/reports/dashboard-kpi?startDate={Today}&endDate={Today}")).StatusCode);
+
+        // Незакрытый акт не входит ни в протоколы дашборда, ни в их ряд по дням
+        await SaleAsync(sys, dep, "Незакрытова", close: false);
+        var dash = await Ok(await sys.GetAsync($"/api/selletor/reports/dashboard?startDate={Today}&endDate={Today}"));
+        static decimal Protocols(JsonElement d) => d.GetProperty("mobileDaily").GetProperty("protocols").EnumerateArray().Last().GetDecimal();
+        Assert.Equal((0m, 0m), (Figure(dash, "mobile.protocols") - Figure(before["dashboard"], "mobile.protocols"), Protocols(dash) - Protocols(before["dashboard"])));
     }
 
     [Fact]
@@ -123,6 +129,20 @@ public class SelletorReportsTests(ApiFactory api)
         Assert.Contains(head, r => r[1].StartsWith("Итого за "));
         Assert.Equal(("ИТОГО", "15", "19,000.00"), (head[^1][1], head[^1][6], head[^1][10]));
         Assert.Equal(2, head.Count(r => r[3] == "Выгрузкина Анна"));
+
+        // Договор, чей акт закрыт завтрашним днём, в сегодняшней сводке не идёт ещё и «без акта»
+        var late = await SaleAsync(sys, dep, "Позднякова", close: false);
+        var lateAct = (await Ok(await sys.PostAsync($"/api/selletor/acts/from-contract/{late}", null))).GetProperty("act").GetProperty("id").GetGuid();
+        await Ok(await sys.PutAsJsonAsync($"/api/selletor/acts/{lateAct}/update-fact", new { closingDate = DateTime.UtcNow.AddDays(1) }));
+        Assert.Equal(daily[^1][10], Rows(await Get($"daily-summary/{dep}?date={Today}"))[^1][10]);
+
+        // Акт по договору без отделения, заключённому до начала периода, — в строке «Без отделения»
+        var client = (await Ok(await sys.PostAsJsonAsync("/api/selletor/clients", new { lastName = "Безотделова", firstName = "Анна" }))).GetProperty("id").GetGuid();
+        var noDept = (await Ok(await sys.PostAsJsonAsync("/api/selletor/contracts", new { clientId = client, contractTypeId = 1, items = new[] { new { serviceName = "ЛФК", quantity = 1, unitPrice = 800 } } }))).GetProperty("id").GetGuid();
+        var since = DateTime.UtcNow.ToString("o");
+        await Ok(await sys.PostAsync($"/api/selletor/acts/from-contract/{noDept}", null));
+        Assert.Contains(Rows(await Get($"export/by-department?format=excel&startDate={since}&endDate={Today}")), r => r[0] == "Без отделения");
+        Assert.Contains((await Ok(await sys.GetAsync($"/api/selletor/reports/by-department?startDate={since}&endDate={Today}"))).EnumerateArray(), r => r.GetProperty("departmentId").GetGuid() == Guid.Empty);
     }
 
     [Fact]

@@ -99,7 +99,8 @@ public partial class ReportsController : ControllerBase
                 dailyContracts.Count(c => contractFilter(c) && c.CreatedAt.Date == d) +
                 dailyAdjustments.Where(a => adjFilter(a) && a.Date.Date == d).Sum(a => a.ReportsAdj)),
             protocols = days.Select(d =>
-                dailyActs.Count(a => actFilter(a) && a.ActDate.Date == d)),
+                dailyActs.Count(a => actFilter(a) && a.Status == ActStatus.Closed && a.ActDate.Date == d) +
+                dailyAdjustments.Where(a => adjFilter(a) && a.Date.Date == d).Sum(a => a.CompletedProtocolsAdj)),
             budget = days.Select(d =>
                 dailyContracts.Where(c => contractFilter(c) && c.IsToBudget && c.CreatedAt.Date == d).Sum(c => c.NmcInt)),
             acts = days.Select(d =>

@@ -115,10 +115,10 @@ public partial class ReportsController : ControllerBase
             .Include(c => c.Items)
             .ToListAsync();
 
-        var actContractIds = acts
-            .Where(a => a.ContractId.HasValue)
+        var actContractIds = (await _db.WorkCompletionActs
+            .Where(a => a.ContractId.HasValue && deptContractIds.Contains(a.ContractId.Value))
             .Select(a => a.ContractId!.Value)
-            .ToHashSet();
+            .ToListAsync()).ToHashSet();
 
         var contractsOnly = contractsWithoutAct.Where(c => !actContractIds.Contains(c.Id)).ToList();
         foreach (var contract in contractsOnly)

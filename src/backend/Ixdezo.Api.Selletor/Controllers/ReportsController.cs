@@ -96,7 +96,7 @@ public partial class ReportsController : ControllerBase
         }).ToList();
 
         var noDeptCount = contracts.Count(c => c.DepartmentId == null);
-        if (noDeptCount > 0)
+        if (noDeptCount > 0 || acts.Any(a => a.Contract?.DepartmentId == null))
         {
             var noDeptRevenue = acts.Where(a => a.Contract?.DepartmentId == null).Sum(a => a.TotalAmount);
             var noDeptActCount = acts.Count(a => a.Contract?.DepartmentId == null);

@@ -66,7 +66,7 @@ public partial class ReportsController : ControllerBase
                     });
                 }
                 var noDept = contracts.Count(c => !c.DepartmentId.HasValue);
-                if (noDept > 0)
+                if (noDept > 0 || acts.Any(a => a.Contract?.DepartmentId == null))
                     rows.Add(new[]
                     {
                         "Без отделения",
