@@ -157,7 +157,8 @@ public class ServicesController : ControllerBase
             if (parts.Length >= 2)
             {
                 var name = parts[0];
-                decimal.TryParse(parts.Length > 1 ? parts[1] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out var price);
+                if (!decimal.TryParse(parts.Length > 1 ? parts[1] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out var price))
+                    continue;
                 var code = parts.Length > 2 ? parts[2] : null;
                 _db.Services.Add(new Service { Name = name, Price = price, Code = code });
                 added++;

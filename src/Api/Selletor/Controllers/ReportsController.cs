@@ -76,7 +76,7 @@ public partial class ReportsController : ControllerBase
         var other = Summary(IsOtherContract, a => a.Contract != null && IsOtherContract(a.Contract), IsOtherAdjustment);
 
         // Динамика по дням за последние 30 календарных дней до end
-        var sparkStart = end.AddDays(-30);
+        var sparkStart = end.Date.AddDays(-29);
         var dailyContracts = await _db.Contracts
             .Where(c => !c.IsDeleted && c.CreatedAt >= sparkStart && c.CreatedAt <= end)
             .ToListAsync();
@@ -102,7 +102,8 @@ public partial class ReportsController : ControllerBase
                 dailyActs.Count(a => actFilter(a) && a.Status == ActStatus.Closed && a.ActDate.Date == d) +
                 dailyAdjustments.Where(a => adjFilter(a) && a.Date.Date == d).Sum(a => a.CompletedProtocolsAdj)),
             budget = days.Select(d =>
-                dailyContracts.Where(c => contractFilter(c) && c.IsToBudget && c.CreatedAt.Date == d).Sum(c => c.NmcInt)),
+                dailyContracts.Where(c => contractFilter(c) && c.IsToBudget && c.CreatedAt.Date == d).Sum(c => c.NmcInt) +
+                dailyAdjustments.Where(a => adjFilter(a) && a.Date.Date == d).Sum(a => a.BudgetAdj)),
             acts = days.Select(d =>
                 dailyActs.Where(a => actFilter(a) && a.ActDate.Date == d)
                     .Sum(a => (a.CostSmrInt > 0 ? a.CostSmrInt : null) ?? (int)((a.Items?.Sum(i => i.TotalInt) ?? 0) * 1.2m)) +

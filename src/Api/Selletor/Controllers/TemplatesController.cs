@@ -155,7 +155,10 @@ public class TemplatesController : ControllerBase
                     using var ms = new MemoryStream(tpl.DocxData);
                     html = Ixdezo.Api.Services.DocxHtmlConverter.DocxToHtml(ms);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    return StatusCode(500, new { error = $"Ошибка чтения шаблона Word: {ex.Message}" });
+                }
             }
             if (!string.IsNullOrWhiteSpace(html))
                 return Ok(new { fileName = tpl.FileName, content = html, updatedAt = tpl.UpdatedAt });

@@ -123,6 +123,8 @@ public class DataController : ControllerBase
         IEnumerable<object>[] sets = { backup.Clients, backup.Contracts, backup.ContractWorkflows, backup.ContractItems, backup.Acts,
             backup.ActItems, backup.Consents, backup.Documents, backup.Services, backup.ContractTypes, backup.Departments, backup.Signers,
             backup.RolePermissions, backup.AuditLogs, backup.AutoBackupSettings, backup.AccountingReports, backup.DocumentTemplates };
+        if (sets.Any(set => set == null))
+            return BadRequest(new { error = "Файл не является резервной копией данных" });
         var types = sets.Select(set => _db.Model.FindEntityType(set.GetType().GetGenericArguments()[0])!).ToList();
         var tables = types.Select(type => $"\"{type.GetTableName()}\"");
 
