@@ -22,8 +22,8 @@ public partial class ReportsController : ControllerBase
         var permDash = await _permissionService.HasPermissionAsync(UserId, "view_reports");
         if (!permDash) return Forbid();
 
-        var start = startDate?.ToUniversalTime() ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-        var end = endDate?.ToUniversalTime() ?? DateTime.UtcNow;
+        var start = DateTime.SpecifyKind(startDate ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         var (mobileDeptIds, childrenDeptIds, mobileSignerIds, childrenSignerIds, childTypeIds, _, _, _) = await GetDepartmentScopesAsync();
@@ -76,7 +76,7 @@ public partial class ReportsController : ControllerBase
         var other = Summary(IsOtherContract, a => a.Contract != null && IsOtherContract(a.Contract), IsOtherAdjustment);
 
         // Динамика по дням за последние 30 календарных дней до end
-        var sparkStart = end.AddDays(-30);
+        var sparkStart = end.Date.AddDays(-29);
         var dailyContracts = await _db.Contracts
             .Where(c => !c.IsDeleted && c.CreatedAt >= sparkStart && c.CreatedAt <= end)
             .ToListAsync();
@@ -99,9 +99,11 @@ public partial class ReportsController : ControllerBase
                 dailyContracts.Count(c => contractFilter(c) && c.CreatedAt.Date == d) +
                 dailyAdjustments.Where(a => adjFilter(a) && a.Date.Date == d).Sum(a => a.ReportsAdj)),
             protocols = days.Select(d =>
-                dailyActs.Count(a => actFilter(a) && a.ActDate.Date == d)),
+                dailyActs.Count(a => actFilter(a) && a.Status == ActStatus.Closed && a.ActDate.Date == d) +
+                dailyAdjustments.Where(a => adjFilter(a) && a.Date.Date == d).Sum(a => a.CompletedProtocolsAdj)),
             budget = days.Select(d =>
-                dailyContracts.Where(c => contractFilter(c) && c.IsToBudget && c.CreatedAt.Date == d).Sum(c => c.NmcInt)),
+                dailyContracts.Where(c => contractFilter(c) && c.IsToBudget && c.CreatedAt.Date == d).Sum(c => c.NmcInt) +
+                dailyAdjustments.Where(a => adjFilter(a) && a.Date.Date == d).Sum(a => a.BudgetAdj)),
             acts = days.Select(d =>
                 dailyActs.Where(a => actFilter(a) && a.ActDate.Date == d)
                     .Sum(a => (a.CostSmrInt > 0 ? a.CostSmrInt : null) ?? (int)((a.Items?.Sum(i => i.TotalInt) ?? 0) * 1.2m)) +

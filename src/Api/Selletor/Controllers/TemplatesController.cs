@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using System.Security.Claims;
 using Ixdezo.Api.Selletor.Data;
 using Ixdezo.Api.Selletor.Models;
 using Ixdezo.Api.Selletor.Services;
@@ -29,6 +30,8 @@ public class TemplatesController : ControllerBase
         _conv = conv;
         _templateDocx = templateDocx;
     }
+
+    private int UserId => int.TryParse(User.FindFirstValue(ClaimTypes.NameIdentifier), out var id) ? id : 0;
 
     [HttpGet]
     public async Task<IActionResult> List()
@@ -152,12 +155,15 @@ public class TemplatesController : ControllerBase
                     using var ms = new MemoryStream(tpl.DocxData);
                     html = Ixdezo.Api.Services.DocxHtmlConverter.DocxToHtml(ms);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    return StatusCode(500, new { error = $"Ошибка чтения шаблона Word: {ex.Message}" });
+                }
             }
             if (!string.IsNullOrWhiteSpace(html))
                 return Ok(new { fileName = tpl.FileName, content = html, updatedAt = tpl.UpdatedAt });
         }
-        string filePath = Path.Combine(Directory.GetCurrentDirectory(), "Templates", fileName);
+        string filePath = Path.Combine(Directory.GetCurrentDirectory(), "Templates", Path.GetFileName(fileName));
         if (!System.IO.File.Exists(filePath)) return NotFound(new { error = "Шаблон не найден" });
         string content = await System.IO.File.ReadAllTextAsync(filePath);
         return Ok(new { fileName, content, updatedAt = System.IO.File.GetLastWriteTimeUtc(filePath) });
@@ -191,6 +197,7 @@ public class TemplatesController : ControllerBase
     [HttpPut("{fileName}")]
     public async Task<IActionResult> Save(string fileName, [FromBody] TemplateUpdateRequest model)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         var tpl = await _db.DocumentTemplates.FindAsync(fileName);
         if (tpl == null)
         {
@@ -209,6 +216,7 @@ public class TemplatesController : ControllerBase
     [HttpDelete("{fileName}")]
     public async Task<IActionResult> ResetToDefault(string fileName)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         var tpl = await _db.DocumentTemplates.FindAsync(fileName);
         if (tpl != null)
         {
@@ -221,6 +229,7 @@ public class TemplatesController : ControllerBase
     [HttpPost]
     public async Task<IActionResult> Create([FromBody] TemplateCreateRequest req)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         var title = string.IsNullOrWhiteSpace(req.Title) ? null : req.Title.Trim();
         string fileName;
         if (string.Equals(req.Mode, "slot", StringComparison.OrdinalIgnoreCase))
@@ -338,6 +347,7 @@ public class TemplatesController : ControllerBase
     [HttpPost("{fileName}/upload-word")]
     public async Task<IActionResult> UploadWord(string fileName, IFormFile file)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         if (file == null || file.Length == 0)
             return BadRequest(new { error = "Файл не выбран" });
         var ext = System.IO.Path.GetExtension(file.FileName).TrimStart('.').ToLowerInvariant();

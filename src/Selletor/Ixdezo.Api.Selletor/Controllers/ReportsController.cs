@@ -15,8 +15,8 @@ public partial class ReportsController : ControllerBase
         if (!await _permissionService.HasPermissionAsync(UserId, "view_reports"))
             return Forbid();
 
-        var start = startDate?.ToUniversalTime() ?? DateTime.UtcNow.AddDays(-30);
-        var end = endDate?.ToUniversalTime() ?? DateTime.UtcNow;
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         IQueryable<WorkCompletionAct> query = _db.WorkCompletionActs
@@ -115,10 +115,10 @@ public partial class ReportsController : ControllerBase
             .Include(c => c.Items)
             .ToListAsync();
 
-        var actContractIds = acts
-            .Where(a => a.ContractId.HasValue)
+        var actContractIds = (await _db.WorkCompletionActs
+            .Where(a => a.ContractId.HasValue && deptContractIds.Contains(a.ContractId.Value))
             .Select(a => a.ContractId!.Value)
-            .ToHashSet();
+            .ToListAsync()).ToHashSet();
 
         var contractsOnly = contractsWithoutAct.Where(c => !actContractIds.Contains(c.Id)).ToList();
         foreach (var contract in contractsOnly)

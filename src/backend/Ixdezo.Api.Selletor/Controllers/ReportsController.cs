@@ -54,8 +54,8 @@ public partial class ReportsController : ControllerBase
         if (!hasPermission)
             return Forbid();
 
-        var start = (startDate ?? DateTime.UtcNow.AddDays(-30)).ToUniversalTime();
-        var end = (endDate ?? DateTime.UtcNow).ToUniversalTime();
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         var departments = await _db.Departments.Where(d => d.IsActive).ToListAsync();
@@ -96,7 +96,7 @@ public partial class ReportsController : ControllerBase
         }).ToList();
 
         var noDeptCount = contracts.Count(c => c.DepartmentId == null);
-        if (noDeptCount > 0)
+        if (noDeptCount > 0 || acts.Any(a => a.Contract?.DepartmentId == null))
         {
             var noDeptRevenue = acts.Where(a => a.Contract?.DepartmentId == null).Sum(a => a.TotalAmount);
             var noDeptActCount = acts.Count(a => a.Contract?.DepartmentId == null);
@@ -128,8 +128,8 @@ public partial class ReportsController : ControllerBase
         if (!hasPermission)
             return Forbid();
 
-        var start = (startDate ?? DateTime.UtcNow.AddDays(-30)).ToUniversalTime();
-        var end = (endDate ?? DateTime.UtcNow).ToUniversalTime();
+        var start = DateTime.SpecifyKind(startDate ?? DateTime.UtcNow.AddDays(-30), DateTimeKind.Utc);
+        var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
         end = end.Date.AddDays(1).AddTicks(-1);
 
         var acts = await _db.WorkCompletionActs
