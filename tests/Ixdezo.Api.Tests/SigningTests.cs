@@ -190,6 +190,9 @@ public class SigningTests(ApiFactory api)
         Assert.False((await Ok(await SaveKepAsync(admin, $"contract/{contract}", cert, b => Cms([.. b, 0], cert)))).GetProperty("verified").GetBoolean());
         Assert.Contains("Документ изменился", await (await SaveKepAsync(admin, $"contract/{contract}", cert, hash: new string('0', 64))).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync($"/api/signatures/order/{contract}")).StatusCode);
+        await Ok(await admin.PostAsJsonAsync("/api/permissions", new { role = "kep_reader", label = "Без договоров" }));
+        await Ok(await admin.PostAsJsonAsync("/api/users", new { username = "kep_reader", password = "secret1", role = "kep_reader", fullName = "ФИО", position = "Сотрудник", departmentId = d.Dep, phone = "+7 999 600-00-01" }));
+        Assert.Equal(HttpStatusCode.Forbidden, (await (await api.LoginAsync("kep_reader", "secret1")).GetAsync($"/api/signatures/contract/{contract}")).StatusCode);
 
         var list = (await Ok(await admin.GetAsync($"/api/signatures/contract/{contract}"))).EnumerateArray().ToList();
         Assert.Equal([false, false, true], list.Select(s => s.GetProperty("verified").GetBoolean()));
@@ -201,8 +204,10 @@ public class SigningTests(ApiFactory api)
         var sheet = await RouteSheetsTests.SheetAsync(admin, contract);
         var sheetData = await Ok(await admin.GetAsync($"/api/signatures/routesheet/{sheet}/data"));
         Assert.Equal("Маршрутный_лист_1-ОТ.html", sheetData.GetProperty("fileName").GetString());
-        Assert.True((await Ok(await SaveKepAsync(admin, $"routesheet/{sheet}", cert))).GetProperty("verified").GetBoolean());
-        Assert.Single((await Ok(await admin.GetAsync($"/api/signatures/routesheet/{sheet}"))).EnumerateArray());
+        using var other = Certificate("Листов Лев"); // подписано другим сертификатом, чем назван в запросе
+        Assert.True((await Ok(await SaveKepAsync(admin, $"routesheet/{sheet}", cert, b => Cms(b, other)))).GetProperty("verified").GetBoolean());
+        var sheetSig = Assert.Single((await Ok(await admin.GetAsync($"/api/signatures/routesheet/{sheet}"))).EnumerateArray());
+        Assert.Equal((other.Thumbprint, other.Subject), (sheetSig.GetProperty("certificateThumbprint").GetString(), sheetSig.GetProperty("certificateSubject").GetString()));
     }
 
     [Fact]

@@ -98,6 +98,12 @@ public class SignaturesController : ControllerBase
             return BadRequest("Недопустимый тип документа");
         }
 
+        // Requires Contracts.View permission
+        if (entityType is "contract" or "act" && !await _perm.Can(p => p.ContractsView))
+        {
+            return Forbid();
+        }
+
         var signatures = await _context.DocumentSignatures
             .Where(s => s.EntityType == entityType && s.EntityId == entityId)
             .OrderByDescending(s => s.CreatedAt)
@@ -167,6 +173,9 @@ public class SignaturesController : ControllerBase
             verified = false;
         }
 
+        // Сведения о сертификате — из самой подписи, а не из запроса
+        var signerCert = _cryptoPro.ExtractSignerCertificate(dto.SignatureBase64);
+
         // ID текущего пользователя
         var userIdStr = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
         int? userId = int.TryParse(userIdStr, out var id) ? id : null;
@@ -184,9 +193,9 @@ public class SignaturesController : ControllerBase
             EntityId = entityId,
             SignatureBase64 = dto.SignatureBase64,
             DocumentHash = actualHash,
-            CertificateSubject = dto.CertificateSubject ?? "",
-            CertificateThumbprint = dto.CertificateThumbprint ?? "",
-            CertificateIssuer = dto.CertificateIssuer ?? "",
+            CertificateSubject = signerCert?.Subject ?? "",
+            CertificateThumbprint = signerCert?.Thumbprint ?? "",
+            CertificateIssuer = signerCert?.Issuer ?? "",
             SignerName = signerName,
             SignerUserId = userId,
             Algorithm = "CAdES-BES",
