@@ -100,8 +100,10 @@ public class SelletorSigningTests(ApiFactory api)
 
         // КЭП после ПЭП — подписанный PDF пересобирается с обеими отметками
         var data = await Ok(await sys.GetAsync($"{S}/acts/{act}/kep-data"));
+        var actDocx = Convert.FromBase64String(data.GetProperty("base64").GetString()!);
         using var cert = SigningTests.Certificate("Актов Семён");
-        await Ok(await KepAsync(sys, $"{S}/acts/{act}/kep", Convert.FromBase64String(data.GetProperty("base64").GetString()!), data.GetProperty("hash").GetString()!, cert));
+        Assert.Equal("Подпись не соответствует файлу акта", await MessageAsync(await KepAsync(sys, $"{S}/acts/{act}/kep", [.. actDocx, 0], data.GetProperty("hash").GetString()!, cert)));
+        await Ok(await KepAsync(sys, $"{S}/acts/{act}/kep", actDocx, data.GetProperty("hash").GetString()!, cert));
         var status = await Ok(await sys.GetAsync($"{S}/acts/{act}/status"));
         Assert.True(status.GetProperty("fullySigned").GetBoolean());
         var pdf = ContractsTests.PdfText(await sys.GetByteArrayAsync($"/api/selletor/documents/{status.GetProperty("signedDocumentId").GetGuid()}/download"));
@@ -145,7 +147,10 @@ public class SelletorSigningTests(ApiFactory api)
         Assert.StartsWith("Нет активного сеанса", await MessageAsync(await sys.PostAsJsonAsync(verify, new { code = "123456" })));
         Assert.Equal("Введите код из SMS", await MessageAsync(await sys.PostAsJsonAsync(verify, new { code = " " })));
         Assert.Equal("Некорректная подпись (base64)", await MessageAsync(await sys.PostAsJsonAsync($"{S}/contracts/{id}/kep", new { signatureBase64 = "не base64", documentHash = "x" })));
-        await Ok(await sys.PostAsJsonAsync($"{S}/contracts/{id}/kep", new { signatureBase64 = "MIIB", documentHash = "x" }));
+        Assert.Equal("Подпись не соответствует файлу договора", await MessageAsync(await sys.PostAsJsonAsync($"{S}/contracts/{id}/kep", new { signatureBase64 = "MIIB", documentHash = "x" })));
+        var data = await Ok(await sys.GetAsync($"{S}/contracts/{id}/kep-data"));
+        using var cert = SigningTests.Certificate("Правилов Семён");
+        await Ok(await KepAsync(sys, $"{S}/contracts/{id}/kep", Convert.FromBase64String(data.GetProperty("documentBase64").GetString()!), data.GetProperty("documentHash").GetString()!, cert));
         Assert.Equal("Договор уже подписан КЭП сотрудника", await MessageAsync(await sys.PostAsJsonAsync($"{S}/contracts/{id}/kep", new { signatureBase64 = "MIIB", documentHash = "x" })));
 
         // Повторная отправка: прежний код больше не действует

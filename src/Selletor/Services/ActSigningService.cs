@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Text;
 using BCrypt.Net;
 using Microsoft.Extensions.Configuration;
@@ -235,6 +236,13 @@ public class ActSigningService
 
         if (sigBytes.Length == 0) return (false, "Пустая подпись");
 
+        // Подпись проверяется по самому файлу акта; сертификат и хэш берутся из подписи и файла
+        var docBytes = await File.ReadAllBytesAsync(actDoc.FilePath);
+        var cms = new SignedCms(new ContentInfo(docBytes), detached: true);
+        try { cms.Decode(sigBytes); cms.CheckSignature(verifySignatureOnly: true); }
+        catch { return (false, "Подпись не соответствует файлу акта"); }
+        var cert = cms.SignerInfos[0].Certificate!;
+
         var sigPath = actDoc.FilePath + ".sig";
         await File.WriteAllBytesAsync(sigPath, sigBytes);
 
@@ -243,11 +251,11 @@ public class ActSigningService
             ActId = actId,
             SignatureType = "KEP",
             Status = "employee_signed",
-            CertificateSubject = certificateSubject,
-            CertificateThumbprint = certificateThumbprint,
-            CertificateIssuer = certificateIssuer,
+            CertificateSubject = cert.Subject,
+            CertificateThumbprint = cert.Thumbprint,
+            CertificateIssuer = cert.Issuer,
             SignatureFilePath = sigPath,
-            DocumentHash = documentHash,
+            DocumentHash = Convert.ToHexString(SHA256.HashData(docBytes)).ToLowerInvariant(),
             SignerName = actorName,
             SignedAt = DateTime.UtcNow,
             IpAddress = ip,

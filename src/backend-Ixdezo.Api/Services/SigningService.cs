@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -310,6 +311,14 @@ public class SigningService
         catch { return (false, "Некорректная подпись (base64)"); }
         if (sigBytes.Length == 0) return (false, "Пустая подпись");
 
+        // Подпись проверяется по самому файлу договора; сертификат и хэш берутся из подписи и файла
+        if (!File.Exists(genDoc.FilePath)) return (false, "Файл договора не найден на диске");
+        var docBytes = await File.ReadAllBytesAsync(genDoc.FilePath);
+        var cms = new SignedCms(new ContentInfo(docBytes), detached: true);
+        try { cms.Decode(sigBytes); cms.CheckSignature(verifySignatureOnly: true); }
+        catch { return (false, "Подпись не соответствует файлу договора"); }
+        var cert = cms.SignerInfos[0].Certificate!;
+
         var sigPath = genDoc.FilePath + ".sig";
         await File.WriteAllBytesAsync(sigPath, sigBytes);
 
@@ -318,11 +327,11 @@ public class SigningService
             ContractId = contractId,
             SignatureType = "KEP",
             Status = "employee_signed",
-            CertificateSubject = certificateSubject,
-            CertificateThumbprint = certificateThumbprint,
-            CertificateIssuer = certificateIssuer,
+            CertificateSubject = cert.Subject,
+            CertificateThumbprint = cert.Thumbprint,
+            CertificateIssuer = cert.Issuer,
             SignatureFilePath = sigPath,
-            DocumentHash = documentHash,
+            DocumentHash = Convert.ToHexString(SHA256.HashData(docBytes)).ToLowerInvariant(),
             SignerName = actorName,
             SignedAt = DateTime.UtcNow,
             IpAddress = ip,
