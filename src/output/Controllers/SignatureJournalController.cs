@@ -148,7 +148,7 @@ public class SignatureJournalController : ControllerBase
         if (!await _perm.Can(p => p.AuditView))
             return Forbid();
 
-        var query = _context.SignatureJournal.AsQueryable();
+        var query = _context.SignatureJournal.Include(j => j.Actor).AsQueryable();
 
         if (!string.IsNullOrEmpty(signatureType))
             query = query.Where(j => j.SignatureType == signatureType);
@@ -185,7 +185,7 @@ public class SignatureJournalController : ControllerBase
                 Esc(e.Event), Esc(e.EntityType), e.EntityId,
                 Esc(e.DocumentNumber), Esc(e.DocumentHash),
                 Esc(e.SignerRole), Esc(e.SignerName), Esc(e.SignerPosition),
-                e.ActorUserId, "", Esc(e.PatientPhoneMasked),
+                e.ActorUserId, Esc(e.Actor?.FullName), Esc(e.PatientPhoneMasked),
                 e.SigningId, e.FailedAttempts, e.IsLocked, Esc(e.SmsProvider),
                 Esc(e.CertificateSubject), Esc(e.CertificateThumbprint),
                 Esc(e.CertificateIssuer), Esc(e.CertificateSerialNumber),
