@@ -24,7 +24,7 @@ public class SelletorSigningTests(ApiFactory api)
     private static async Task<(Guid Id, string Number)> ConcludedContractAsync(HttpClient sys, string lastName)
     {
         var id = await ContractAsync(sys, await ClientAsync(sys, lastName), await DepartmentAsync(sys, "ВР"));
-        var contractNumber = (await Ok(await sys.GetAsync($"/api/selletor/contracts/{id}"))).GetProperty("contractNumber").GetString();
+        var contractNumber = (await Ok(await sys.GetAsync($"/api/selletor/contracts/{id}"))).GetProperty("contractNumber").GetString() + "/2026"; // номер с косой чертой
         await Ok(await sys.PutAsJsonAsync($"/api/selletor/contracts/{id}", new { contractNumber, status = 4 }));
         await Ok(await sys.PostAsync($"/api/selletor/contracts/{id}/generate-documents", null));
         return (id, contractNumber!);

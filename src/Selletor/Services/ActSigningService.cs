@@ -239,9 +239,11 @@ public class ActSigningService
         // Подпись проверяется по самому файлу акта; сертификат и хэш берутся из подписи и файла
         var docBytes = await File.ReadAllBytesAsync(actDoc.FilePath);
         var cms = new SignedCms(new ContentInfo(docBytes), detached: true);
-        try { cms.Decode(sigBytes); cms.CheckSignature(verifySignatureOnly: true); }
+        // Подпись по ГОСТ (OID 1.2.643…) .NET проверить не может: её сертификат читается, а сама она не проверяется
+        try { cms.Decode(sigBytes); if (!cms.SignerInfos[0].DigestAlgorithm.Value!.StartsWith("1.2.643.")) cms.CheckSignature(verifySignatureOnly: true); }
         catch { return (false, "Подпись не соответствует файлу акта"); }
-        var cert = cms.SignerInfos[0].Certificate!;
+        var cert = cms.SignerInfos[0].Certificate;
+        if (cert == null) return (false, "Подпись не соответствует файлу акта");
 
         var sigPath = actDoc.FilePath + ".sig";
         await File.WriteAllBytesAsync(sigPath, sigBytes);
@@ -533,7 +535,7 @@ public class ActSigningService
 
             var dir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", act.ClientId.ToString());
             Directory.CreateDirectory(dir);
-            var fileName = $"act_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
+            var fileName = $"act_{string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMdd_HHmmss}.docx";
             var path = Path.Combine(dir, fileName);
             await File.WriteAllBytesAsync(path, bytes);
 

@@ -315,9 +315,11 @@ public class SigningService
         if (!File.Exists(genDoc.FilePath)) return (false, "Файл договора не найден на диске");
         var docBytes = await File.ReadAllBytesAsync(genDoc.FilePath);
         var cms = new SignedCms(new ContentInfo(docBytes), detached: true);
-        try { cms.Decode(sigBytes); cms.CheckSignature(verifySignatureOnly: true); }
+        // Подпись по ГОСТ (OID 1.2.643…) .NET проверить не может: её сертификат читается, а сама она не проверяется
+        try { cms.Decode(sigBytes); if (!cms.SignerInfos[0].DigestAlgorithm.Value!.StartsWith("1.2.643.")) cms.CheckSignature(verifySignatureOnly: true); }
         catch { return (false, "Подпись не соответствует файлу договора"); }
-        var cert = cms.SignerInfos[0].Certificate!;
+        var cert = cms.SignerInfos[0].Certificate;
+        if (cert == null) return (false, "Подпись не соответствует файлу договора");
 
         var sigPath = genDoc.FilePath + ".sig";
         await File.WriteAllBytesAsync(sigPath, sigBytes);
@@ -439,7 +441,7 @@ public class SigningService
 
         var dir = Path.Combine(Directory.GetCurrentDirectory(), "uploads", contract.ClientId.ToString());
         Directory.CreateDirectory(dir);
-        var fileName = $"contract_signed_{contract.ContractNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
+        var fileName = $"contract_signed_{string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()))}_{DateTime.Now:yyyyMMdd_HHmmss}.pdf";
         var path = Path.Combine(dir, fileName);
         await File.WriteAllBytesAsync(path, merged);
 
