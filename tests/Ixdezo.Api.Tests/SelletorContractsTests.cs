@@ -269,6 +269,7 @@ public class SelletorContractsTests(ApiFactory api)
         // Встроенный редактор: открыть, сохранить, открыть снова — и генерация по сохранённому
         const string esign = "paid-contract-esign.html";
         Assert.Contains("простой электронной подписи", (await Ok(await sys.GetAsync($"/api/selletor/ixdezo-office/open?fileName={esign}"))).GetProperty("html").GetString());
+        Assert.Equal(HttpStatusCode.Forbidden, (await acc.PostAsJsonAsync("/api/selletor/ixdezo-office/save", new { fileName = esign, html = "<p>x</p>" })).StatusCode);
         await Ok(await sys.PostAsJsonAsync("/api/selletor/ixdezo-office/save", new { fileName = esign, html = "<p>Согласие ЭП из редактора: {{m.customer_full_name}}</p>" }));
         Assert.Contains("Согласие ЭП из редактора: {{m.customer_full_name}}", (await Ok(await sys.GetAsync($"/api/selletor/ixdezo-office/open?fileName={esign}"))).GetProperty("html").GetString());
         Assert.Contains("Согласие ЭП из редактора: Шаблонова Иван Петрович", DocxText(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type=ESIGN&format=docx")));

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using System.Security.Claims;
 using Ixdezo.Api.Selletor.Data;
 using Ixdezo.Api.Selletor.Models;
 using Ixdezo.Api.Selletor.Services;
@@ -19,12 +20,16 @@ public class IxdezoOfficeController : ControllerBase
 {
     private readonly SelletorDbContext _db;
     private readonly TemplateDocxService _templateDocx;
+    private readonly PermissionService _permissionService;
 
-    public IxdezoOfficeController(SelletorDbContext db, TemplateDocxService templateDocx)
+    public IxdezoOfficeController(SelletorDbContext db, TemplateDocxService templateDocx, PermissionService permissionService)
     {
         _db = db;
         _templateDocx = templateDocx;
+        _permissionService = permissionService;
     }
+
+    private int UserId => int.TryParse(User.FindFirstValue(ClaimTypes.NameIdentifier), out var id) ? id : 0;
 
     /// <summary>Открыть шаблон: DOCX -> HTML для редактора</summary>
     [HttpGet("open")]
@@ -62,6 +67,7 @@ public class IxdezoOfficeController : ControllerBase
     [HttpPost("save")]
     public async Task<IActionResult> Save([FromBody] SaveRequest request)
     {
+        if (!await _permissionService.HasPermissionAsync(UserId, "manage_refs")) return Forbid();
         if (string.IsNullOrWhiteSpace(request?.FileName))
             return BadRequest(new { message = "Не указан файл шаблона" });
         if (string.IsNullOrWhiteSpace(request.Html))
