@@ -636,7 +636,7 @@ public static class DocxPdfConverter
                 foreach (var ln in cb) h += Math.Max(ln.Ascent + ln.Descent, 4) * 1.15;
                 rowH = Math.Max(rowH, h + 6);
             }
-            r.EnsureSpace(Math.Min(rowH, 40));
+            r.EnsureSpace(Math.Min(rowH, r.BottomLimit - r.ContentY));
 
             // 2. Рамки ячеек и их текст
             double xStart = r.ContentX;

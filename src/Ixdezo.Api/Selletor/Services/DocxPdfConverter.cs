@@ -511,7 +511,7 @@ public static class DocxPdfConverter
                 foreach (var l in lines) h += Math.Max(l.Ascent + l.Descent, 4) * 1.15;
                 rowH = Math.Max(rowH, h + 6);
             }
-            r.EnsureSpace(Math.Min(rowH, 40));
+            r.EnsureSpace(Math.Min(rowH, r.BottomLimit - r.ContentY));
 
             double x = r.ContentX;
             double rowTop = r.Y;
