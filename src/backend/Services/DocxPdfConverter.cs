@@ -311,7 +311,7 @@ public static class DocxPdfConverter
             else
             {
                 // простой счётчик по numId
-                if (numId != r.LastNumId || ilvl != r.LastIlvl)
+                if (numId != r.LastNumId || ilvl > r.LastIlvl)
                 {
                     r.Counters[$"{numId}_{ilvl}"] = 1;
                 }

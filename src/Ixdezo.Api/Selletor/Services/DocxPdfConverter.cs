@@ -191,7 +191,7 @@ public static class DocxPdfConverter
             if (fmt == "bullet") listPrefix = "•  ";
             else
             {
-                if (numId != r.LastNumId || ilvl != r.LastIlvl) r.Counters[$"{numId}_{ilvl}"] = 1;
+                if (numId != r.LastNumId || ilvl > r.LastIlvl) r.Counters[$"{numId}_{ilvl}"] = 1;
                 else r.Counters[$"{numId}_{ilvl}"] = r.Counters.GetValueOrDefault($"{numId}_{ilvl}") + 1;
                 r.LastNumId = numId; r.LastIlvl = ilvl;
                 listPrefix = $"{r.Counters[$"{numId}_{ilvl}"]}.  ";
