@@ -256,8 +256,6 @@ public static class DocxPdfConverter
         var ind = pPr?.Indentation;
         double left = indentExtra + TwipsStrToPt(ind?.Left?.Value);
         double firstLine = TwipsStrToPt(ind?.FirstLine?.Value) - TwipsStrToPt(ind?.Hanging?.Value);
-        if (ind != null && ind.Hanging?.Value != null)
-            left += TwipsStrToPt(ind.Hanging.Value);
 
         var spacing = pPr?.SpacingBetweenLines;
         double before = TwipsStrToPt(spacing?.Before?.Value);
@@ -447,7 +445,7 @@ public static class DocxPdfConverter
     {
         var lines = new List<Line>();
         var current = new Line();
-        double available = width - Math.Max(0, firstIndent);
+        double available = width - firstIndent;
 
         if (!string.IsNullOrEmpty(listPrefix))
         {
@@ -530,7 +528,7 @@ public static class DocxPdfConverter
         if (line.Segs.Count == 1 && line.Segs[0].Text == "\f") { r.NewPage(); return; }
 
         double baselineY = r.Y + line.Ascent;
-        double x0 = r.ContentX + leftPt + (isFirst ? Math.Max(0, firstIndent) : 0);
+        double x0 = r.ContentX + leftPt + (isFirst ? firstIndent : 0);
         double x = x0;
         double lineW = line.Width;
 
@@ -544,7 +542,7 @@ public static class DocxPdfConverter
         {
             int gaps = line.SpaceBefore.Count(s => s);
             if (gaps > 0)
-                extra = (r.ContentW - lineW - (isFirst ? Math.Max(0, firstIndent) : 0)) / gaps;
+                extra = (r.ContentW - leftPt - lineW - (isFirst ? firstIndent : 0)) / gaps;
         }
 
         for (int i = 0; i < line.Segs.Count; i++)

@@ -160,7 +160,6 @@ public static class DocxPdfConverter
         var ind = pPr?.Indentation;
         double indent = indentExtra + TwipsStrToPt(ind?.Left?.Value);
         double firstLine = TwipsStrToPt(ind?.FirstLine?.Value) - TwipsStrToPt(ind?.Hanging?.Value);
-        if (ind != null && ind.Hanging?.Value != null) indent += TwipsStrToPt(ind.Hanging!.Value);
 
         var sp = pPr?.SpacingBetweenLines;
         double spaceBefore = TwipsStrToPt(sp?.Before?.Value);
@@ -342,7 +341,7 @@ public static class DocxPdfConverter
     {
         var lines = new List<Line>();
         var current = new Line();
-        double available = width - Math.Max(0, firstIndent);
+        double available = width - firstIndent;
 
         void AddSeg(Seg seg, bool spaceBefore)
         {
@@ -425,7 +424,7 @@ public static class DocxPdfConverter
         }
 
         double baseY = r.Y + line.Ascent;
-        double x0 = r.ContentX + leftPt + (isFirst ? Math.Max(0, firstIndent) : 0);
+        double x0 = r.ContentX + leftPt + (isFirst ? firstIndent : 0);
         double content = line.Width;
         double x = x0;
 
@@ -435,7 +434,7 @@ public static class DocxPdfConverter
         else if (align == XParagraphAlignment.Justify && !line.EndsWithBreak && !isLast)
         {
             int gaps = line.SpaceBefore.Count(s => s);
-            if (gaps > 0) justifyExtra = (r.ContentW - content - (isFirst ? Math.Max(0, firstIndent) : 0)) / gaps;
+            if (gaps > 0) justifyExtra = (r.ContentW - leftPt - content - (isFirst ? firstIndent : 0)) / gaps;
         }
 
         for (int i = 0; i < line.Segs.Count; i++)
