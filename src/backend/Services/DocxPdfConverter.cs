@@ -486,7 +486,7 @@ public static class DocxPdfConverter
                 if (word.Length == 0)
                 {
                     if (current.Segs.Count > 0)
-                        current.Width += r.Gfx.MeasureString(" ", current.Segs[^1].GetFont()).Width;
+                        AddSeg(new Seg { Text = "", Family = seg.Family, Size = seg.Size }, true);
                     continue;
                 }
                 var ws = new Seg

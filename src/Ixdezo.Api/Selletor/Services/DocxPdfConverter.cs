@@ -384,7 +384,7 @@ public static class DocxPdfConverter
                 if (word.Length == 0)
                 {
                     if (current.Segs.Count > 0)
-                        current.Width += r.Gfx.MeasureString(" ", current.Segs[^1].GetFont()).Width;
+                        AddSeg(new Seg { Text = "", Family = incoming.Family, Size = incoming.Size }, true);
                     continue;
                 }
                 var seg = new Seg { Text = word, Family = incoming.Family, Size = incoming.Size,
