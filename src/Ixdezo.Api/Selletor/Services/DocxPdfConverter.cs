@@ -258,7 +258,7 @@ public static class DocxPdfConverter
         if (rpr?.Color?.Val?.Value is { } cv && !string.IsNullOrEmpty(cv)
             && !cv.Equals("auto", StringComparison.OrdinalIgnoreCase)
             && long.TryParse(cv, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var cn))
-            color = XColor.FromArgb((int)cn);
+            color = XColor.FromArgb(255, (int)((cn >> 16) & 0xFF), (int)((cn >> 8) & 0xFF), (int)(cn & 0xFF));
 
         foreach (var node in run.ChildElements)
         {
