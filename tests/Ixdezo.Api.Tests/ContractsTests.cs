@@ -1,9 +1,11 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PdfSharpCore.Pdf;
@@ -75,6 +77,38 @@ public class ContractsTests(ApiFactory api)
             .GroupBy(m => m.Groups[1].Value).ToDictionary(g => g.Key, g => (char)Convert.ToInt32(g.First().Groups[2].Value, 16));
         return string.Join(" ", streams.SelectMany(s => Regex.Matches(s, @"<([0-9A-F]+)> Tj")).Select(m =>
             new string(m.Groups[1].Value.Chunk(4).Select(c => glyphs.GetValueOrDefault(new string(c), '?')).ToArray())));
+    }
+
+    /// <summary>A DOCX laid out in PDF: a justified paragraph with a hanging indent, red text and a tab, a numbered list
+    /// resumed after a sub-item, a tall table row near the page bottom.</summary>
+    internal static byte[] LayoutDocx()
+    {
+        static Paragraph P(string text, params OpenXmlElement[] props) => new(new ParagraphProperties(props), new Run(new Text(text)));
+        static NumberingProperties Item(int level) => new(new NumberingLevelReference { Val = level }, new NumberingId { Val = 1 });
+        var ms = new MemoryStream();
+        using (var doc = WordprocessingDocument.Create(ms, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(
+                P(string.Join(" ", Enumerable.Repeat("слово", 24)), new Indentation { Left = "1440", Hanging = "720" }, new Justification { Val = JustificationValues.Both }),
+                P("Слева"), new Paragraph(new Run(new RunProperties(new Color { Val = "FF0000" }), new Text("Красный"), new TabChar(), new Text("Справа"))),
+                P("Первый", Item(0)), P("Вложенный", Item(1)), P("Второй", Item(0)), P("Ниже", new SpacingBetweenLines { Before = "9000" }),
+                new Table(new TableRow(new TableCell(Enumerable.Range(0, 12).Select(_ => P("Строка")))))));
+        return ms.ToArray();
+    }
+
+    /// <summary>Checks the PDF of <see cref="LayoutDocx"/> by the x of each shown word (the Td moves add up from each BT).</summary>
+    internal static void AssertLayout(byte[] pdf)
+    {
+        var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.ReadOnly);
+        var content = string.Concat(doc.Internals.GetAllObjects().OfType<PdfDictionary>().Where(d => d.Stream != null).Select(d => Encoding.Latin1.GetString(d.Stream.UnfilteredValue)));
+        double x = 0;
+        var xs = Regex.Matches(content, @"BT\n|(-?[\d.]+) -?[\d.]+ Td <").Select(m => m.Value == "BT\n" ? x = 0 : x += double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).Where(v => v != 0).ToList();
+        Assert.Equal(2, doc.PageCount); // the table row goes whole to the next page
+        Assert.DoesNotMatch(@"/ca 0\s", Encoding.Latin1.GetString(pdf)); // the red text is not transparent
+        Assert.Equal(121.05, xs[0], 2); // the first line outdented from the 72pt left indent by the 36pt hanging one
+        Assert.Contains(xs, v => Math.Abs(v - 157.05) < 0.01); // the next lines at the left indent
+        Assert.True(xs.Max() < 552.8); // justified lines end at the right margin
+        Assert.True(xs[26] - xs[25] > 55); // «Справа» after «Красный» (45.6pt) and the tab
+        Assert.Contains("2.", PdfText(pdf));
     }
 
     [Fact]
@@ -251,6 +285,10 @@ public class ContractsTests(ApiFactory api)
         var regenerated = await Ok(await admin.PostAsync($"/api/contracts/{id}/regenerate-docx", null));
         Assert.StartsWith("contract_21-ВД_", regenerated.GetProperty("fileName").GetString());
         Assert.Contains("Пациент: Вордов Иван Иванович", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));
+
+        await Ok(await admin.PostAsync($"/api/templates/{tpl}/docx", Form(LayoutDocx(), "t.docx")));
+        token = (await Ok(await admin.PostAsJsonAsync("/api/contracts/preview-docx", ContractBody(client, d, tpl, "22")))).GetProperty("token").GetString();
+        AssertLayout(await api.CreateClient().GetByteArrayAsync($"/api/contracts/preview-pdf/{token}"));
     }
 
     [Fact]

@@ -227,6 +227,8 @@ public class SelletorContractsTests(ApiFactory api)
         async Task<string> Photo() => DocxText(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type=PHOTO_VIDEO&format=docx"));
         await Ok(await sys.PutAsJsonAsync($"/api/selletor/templates/{photo}", new { content = "<h1>Съёмка разрешена: {{m.customer_full_name}}</h1>" }));
         Assert.Contains("Съёмка разрешена: Шаблонова Иван Петрович", await Photo());
+        await Ok(await PostFileAsync(sys, $"/api/selletor/templates/{photo}/upload-word", LayoutDocx(), "t.docx"));
+        AssertLayout(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type=PHOTO_VIDEO"));
         Assert.Equal(HttpStatusCode.NoContent, (await sys.DeleteAsync($"/api/selletor/templates/{photo}")).StatusCode);
         Assert.StartsWith("Согласие на фото- и видеосъёмку", await Photo());
 
