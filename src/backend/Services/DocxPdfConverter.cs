@@ -256,8 +256,6 @@ public static class DocxPdfConverter
         var ind = pPr?.Indentation;
         double left = indentExtra + TwipsStrToPt(ind?.Left?.Value);
         double firstLine = TwipsStrToPt(ind?.FirstLine?.Value) - TwipsStrToPt(ind?.Hanging?.Value);
-        if (ind != null && ind.Hanging?.Value != null)
-            left += TwipsStrToPt(ind.Hanging.Value);
 
         var spacing = pPr?.SpacingBetweenLines;
         double before = TwipsStrToPt(spacing?.Before?.Value);
@@ -311,7 +309,7 @@ public static class DocxPdfConverter
             else
             {
                 // простой счётчик по numId
-                if (numId != r.LastNumId || ilvl != r.LastIlvl)
+                if (numId != r.LastNumId || ilvl > r.LastIlvl)
                 {
                     r.Counters[$"{numId}_{ilvl}"] = 1;
                 }
@@ -447,7 +445,7 @@ public static class DocxPdfConverter
     {
         var lines = new List<Line>();
         var current = new Line();
-        double available = width - Math.Max(0, firstIndent);
+        double available = width - firstIndent;
 
         if (!string.IsNullOrEmpty(listPrefix))
         {
@@ -488,7 +486,7 @@ public static class DocxPdfConverter
                 if (word.Length == 0)
                 {
                     if (current.Segs.Count > 0)
-                        current.Width += r.Gfx.MeasureString(" ", current.Segs[^1].GetFont()).Width;
+                        AddSeg(new Seg { Text = "", Family = seg.Family, Size = seg.Size }, true);
                     continue;
                 }
                 var ws = new Seg
@@ -530,7 +528,7 @@ public static class DocxPdfConverter
         if (line.Segs.Count == 1 && line.Segs[0].Text == "\f") { r.NewPage(); return; }
 
         double baselineY = r.Y + line.Ascent;
-        double x0 = r.ContentX + leftPt + (isFirst ? Math.Max(0, firstIndent) : 0);
+        double x0 = r.ContentX + leftPt + (isFirst ? firstIndent : 0);
         double x = x0;
         double lineW = line.Width;
 
@@ -544,7 +542,7 @@ public static class DocxPdfConverter
         {
             int gaps = line.SpaceBefore.Count(s => s);
             if (gaps > 0)
-                extra = (r.ContentW - lineW - (isFirst ? Math.Max(0, firstIndent) : 0)) / gaps;
+                extra = (r.ContentW - leftPt - lineW - (isFirst ? firstIndent : 0)) / gaps;
         }
 
         for (int i = 0; i < line.Segs.Count; i++)
@@ -636,7 +634,7 @@ public static class DocxPdfConverter
                 foreach (var ln in cb) h += Math.Max(ln.Ascent + ln.Descent, 4) * 1.15;
                 rowH = Math.Max(rowH, h + 6);
             }
-            r.EnsureSpace(Math.Min(rowH, 40));
+            r.EnsureSpace(Math.Min(rowH, r.BottomLimit - r.ContentY));
 
             // 2. Рамки ячеек и их текст
             double xStart = r.ContentX;

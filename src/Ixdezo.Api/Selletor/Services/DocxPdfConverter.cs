@@ -160,7 +160,6 @@ public static class DocxPdfConverter
         var ind = pPr?.Indentation;
         double indent = indentExtra + TwipsStrToPt(ind?.Left?.Value);
         double firstLine = TwipsStrToPt(ind?.FirstLine?.Value) - TwipsStrToPt(ind?.Hanging?.Value);
-        if (ind != null && ind.Hanging?.Value != null) indent += TwipsStrToPt(ind.Hanging!.Value);
 
         var sp = pPr?.SpacingBetweenLines;
         double spaceBefore = TwipsStrToPt(sp?.Before?.Value);
@@ -191,7 +190,7 @@ public static class DocxPdfConverter
             if (fmt == "bullet") listPrefix = "•  ";
             else
             {
-                if (numId != r.LastNumId || ilvl != r.LastIlvl) r.Counters[$"{numId}_{ilvl}"] = 1;
+                if (numId != r.LastNumId || ilvl > r.LastIlvl) r.Counters[$"{numId}_{ilvl}"] = 1;
                 else r.Counters[$"{numId}_{ilvl}"] = r.Counters.GetValueOrDefault($"{numId}_{ilvl}") + 1;
                 r.LastNumId = numId; r.LastIlvl = ilvl;
                 listPrefix = $"{r.Counters[$"{numId}_{ilvl}"]}.  ";
@@ -259,7 +258,7 @@ public static class DocxPdfConverter
         if (rpr?.Color?.Val?.Value is { } cv && !string.IsNullOrEmpty(cv)
             && !cv.Equals("auto", StringComparison.OrdinalIgnoreCase)
             && long.TryParse(cv, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var cn))
-            color = XColor.FromArgb((int)cn);
+            color = XColor.FromArgb(255, (int)((cn >> 16) & 0xFF), (int)((cn >> 8) & 0xFF), (int)(cn & 0xFF));
 
         foreach (var node in run.ChildElements)
         {
@@ -342,7 +341,7 @@ public static class DocxPdfConverter
     {
         var lines = new List<Line>();
         var current = new Line();
-        double available = width - Math.Max(0, firstIndent);
+        double available = width - firstIndent;
 
         void AddSeg(Seg seg, bool spaceBefore)
         {
@@ -385,7 +384,7 @@ public static class DocxPdfConverter
                 if (word.Length == 0)
                 {
                     if (current.Segs.Count > 0)
-                        current.Width += r.Gfx.MeasureString(" ", current.Segs[^1].GetFont()).Width;
+                        AddSeg(new Seg { Text = "", Family = incoming.Family, Size = incoming.Size }, true);
                     continue;
                 }
                 var seg = new Seg { Text = word, Family = incoming.Family, Size = incoming.Size,
@@ -425,7 +424,7 @@ public static class DocxPdfConverter
         }
 
         double baseY = r.Y + line.Ascent;
-        double x0 = r.ContentX + leftPt + (isFirst ? Math.Max(0, firstIndent) : 0);
+        double x0 = r.ContentX + leftPt + (isFirst ? firstIndent : 0);
         double content = line.Width;
         double x = x0;
 
@@ -435,7 +434,7 @@ public static class DocxPdfConverter
         else if (align == XParagraphAlignment.Justify && !line.EndsWithBreak && !isLast)
         {
             int gaps = line.SpaceBefore.Count(s => s);
-            if (gaps > 0) justifyExtra = (r.ContentW - content - (isFirst ? Math.Max(0, firstIndent) : 0)) / gaps;
+            if (gaps > 0) justifyExtra = (r.ContentW - leftPt - content - (isFirst ? firstIndent : 0)) / gaps;
         }
 
         for (int i = 0; i < line.Segs.Count; i++)
@@ -511,7 +510,7 @@ public static class DocxPdfConverter
                 foreach (var l in lines) h += Math.Max(l.Ascent + l.Descent, 4) * 1.15;
                 rowH = Math.Max(rowH, h + 6);
             }
-            r.EnsureSpace(Math.Min(rowH, 40));
+            r.EnsureSpace(Math.Min(rowH, r.BottomLimit - r.ContentY));
 
             double x = r.ContentX;
             double rowTop = r.Y;
