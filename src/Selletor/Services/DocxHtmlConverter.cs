@@ -243,6 +243,9 @@ public static partial class DocxHtmlConverter
             try { target = ctx.GetHyperlinkTarget(link.Id.Value) ?? ""; }
             catch { target = ""; }
         }
+        if (!Uri.TryCreate(target, UriKind.Absolute, out var linkUri)
+            || (linkUri.Scheme != Uri.UriSchemeHttp && linkUri.Scheme != Uri.UriSchemeHttps))
+            target = "";
         sb.Append("<a href=\"").Append(WebUtility.HtmlEncode(target)).Append("\">");
         foreach (var r in link.Elements<Run>())
             RenderRun(r, pStyle, sb);
@@ -287,7 +290,7 @@ public static partial class DocxHtmlConverter
         if (sup) tagParts.Add("sup");
         if (css.Count > 0)
         {
-            tagParts.Add($"span style=\"{string.Join(";", css)}\"");
+            tagParts.Add($"span style=\"{WebUtility.HtmlEncode(string.Join(";", css))}\"");
         }
 
         foreach (var tag in tagParts)
@@ -378,7 +381,7 @@ public static partial class DocxHtmlConverter
                 {
                     styles.Add($"vertical-align:{(vAlign == TableVerticalAlignmentValues.Center ? "middle" : vAlign == TableVerticalAlignmentValues.Bottom ? "bottom" : "top")}");
                 }
-                attrsSb.Append(" style=\"").Append(string.Join(";", styles)).Append('"');
+                attrsSb.Append(" style=\"").Append(WebUtility.HtmlEncode(string.Join(";", styles))).Append('"');
 
                 sb.Append("<td").Append(attrsSb).Append('>');
                 var cellHasContent = false;
