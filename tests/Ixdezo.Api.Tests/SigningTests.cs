@@ -127,6 +127,13 @@ public class SigningTests(ApiFactory api)
         Assert.Contains("Вид подписи: простая (ПЭП)", docx);
         Assert.Contains("СМС на номер ***0001", docx);
         Assert.Contains("ПЭП", PdfText(await admin.GetByteArrayAsync($"/api/contracts/{contract}/pdf")));
+
+        // Шаблон лишь с местом подписи сотрудника: подпись пациента его не занимает
+        var only = (await Ok(await admin.PostAsJsonAsync("/api/contracts", ContractBody(await ClientAsync(admin, "Одноместов"), d,
+            await TemplateAsync(admin, d.Dep, "<p>Договор</p>{{Подпись.Сотрудника}}"), "2")))).GetProperty("id").GetInt32();
+        await Ok(await admin.PostAsJsonAsync($"/api/signings/contracts/{only}/send-for-signing", new { patientPhone = "+7 777 100-00-09", includeLink = false }));
+        await Ok(await admin.PostAsJsonAsync($"/api/signings/contracts/{only}/verify-otp-and-sign", new { otpCode = await api.LastSmsCodeAsync("+77771000009") }));
+        Assert.Contains("Место для подписи (КЭП)", await HtmlAsync(admin, only));
     }
 
     [Fact]

@@ -442,7 +442,7 @@ public static class DocumentTemplateRenderer
         {
             const string sigBlockPattern =
                 "<div class=\"signature-block placeholder\"[^>]*>.*?</div>\\s*</div>\\s*</div>";
-            result = Regex.Replace(html, sigBlockPattern, signedBlock, RegexOptions.Singleline);
+            result = Regex.Replace(html, sigBlockPattern, m => m.Value.Contains(signerType == "patient" ? "(ПЭП)" : "(КЭП)") ? signedBlock : m.Value, RegexOptions.Singleline);
         }
 
         // 2. Подстановка отметки ЭП — заменяем плейсхолдер отметки, вставленный вместо {{Подпись.Сотрудника.ОтметкаКЭП}}
