@@ -238,7 +238,11 @@ public class ContractsTests(ApiFactory api)
 
         var noDocx = await admin.PostAsJsonAsync("/api/contracts/preview-docx", ContractBody(client, d, tpl, "21"));
         Assert.Contains("Загрузите файл в разделе Шаблоны", await noDocx.Content.ReadAsStringAsync());
-        await Ok(await admin.PostAsync($"/api/templates/{tpl}/docx", Form(Docx("Договор № {{Договор.Номер}} от {{Договор.Дата}}", "Пациент: {{Пациент.ФИО}}"), "t.docx")));
+        var ms = new MemoryStream();
+        using (var word = WordprocessingDocument.Create(ms, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            word.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("Договор № {{Договор.Номер}} от {{Договор.Дата}}"))),
+                new Paragraph(new Run(new Text("Пациент:")), new Run(new TabChar()), new Run(new RunProperties(new Bold()), new Text(" {{Пациент.ФИО}}") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }))));
+        await Ok(await admin.PostAsync($"/api/templates/{tpl}/docx", Form(ms.ToArray(), "t.docx")));
 
         var token = (await Ok(await admin.PostAsJsonAsync("/api/contracts/preview-docx", ContractBody(client, d, tpl, "21")))).GetProperty("token").GetString();
         Assert.Contains("Вордов Иван Иванович", PdfText(await api.CreateClient().GetByteArrayAsync($"/api/contracts/preview-pdf/{token}")));
@@ -248,6 +252,9 @@ public class ContractsTests(ApiFactory api)
 
         var id = (await Ok(await admin.PostAsJsonAsync("/api/contracts", ContractBody(client, d, tpl, "21")))).GetProperty("id").GetInt32();
         Assert.StartsWith("Договор № 21-ВД от 01.07.2026", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));
+        using (var doc = WordprocessingDocument.Open(new MemoryStream(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")), false))
+            Assert.Equal((1, " Вордов Иван Иванович"), (doc.MainDocumentPart!.Document!.Body!.Descendants<TabChar>().Count(), // табуляция и полужирное ФИО на месте
+                doc.MainDocumentPart.Document.Body.Descendants<Run>().Single(r => r.RunProperties?.Bold != null).InnerText));
         var regenerated = await Ok(await admin.PostAsync($"/api/contracts/{id}/regenerate-docx", null));
         Assert.StartsWith("contract_21-ВД_", regenerated.GetProperty("fileName").GetString());
         Assert.Contains("Пациент: Вордов Иван Иванович", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));

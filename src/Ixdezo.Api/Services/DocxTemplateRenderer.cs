@@ -82,29 +82,31 @@ public static class DocxTemplateRenderer
 
         if (resolved == text) return;
 
-        var firstRun = runs[0];
-        var runProps = firstRun.Elements<RunProperties>().FirstOrDefault();
-        var clonedProps = runProps?.CloneNode(true) as RunProperties;
-
-        foreach (var run in runs)
-            run.Remove();
-
-        var newRun = new Run();
-        if (clonedProps is not null)
-            newRun.Append(clonedProps);
-
-        string[] lines = resolved.Replace("\r\n", "\n").Split('\n');
-        for (int i = 0; i < lines.Length; i++)
+        // Значение токена встаёт в текст того прогона, где токен начинается (с его оформлением),
+        // остаток токена убирается из следующих текстов; рисунки, табуляции, разрывы и поля прогонов остаются.
+        var texts = runs.SelectMany(r => r.Elements<Text>()).ToList();
+        var starts = new int[texts.Count];
+        for (int i = 1; i < texts.Count; i++)
+            starts[i] = starts[i - 1] + texts[i - 1].Text.Length;
+        foreach (var m in TokenRegex.Matches(text).Reverse())
         {
-            if (i > 0) newRun.Append(new Break());
-            newRun.Append(new Text(lines[i]) { Space = SpaceProcessingModeValues.Preserve });
+            int first = Array.FindLastIndex(starts, s => s <= m.Index), last = Array.FindLastIndex(starts, s => s < m.Index + m.Length);
+            for (int i = last; i > first; i--)
+                texts[i].Text = i == last ? texts[i].Text[(m.Index + m.Length - starts[i])..] : "";
+            var t = texts[first];
+            t.Text = t.Text[..(m.Index - starts[first])] + resolver(m.Groups["key"].Value)
+                + (first == last ? t.Text[(m.Index + m.Length - starts[first])..] : "");
         }
 
-        var pPr = paragraph.Elements<ParagraphProperties>().FirstOrDefault();
-        if (pPr is not null)
-            pPr.InsertAfterSelf(newRun);
-        else
-            paragraph.PrependChild(newRun);
+        foreach (var t in texts)
+        {
+            t.Space = SpaceProcessingModeValues.Preserve;
+            string[] lines = t.Text.Replace("\r\n", "\n").Split('\n');
+            t.Text = lines[0];
+            OpenXmlElement after = t;
+            for (int i = 1; i < lines.Length; i++)
+                after = after.InsertAfterSelf(new Break()).InsertAfterSelf(new Text(lines[i]) { Space = SpaceProcessingModeValues.Preserve });
+        }
     }
 
     private static string ResolveToken(string key, Client client, Department department, Signer signer, string contractNumber, DateTime nowUtc, DateTime? contractDate, DocxSignatureContext? signatures = null)
