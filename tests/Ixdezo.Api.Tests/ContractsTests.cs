@@ -18,7 +18,8 @@ namespace Ixdezo.Api.Tests;
 public class ContractsTests(ApiFactory api)
 {
     private const string ContractHtml = "<h1>Договор № {{Договор.Номер}}</h1><p>от {{Договор.Дата}}</p><p>Пациент: {{Пациент.ФИО}}</p>"
-        + "<table><tr><td>{{Отделение.Название}}</td><td>{{Подписант.ФИО}}</td></tr></table>";
+        + "<table><tr><td>{{Отделение.Название}}</td><td>{{Подписант.ФИО}}</td></tr></table>"
+        + "<p style=\"margin-left:36pt;text-indent:-18pt\"><span style=\"font-size:150%;background-color:#eeeeee\">Примечание</span></p><div>Итого: <b>без НДС</b></div><ol><li>Пункт</li><ol><li>Подпункт</li></ol></ol>";
 
     internal static async Task<(int Dep, int Signer, string Name)> DepartmentAsync(HttpClient admin, string name, string code)
     {
@@ -203,8 +204,18 @@ public class ContractsTests(ApiFactory api)
         var client1 = (await Ok(await admin.GetAsync("/api/clients?q=Договоров"))).EnumerateArray().Single();
         Assert.Equal((1, "draft"), (client1.GetProperty("contractsCount").GetInt32(), client1.GetProperty("contractStatus").GetString()));
 
-        Assert.Contains("Договоров Иван Иванович", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));
+        var docx = await admin.GetByteArrayAsync($"/api/contracts/{id}/docx");
+        Assert.Contains("Договоров Иван Иванович", DocxText(docx));
+        Assert.EndsWith("Пункт\nПодпункт", DocxText(docx));
         Assert.Contains("Договоров Иван Иванович", PdfText(await admin.GetByteArrayAsync($"/api/contracts/{id}/pdf")));
+        using (var doc = WordprocessingDocument.Open(new MemoryStream(docx), false))
+        {
+            var body = doc.MainDocumentPart!.Document!.Body!;
+            Assert.Equal("360", body.Descendants<Indentation>().Single().Hanging?.Value); // text-indent:-18pt — висячая строка
+            var note = body.Descendants<Run>().Single(r => r.InnerText == "Примечание").RunProperties!;
+            Assert.Equal(("36", false), (note.FontSize?.Val?.Value, note.Highlight?.Val?.Value == HighlightColorValues.Yellow));
+            Assert.NotNull(body.Elements<Paragraph>().Single(p => p.InnerText == "Итого: без НДС").Descendants<Bold>().SingleOrDefault());
+        }
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PatchAsJsonAsync($"/api/contracts/{id}/status", new { status = "archived" })).StatusCode);
         await Ok(await admin.PatchAsJsonAsync($"/api/contracts/{id}/status", new { status = "signed" }));

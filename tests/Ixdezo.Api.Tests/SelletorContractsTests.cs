@@ -251,6 +251,23 @@ public class SelletorContractsTests(ApiFactory api)
         await Ok(await sys.PostAsJsonAsync("/api/selletor/ixdezo-office/save", new { fileName = esign, html = "<p>Согласие ЭП из редактора: {{m.customer_full_name}}</p>" }));
         Assert.Contains("Согласие ЭП из редактора: {{m.customer_full_name}}", (await Ok(await sys.GetAsync($"/api/selletor/ixdezo-office/open?fileName={esign}"))).GetProperty("html").GetString());
         Assert.Contains("Согласие ЭП из редактора: Шаблонова Иван Петрович", DocxText(await sys.GetByteArrayAsync($"/api/selletor/consents/{client}/generate?type=ESIGN&format=docx")));
+        // Вложенный список другого вида, список и таблица в ячейке, серый фон, размер в %, полужирный в тексте вне абзаца —
+        // в обоих конвертерах (редактор и GET шаблона); открытое и сохранённое снова не теряет вложенного пункта
+        var html = "<ol><li>a<ul><li>b</li></ul></li><li>c</li></ol><table><tr><td><ol><li>d</li><li>e</li></ol><table><tr><td>f</td></tr></table></td></tr></table>"
+            + "<div>g <b>h</b> <span style=\"font-size:150%;background-color:#eeeeee\">i</span></div>";
+        for (var round = 0; round < 2; round++)
+        {
+            await Ok(await sys.PostAsJsonAsync("/api/selletor/ixdezo-office/save", new { fileName = esign, html }));
+            html = (await Ok(await sys.GetAsync($"/api/selletor/ixdezo-office/open?fileName={esign}"))).GetProperty("html").GetString()!;
+            foreach (var h in new[] { html, (await Ok(await sys.GetAsync($"/api/selletor/templates/{esign}"))).GetProperty("content").GetString()! })
+            {
+                Assert.Contains("<ol><li>a</li><ul><li>b</li></ul><li>c</li></ol>", h);
+                Assert.Contains("<ol><li>d</li><li>e</li></ol><table", h);
+                Assert.Contains("<p>f</p>", h);
+                Assert.Contains("<p>g <strong>h</strong> <span style=\"font-size:18pt", h);
+                Assert.DoesNotContain("#ffff00", h);
+            }
+        }
         await sys.DeleteAsync($"/api/selletor/templates/{esign}");
         Assert.Equal(HttpStatusCode.NotFound, (await sys.GetAsync("/api/selletor/ixdezo-office/open?fileName=none.html")).StatusCode);
     }

@@ -94,7 +94,7 @@ public static partial class DocxHtmlConverter
             bool ordered = ctx.ListLevelIsOrdered(numId, numLvl);
             int depth = Math.Min(numLvl, 7) + 1;
             var desired = new bool[depth];
-            for (int d = 0; d < depth; d++) desired[d] = ordered;
+            for (int d = 0; d < depth; d++) desired[d] = d < depth - 1 ? ctx.ListLevelIsOrdered(numId, d) : ordered;
 
             listState.Ensure(desired, sb);
             sb.Append("<li>").Append(RenderParagraphContent(p, ctx, styleChain)).Append("</li>");
@@ -460,18 +460,24 @@ public static partial class DocxHtmlConverter
 
                 // Внутри ячейки — любое количество параграфов (включая списки внутри ячейки).
                 bool hasContent = false;
+                var cellList = new ListState();
                 foreach (var block in FlattenBlocks(tc))
                 {
                     if (block is Paragraph inner)
                     {
-                        var cellList = new ListState();
                         var cellSb = new StringBuilder();
                         RenderParagraph(inner, ctx, cellList, cellSb);
-                        cellList.CloseAll(cellSb);
                         sb.Append(cellSb);
                         hasContent = true;
                     }
+                    else if (block is Table nested)
+                    {
+                        cellList.CloseAll(sb);
+                        RenderTable(nested, ctx, sb);
+                        hasContent = true;
+                    }
                 }
+                cellList.CloseAll(sb);
                 if (!hasContent)
                     sb.Append("&nbsp;");
 
@@ -644,15 +650,16 @@ public static partial class DocxHtmlConverter
         int listDepth,
         bool? ordered)
     {
+        Paragraph? inline = null; // текст и inline-элементы подряд вне абзаца — один абзац
         foreach (var node in parent.ChildNodes)
         {
             if (node is AngleSharp.Dom.IText textNode)
             {
                 var text = textNode.Text;
-                if (!string.IsNullOrWhiteSpace(text))
+                if (!string.IsNullOrWhiteSpace(text) || inline != null)
                 {
-                    output.Add(new Paragraph(
-                        BuildRun(text.Replace("\u00A0", " "), new InlineProps())));
+                    if (inline == null) output.Add(inline = new Paragraph());
+                    inline.Append(BuildRun(string.IsNullOrWhiteSpace(text) ? " " : text.Replace("\u00A0", " "), new InlineProps()));
                 }
                 continue;
             }
@@ -690,6 +697,11 @@ public static partial class DocxHtmlConverter
                     output.Add(ConvertTable(el, mainPart));
                     break;
 
+                case "hr" when IsPageBreakElement(el):
+                    // <hr class="page-break"> — разрыв страницы
+                    output.Add(ConvertParagraphElement(el, mainPart, listDepth, ordered));
+                    break;
+
                 case "hr":
                     // Горизонтальная линия → абзац с нижней границей
                     output.Add(new Paragraph(
@@ -705,11 +717,20 @@ public static partial class DocxHtmlConverter
                     break;
 
                 default:
+                    // Inline-элементы (с текстом до и после них) — в общий абзац
+                    if (tag is "a" or "span" or "font" or "b" or "strong" or "i" or "em" or "u" or "s" or "strike" or "del" or "sub" or "sup" or "br"
+                        && (inline != null || !string.IsNullOrWhiteSpace(el.TextContent)))
+                    {
+                        if (inline == null) output.Add(inline = new Paragraph());
+                        AppendInlines(inline, new[] { el }, mainPart, new InlineProps());
+                        continue;
+                    }
                     // Прочие элементы с содержимым — как отдельный абзац
                     if (el.Children.Length > 0 || !string.IsNullOrWhiteSpace(el.TextContent))
                         output.Add(ConvertParagraphElement(el, mainPart, listDepth, ordered));
                     break;
             }
+            inline = null;
         }
     }
 
@@ -848,8 +869,15 @@ public static partial class DocxHtmlConverter
         // numId=1 — маркированный, numId=2 — нумерованный (из BuildDefaultNumbering)
         int numId = ordered ? 2 : 1;
 
-        foreach (var li in listEl.Children.Where(c => c.LocalName.Equals("li", StringComparison.OrdinalIgnoreCase)))
+        foreach (var li in listEl.Children.Where(c => c.LocalName.Equals("li", StringComparison.OrdinalIgnoreCase) || c.LocalName is "ul" or "ol"))
         {
+            // Вложенный список прямо в списке (так его выдаёт DocxToHtml) — уровнем глубже
+            if (li.LocalName is "ul" or "ol")
+            {
+                AppendList(li, mainPart, output, depth + 1, ordered: li.LocalName == "ol");
+                continue;
+            }
+
             // Абзац списка с numberingProperties
             var paragraph = new Paragraph();
             var pPr = new ParagraphProperties(
@@ -1261,7 +1289,7 @@ public static partial class DocxHtmlConverter
             "magenta" or "#ff00ff" => HighlightColorValues.Magenta,
             "blue" or "#0000ff" => HighlightColorValues.Blue,
             "red" or "#ff0000" => HighlightColorValues.Red,
-            _ => HighlightColorValues.Yellow
+            _ => HighlightColorValues.None
         };
     }
 
@@ -1368,13 +1396,13 @@ public static partial class DocxHtmlConverter
             CultureInfo.InvariantCulture, out var n) ? n : null;
     }
 
-    /// <summary>Преобразует длину в pt (pt, px, em, rem).</summary>
+    /// <summary>Преобразует длину в pt (pt, px, em, rem, %).</summary>
     private static double? ParseLengthPt(string value)
     {
         value = value.Trim().ToLowerInvariant();
 
-        // Паттерн: число + единица (pt, px, em, rem)
-        var match = Regex.Match(value, @"^([0-9.,]+)\s*(pt|px|em|rem)?");
+        // Паттерн: число + единица (pt, px, em, rem, %)
+        var match = Regex.Match(value, @"^(-?[0-9.,]+)\s*(pt|px|em|rem|%)?");
         if (!match.Success) return null;
 
         if (!double.TryParse(match.Groups[1].Value,
@@ -1386,6 +1414,7 @@ public static partial class DocxHtmlConverter
         {
             "px" => num * 0.75,          // 1px ≈ 0.75pt
             "em" or "rem" => num * 12,   // 1em ≈ 12pt (базовый размер)
+            "%" => num * 12 / 100,       // 100% ≈ 12pt
             _ => num                      // pt
         };
     }
@@ -1520,7 +1549,7 @@ public static partial class DocxHtmlConverter
         public void Ensure(bool[] desired, StringBuilder sb)
         {
             int common = 0;
-            while (common < _open.Count && common < desired.Length && _open[common] == desired[common])
+            while (common < _open.Count && common < desired.Length && (_open[common] == desired[common] || common < desired.Length - 1))
                 common++;
 
             while (_open.Count > common)

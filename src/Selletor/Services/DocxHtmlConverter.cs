@@ -88,7 +88,7 @@ public static partial class DocxHtmlConverter
             var depth = Math.Min(level, 7) + 1;
             var desired = new bool[depth];
             for (var i = 0; i < depth; i++)
-                desired[i] = ordered;
+                desired[i] = i < depth - 1 ? ctx.ListLevelIsOrdered(numId, i) : ordered;
             listState.Ensure(desired, sb);
             sb.Append("<li>").Append(RenderParagraphContent(p, ctx, chain)).Append("</li>");
             return;
@@ -385,18 +385,24 @@ public static partial class DocxHtmlConverter
 
                 sb.Append("<td").Append(attrsSb).Append('>');
                 var cellHasContent = false;
+                var listState = new ListState();
                 foreach (var el in FlattenBlocks(cell))
                 {
                     if (el is Paragraph cp)
                     {
-                        var listState = new ListState();
                         var sbInner = new StringBuilder();
                         RenderParagraph(cp, ctx, listState, sbInner);
-                        listState.CloseAll(sbInner);
                         sb.Append(sbInner);
                         cellHasContent = true;
                     }
+                    else if (el is Table nested)
+                    {
+                        listState.CloseAll(sb);
+                        RenderTable(nested, ctx, sb);
+                        cellHasContent = true;
+                    }
                 }
+                listState.CloseAll(sb);
                 if (!cellHasContent) sb.Append("&nbsp;");
                 sb.Append("</td>");
             }
@@ -503,7 +509,7 @@ public static partial class DocxHtmlConverter
             var keep = Math.Min(_open.Count, desired.Length);
             var firstDiff = keep;
             for (var i = 0; i < keep; i++)
-                if (_open[i] != desired[i]) { firstDiff = i; break; }
+                if (_open[i] != desired[i] && i == desired.Length - 1) { firstDiff = i; break; }
 
             while (_open.Count > firstDiff)
             {
@@ -696,15 +702,15 @@ public static partial class DocxHtmlConverter
 
     private static void AppendBlocks(INode parent, MainDocumentPart mainPart, List<OpenXmlElement> output, int listDepth, bool? ordered)
     {
+        Paragraph? inline = null; // текст и inline-элементы подряд вне абзаца — один абзац
         foreach (var childNode in parent.ChildNodes)
         {
             if (childNode is IText text)
             {
                 var t = text.Text;
-                if (string.IsNullOrWhiteSpace(t)) continue;
-                var p = new Paragraph();
-                p.Append(BuildRun(t.Replace("\u00A0", " "), new InlineProps()));
-                output.Add(p);
+                if (string.IsNullOrWhiteSpace(t) && inline is null) continue;
+                if (inline is null) output.Add(inline = new Paragraph());
+                inline.Append(BuildRun(string.IsNullOrWhiteSpace(t) ? " " : t.Replace("\u00A0", " "), new InlineProps()));
                 continue;
             }
 
@@ -726,6 +732,9 @@ public static partial class DocxHtmlConverter
                 case "table":
                     output.Add(ConvertTable(el, mainPart));
                     break;
+                case "hr" when IsPageBreakElement(el):
+                    output.Add(ConvertParagraphElement(el, mainPart, listDepth, ordered));
+                    break;
                 case "hr":
                     output.Add(new Paragraph(new ParagraphProperties(
                         new ParagraphBorders(new BottomBorder { Val = BorderValues.Single, Size = 6, Color = "999999" }),
@@ -735,20 +744,33 @@ public static partial class DocxHtmlConverter
                     AppendBlocks(el, mainPart, output, listDepth, ordered);
                     break;
                 default:
+                    if (tag is "a" or "span" or "font" or "b" or "strong" or "i" or "em" or "u" or "s" or "del" or "strike" or "sub" or "sup" or "br"
+                        && (inline is not null || !string.IsNullOrWhiteSpace(el.TextContent)))
+                    {
+                        if (inline is null) output.Add(inline = new Paragraph());
+                        AppendInlines(inline, new[] { el }, mainPart, new InlineProps());
+                        continue;
+                    }
                     if (el.Children.Length > 0 || !string.IsNullOrWhiteSpace(el.TextContent))
                     {
                         output.Add(ConvertParagraphElement(el, mainPart, listDepth, ordered));
                     }
                     break;
             }
+            inline = null;
         }
     }
 
     private static void AppendList(IElement listEl, MainDocumentPart mainPart, List<OpenXmlElement> output, int depth, bool ordered)
     {
         var numberingId = ordered ? 2 : 1;
-        foreach (var li in listEl.Children.Where(c => c.LocalName.Equals("li", StringComparison.OrdinalIgnoreCase)))
+        foreach (var li in listEl.Children.Where(c => c.LocalName.Equals("li", StringComparison.OrdinalIgnoreCase) || c.LocalName is "ul" or "ol"))
         {
+            if (li.LocalName is "ul" or "ol") // вложенный список прямо в списке, как его выдаёт DocxToHtml
+            {
+                AppendList(li, mainPart, output, depth + 1, li.LocalName == "ol");
+                continue;
+            }
             var paragraph = new Paragraph(new ParagraphProperties(
                 new NumberingProperties(
                     new NumberingLevelReference { Val = Math.Min(depth, 8) },
@@ -1005,7 +1027,7 @@ public static partial class DocxHtmlConverter
         "magenta" or "#ff00ff" => HighlightColorValues.Magenta,
         "#0000ff" or "blue" => HighlightColorValues.Blue,
         "#ff0000" or "red" => HighlightColorValues.Red,
-        _ => HighlightColorValues.Yellow,
+        _ => HighlightColorValues.None,
     };
 
     private static void ApplyInlineCss(InlineProps props, Dictionary<string, string> styles)
@@ -1072,7 +1094,7 @@ public static partial class DocxHtmlConverter
     private static double? ParseLengthPt(string value)
     {
         value = value.Trim().ToLowerInvariant();
-        var match = Regex.Match(value, @"^(-?[0-9.,]+)\s*(pt|px|em|rem)?");
+        var match = Regex.Match(value, @"^(-?[0-9.,]+)\s*(pt|px|em|rem|%)?");
         if (!match.Success) return null;
         if (!double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var num))
             return null;
@@ -1080,6 +1102,7 @@ public static partial class DocxHtmlConverter
         {
             "px" => num * 0.75,
             "em" or "rem" => num * 12,
+            "%" => num * 12 / 100,
             _ => num,
         };
     }
