@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using Ixdezo.Api.Selletor.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -268,6 +270,12 @@ public class SelletorContractsTests(ApiFactory api)
                 Assert.DoesNotContain("#ffff00", h);
             }
         }
+        var sdt = new MemoryStream(); // Word с полями содержимого (блок и в строке)
+        using (var word = WordprocessingDocument.Create(sdt, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            word.AddMainDocumentPart().Document = new Document(new Body(new SdtBlock(new SdtContentBlock(new Paragraph(new Run(new Text("Поле"))))),
+                new Paragraph(new Run(new Text("Имя:")), new SdtRun(new SdtContentRun(new Run(new Text("{{m.customer_full_name}}")))))));
+        await Ok(await PostFileAsync(sys, $"/api/selletor/templates/{esign}/upload-word", sdt.ToArray(), "f.docx"));
+        Assert.Contains("<p>Поле</p><p>Имя:{{m.customer_full_name}}</p>", (await Ok(await sys.GetAsync($"/api/selletor/ixdezo-office/open?fileName={esign}"))).GetProperty("html").GetString());
         await sys.DeleteAsync($"/api/selletor/templates/{esign}");
         Assert.Equal(HttpStatusCode.NotFound, (await sys.GetAsync("/api/selletor/ixdezo-office/open?fileName=none.html")).StatusCode);
     }

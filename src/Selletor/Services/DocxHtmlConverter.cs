@@ -64,9 +64,9 @@ public static partial class DocxHtmlConverter
             {
                 yield return child;
             }
-            else if (child is SdtBlock sdt)
+            else if (child is SdtBlock sdt && sdt.SdtContentBlock is { } content)
             {
-                foreach (var nested in FlattenBlocks(sdt))
+                foreach (var nested in FlattenBlocks(content))
                     yield return nested;
             }
         }
@@ -226,8 +226,8 @@ public static partial class DocxHtmlConverter
                     break;
                 case BookmarkStart: case BookmarkEnd: case ProofError: case ParagraphProperties:
                     break;
-                case SdtRun sdt:
-                    sb.Append(RenderParagraphContent(sdt, ctx, chain));
+                case SdtRun { SdtContentRun: { } content }:
+                    sb.Append(RenderParagraphContent(content, ctx, chain));
                     break;
             }
         }
