@@ -3,7 +3,7 @@ using Ixdezo.Api.Selletor.Data;
 namespace Ixdezo.Api.Selletor.Services;
 
 /// <summary>
-/// DOCX шаблона документа: из БД (DocumentTemplates: DocxData, иначе HTML из Content),
+/// DOCX шаблона документа: из БД (DocumentTemplates: HTML из Content, иначе DocxData),
 /// иначе встроенный HTML-шаблон Templates/{fileName}. Одиночка — БД через отдельную область.
 /// </summary>
 public class TemplateDocxService
