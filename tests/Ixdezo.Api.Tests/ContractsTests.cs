@@ -20,7 +20,8 @@ namespace Ixdezo.Api.Tests;
 public class ContractsTests(ApiFactory api)
 {
     private const string ContractHtml = "<h1>Договор № {{Договор.Номер}}</h1><p>от {{Договор.Дата}}</p><p>Пациент: {{Пациент.ФИО}}</p>"
-        + "<table><tr><td>{{Отделение.Название}}</td><td>{{Подписант.ФИО}}</td></tr></table>";
+        + "<table><tr><td>{{Отделение.Название}}</td><td>{{Подписант.ФИО}}</td></tr></table>"
+        + "<p style=\"margin-left:36pt;text-indent:-18pt\"><span style=\"font-size:150%;background-color:#eeeeee\">Примечание</span></p><div>Итого: <b>без НДС</b></div><ol><li>Пункт</li><ol><li>Подпункт</li></ol></ol>";
 
     internal static async Task<(int Dep, int Signer, string Name)> DepartmentAsync(HttpClient admin, string name, string code)
     {
@@ -244,7 +245,9 @@ public class ContractsTests(ApiFactory api)
         var client1 = (await Ok(await admin.GetAsync("/api/clients?q=Договоров"))).EnumerateArray().Single();
         Assert.Equal((1, "draft"), (client1.GetProperty("contractsCount").GetInt32(), client1.GetProperty("contractStatus").GetString()));
 
-        Assert.Contains("Договоров Иван Иванович", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));
+        var docx = await admin.GetByteArrayAsync($"/api/contracts/{id}/docx");
+        Assert.Contains("Договоров Иван Иванович", DocxText(docx));
+        Assert.EndsWith("Пункт\nПодпункт", DocxText(docx));
         Assert.Contains("Договоров Иван Иванович", PdfText(await admin.GetByteArrayAsync($"/api/contracts/{id}/pdf")));
         var other = await DepartmentAsync(admin, "Смежное", "СМЖ");
         await Ok(await admin.PostAsJsonAsync("/api/users", new { username = "contract_stranger", password = "secret1", role = "admin", fullName = "Админ", position = "Админ", departmentId = other.Dep, phone = "+7 999 600-00-03" }));
@@ -256,6 +259,14 @@ public class ContractsTests(ApiFactory api)
             () => stranger.DeleteAsync($"/api/contracts/{id}")];
         foreach (var call in foreign)
             Assert.Equal(HttpStatusCode.Forbidden, (await call()).StatusCode);
+        using (var doc = WordprocessingDocument.Open(new MemoryStream(docx), false))
+        {
+            var body = doc.MainDocumentPart!.Document!.Body!;
+            Assert.Equal("360", body.Descendants<Indentation>().Single().Hanging?.Value); // text-indent:-18pt — висячая строка
+            var note = body.Descendants<Run>().Single(r => r.InnerText == "Примечание").RunProperties!;
+            Assert.Equal(("36", false), (note.FontSize?.Val?.Value, note.Highlight?.Val?.Value == HighlightColorValues.Yellow));
+            Assert.NotNull(body.Elements<Paragraph>().Single(p => p.InnerText == "Итого: без НДС").Descendants<Bold>().SingleOrDefault());
+        }
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PatchAsJsonAsync($"/api/contracts/{id}/status", new { status = "archived" })).StatusCode);
         await Ok(await admin.PatchAsJsonAsync($"/api/contracts/{id}/status", new { status = "signed" }));
@@ -289,7 +300,11 @@ public class ContractsTests(ApiFactory api)
 
         var noDocx = await admin.PostAsJsonAsync("/api/contracts/preview-docx", ContractBody(client, d, tpl, "21"));
         Assert.Contains("Загрузите файл в разделе Шаблоны", await noDocx.Content.ReadAsStringAsync());
-        await Ok(await admin.PostAsync($"/api/templates/{tpl}/docx", Form(Docx("Договор № {{Договор.Номер}} от {{Договор.Дата}}", "Пациент: {{Пациент.ФИО}}"), "t.docx")));
+        var ms = new MemoryStream();
+        using (var word = WordprocessingDocument.Create(ms, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            word.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("Договор № {{Договор.Номер}} от {{Договор.Дата}}"))),
+                new Paragraph(new Run(new Text("Пациент:")), new Run(new TabChar()), new Run(new RunProperties(new Bold()), new Text(" {{Пациент.ФИО}}") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }))));
+        await Ok(await admin.PostAsync($"/api/templates/{tpl}/docx", Form(ms.ToArray(), "t.docx")));
 
         var token = (await Ok(await admin.PostAsJsonAsync("/api/contracts/preview-docx", ContractBody(client, d, tpl, "21")))).GetProperty("token").GetString();
         Assert.Contains("Вордов Иван Иванович", PdfText(await api.CreateClient().GetByteArrayAsync($"/api/contracts/preview-pdf/{token}")));
@@ -299,6 +314,9 @@ public class ContractsTests(ApiFactory api)
 
         var id = (await Ok(await admin.PostAsJsonAsync("/api/contracts", ContractBody(client, d, tpl, "21")))).GetProperty("id").GetInt32();
         Assert.StartsWith("Договор № 21-ВД от 01.07.2026", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));
+        using (var doc = WordprocessingDocument.Open(new MemoryStream(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")), false))
+            Assert.Equal((1, " Вордов Иван Иванович"), (doc.MainDocumentPart!.Document!.Body!.Descendants<TabChar>().Count(), // табуляция и полужирное ФИО на месте
+                doc.MainDocumentPart.Document.Body.Descendants<Run>().Single(r => r.RunProperties?.Bold != null).InnerText));
         var regenerated = await Ok(await admin.PostAsync($"/api/contracts/{id}/regenerate-docx", null));
         Assert.StartsWith("contract_21-ВД_", regenerated.GetProperty("fileName").GetString());
         Assert.Contains("Пациент: Вордов Иван Иванович", DocxText(await admin.GetByteArrayAsync($"/api/contracts/{id}/docx")));
