@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Text;
 using BCrypt.Net;
 using Microsoft.Extensions.Configuration;
@@ -238,11 +237,7 @@ public class ActSigningService
 
         // Подпись проверяется по самому файлу акта; сертификат и хэш берутся из подписи и файла
         var docBytes = await File.ReadAllBytesAsync(actDoc.FilePath);
-        var cms = new SignedCms(new ContentInfo(docBytes), detached: true);
-        // Подпись по ГОСТ (OID 1.2.643…) .NET проверить не может: её сертификат читается, а сама она не проверяется
-        try { cms.Decode(sigBytes); if (!cms.SignerInfos[0].DigestAlgorithm.Value!.StartsWith("1.2.643.")) cms.CheckSignature(verifySignatureOnly: true); }
-        catch { return (false, "Подпись не соответствует файлу акта"); }
-        var cert = cms.SignerInfos[0].Certificate;
+        var cert = SigningService.KepSigner(docBytes, sigBytes);
         if (cert == null) return (false, "Подпись не соответствует файлу акта");
 
         var sigPath = actDoc.FilePath + ".sig";

@@ -314,11 +314,7 @@ public class SigningService
         // Подпись проверяется по самому файлу договора; сертификат и хэш берутся из подписи и файла
         if (!File.Exists(genDoc.FilePath)) return (false, "Файл договора не найден на диске");
         var docBytes = await File.ReadAllBytesAsync(genDoc.FilePath);
-        var cms = new SignedCms(new ContentInfo(docBytes), detached: true);
-        // Подпись по ГОСТ (OID 1.2.643…) .NET проверить не может: её сертификат читается, а сама она не проверяется
-        try { cms.Decode(sigBytes); if (!cms.SignerInfos[0].DigestAlgorithm.Value!.StartsWith("1.2.643.")) cms.CheckSignature(verifySignatureOnly: true); }
-        catch { return (false, "Подпись не соответствует файлу договора"); }
-        var cert = cms.SignerInfos[0].Certificate;
+        var cert = KepSigner(docBytes, sigBytes);
         if (cert == null) return (false, "Подпись не соответствует файлу договора");
 
         var sigPath = genDoc.FilePath + ".sig";
@@ -739,6 +735,16 @@ public class SigningService
         {
             return false;
         }
+    }
+
+    /// <summary>Сертификат подписанта откреплённой КЭП над файлом; null, если подпись не разбирается или не сходится с файлом.
+    /// Подпись по ГОСТ (OID 1.2.643…) .NET проверить не может: её сертификат читается, а сама она не проверяется.</summary>
+    public static System.Security.Cryptography.X509Certificates.X509Certificate2? KepSigner(byte[] docBytes, byte[] sigBytes)
+    {
+        var cms = new SignedCms(new ContentInfo(docBytes), detached: true);
+        try { cms.Decode(sigBytes); if (!cms.SignerInfos[0].DigestAlgorithm.Value!.StartsWith("1.2.643.")) cms.CheckSignature(verifySignatureOnly: true); }
+        catch { return null; }
+        return cms.SignerInfos[0].Certificate;
     }
 
     public static string MaskPhone(string? phone)
