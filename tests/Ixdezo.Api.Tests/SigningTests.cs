@@ -41,6 +41,15 @@ public class SigningTests(ApiFactory api)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
     }
 
+    /// <summary>Keeps the certificate among the trusted roots of the current user (X509 Root) until disposed.</summary>
+    private sealed class TrustedRoot : IDisposable
+    {
+        private readonly X509Store _root = new(StoreName.Root, StoreLocation.CurrentUser);
+        private readonly X509Certificate2 _cert;
+        public TrustedRoot(X509Certificate2 cert) { _cert = cert; _root.Open(OpenFlags.ReadWrite); _root.Add(cert); }
+        public void Dispose() { _root.Remove(_cert); _root.Dispose(); }
+    }
+
     /// <summary>A detached CMS over the bytes, as the CryptoPro browser plug-in sends it.</summary>
     internal static string Cms(byte[] data, X509Certificate2 cert)
     {
@@ -91,6 +100,8 @@ public class SigningTests(ApiFactory api)
         {
             var sig = await scope.ServiceProvider.GetRequiredService<AppDbContext>().DocumentSignatures.SingleAsync(s => s.EntityType == "contract" && s.EntityId == contract);
             var crypto = scope.ServiceProvider.GetRequiredService<CryptoProService>();
+            Assert.False(crypto.VerifySignature(Convert.FromHexString(sig.DocumentHash), Convert.FromBase64String(sig.SignatureBase64))); // самоподписанный сертификат не доверен
+            using var trusted = new TrustedRoot(cert);
             Assert.True(crypto.VerifySignature(Convert.FromHexString(sig.DocumentHash), Convert.FromBase64String(sig.SignatureBase64)));
             Assert.False(crypto.VerifySignature(Convert.FromHexString(sig.DocumentHash.Replace('a', 'b')), Convert.FromBase64String(sig.SignatureBase64)));
             Assert.Equal((true, cert.Thumbprint), (sig.Verified, sig.CertificateThumbprint));
@@ -196,6 +207,7 @@ public class SigningTests(ApiFactory api)
         var (admin, d, newContract) = await SetupAsync("Откреплённое", "ОТ");
         var contract = await newContract("1");
         using var cert = Certificate("Плагинов Пётр");
+        using var trusted = new TrustedRoot(cert);
         var good = await Ok(await SaveKepAsync(admin, $"contract/{contract}", cert));
         Assert.True(good.GetProperty("verified").GetBoolean());
         Assert.False((await Ok(await SaveKepAsync(admin, $"contract/{contract}", cert, _ => Convert.ToBase64String("не подпись"u8.ToArray())))).GetProperty("verified").GetBoolean());
@@ -216,8 +228,8 @@ public class SigningTests(ApiFactory api)
         var sheet = await RouteSheetsTests.SheetAsync(admin, contract);
         var sheetData = await Ok(await admin.GetAsync($"/api/signatures/routesheet/{sheet}/data"));
         Assert.Equal("Маршрутный_лист_1-ОТ.html", sheetData.GetProperty("fileName").GetString());
-        using var other = Certificate("Листов Лев"); // подписано другим сертификатом, чем назван в запросе
-        Assert.True((await Ok(await SaveKepAsync(admin, $"routesheet/{sheet}", cert, b => Cms(b, other)))).GetProperty("verified").GetBoolean());
+        using var other = Certificate("Листов Лев"); // подписано другим сертификатом, чем назван в запросе, и не доверенным
+        Assert.False((await Ok(await SaveKepAsync(admin, $"routesheet/{sheet}", cert, b => Cms(b, other)))).GetProperty("verified").GetBoolean());
         var sheetSig = Assert.Single((await Ok(await admin.GetAsync($"/api/signatures/routesheet/{sheet}"))).EnumerateArray());
         Assert.Equal((other.Thumbprint, other.Subject), (sheetSig.GetProperty("certificateThumbprint").GetString(), sheetSig.GetProperty("certificateSubject").GetString()));
     }
@@ -237,6 +249,7 @@ public class SigningTests(ApiFactory api)
 
         Assert.Contains("Сначала подпишите акт КЭП", await (await admin.PostAsync($"/api/acts/{act}/mark-employee-signed", null)).Content.ReadAsStringAsync());
         using var cert = Certificate("Актов Антон");
+        using var trusted = new TrustedRoot(cert);
         Assert.True((await Ok(await SaveKepAsync(admin, $"act/{act}", cert))).GetProperty("verified").GetBoolean());
         await Ok(await admin.PostAsync($"/api/acts/{act}/mark-employee-signed", null));
         Assert.Contains("Сертификат № " + cert.SerialNumber, DocxText(await admin.GetByteArrayAsync($"/api/acts/{act}/download")));
@@ -271,6 +284,7 @@ public class SigningTests(ApiFactory api)
         int Count(JsonElement stats, string ev) => stats.EnumerateArray().Where(s => s.GetProperty("event").GetString() == ev).Sum(s => s.GetProperty("count").GetInt32());
         var before = await Ok(await admin.GetAsync("/api/signature-journal/stats"));
         using var cert = Certificate("Журналов Юрий");
+        using var trusted = new TrustedRoot(cert);
         var saved = await Ok(await SaveKepAsync(admin, $"contract/{contract}", cert));
         await Ok(await SaveKepAsync(admin, $"contract/{contract}", cert, _ => "AAAA"));
         await Ok(await admin.DeleteAsync($"/api/signatures/{saved.GetProperty("id").GetInt32()}"));

@@ -15,14 +15,14 @@ public class CryptoProService
     private const string Sha256Oid = "2.16.840.1.101.3.4.2.1";
     private const string SigningCertificateV2Oid = "1.2.840.113549.1.9.16.2.47";
 
-    /// <summary>Проверяет откреплённую CMS-подпись над данными документа.</summary>
+    /// <summary>Проверяет откреплённую CMS-подпись над данными документа и цепочку сертификата подписанта до доверенного корня.</summary>
     public bool VerifySignature(byte[] data, byte[] signature)
     {
         try
         {
             var cms = new SignedCms(new ContentInfo(data), detached: true);
             cms.Decode(signature);
-            cms.CheckSignature(verifySignatureOnly: true);
+            cms.CheckSignature(verifySignatureOnly: false);
             return true;
         }
         catch
