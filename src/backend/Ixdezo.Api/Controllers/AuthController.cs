@@ -97,9 +97,13 @@ public class AuthController : ControllerBase
 
         if (string.IsNullOrWhiteSpace(dto.Code) || !BCrypt.Net.BCrypt.Verify(dto.Code, pending.CodeHash))
         {
-            var attempts = pending.FailedAttempts + 1;
-            var lockedUntil = attempts >= 5 ? DateTime.UtcNow.AddMinutes(15) : pending.LockedUntil;
-            PendingTwoFactors[dto.TwoFactorToken] = pending with { FailedAttempts = attempts, LockedUntil = lockedUntil };
+            // Попытка считается от текущей записи, чтобы одновременные неверные коды не терялись
+            while (PendingTwoFactors.TryGetValue(dto.TwoFactorToken, out var current))
+            {
+                var attempts = current.FailedAttempts + 1;
+                var lockedUntil = attempts >= 5 ? DateTime.UtcNow.AddMinutes(15) : current.LockedUntil;
+                if (PendingTwoFactors.TryUpdate(dto.TwoFactorToken, current with { FailedAttempts = attempts, LockedUntil = lockedUntil }, current)) break;
+            }
             return BadRequest("Неверный код подтверждения");
         }
 
