@@ -790,14 +790,18 @@ public class ServicesController : ControllerBase
             var existing = await _db.Services.ToListAsync();
             foreach (var s in existing) s.IsActive = false;
 
+            // Лист без колонок категории или длительности не различает по ним услуги и не стирает их
+            var fileHasCategory = rows.Any(r => r.Category != null);
+            var fileHasDuration = rows.Any(r => r.DurationMinutes != null);
+
             var byCode = new Dictionary<string, Service>(StringComparer.OrdinalIgnoreCase);
             var byName = new Dictionary<string, Service>(StringComparer.OrdinalIgnoreCase);
             foreach (var s in existing)
             {
                 var codeNorm = string.IsNullOrWhiteSpace(s.Code) ? "" : NormalizeCode(s.Code!);
                 var nameK = NormalizeName(s.Name ?? "");
-                var catK = NormalizeName(s.Category ?? "");
-                var durK = s.DurationMinutes;
+                var catK = fileHasCategory ? NormalizeName(s.Category ?? "") : "";
+                var durK = fileHasDuration ? s.DurationMinutes : 0;
                 var byCodeKey = MakeKey(codeNorm, nameK, s.Price ?? 0, catK, durK);
                 var byNameKey = MakeNameKey(nameK, s.Price ?? 0, catK, durK);
                 if (!byCode.ContainsKey(byCodeKey)) byCode[byCodeKey] = s;
@@ -846,7 +850,7 @@ public class ServicesController : ControllerBase
                 match.Code = excelCode;
                 match.Name = r.Name.Trim();
                 match.Price = r.Price;
-                match.Category = r.Category;
+                if (fileHasCategory) match.Category = r.Category;
                 if (r.DurationMinutes.HasValue) match.DurationMinutes = r.DurationMinutes.Value;
                 match.IsActive = true;
             }
