@@ -52,8 +52,8 @@ public class ActSigningService
         if (existingEmp != null) return (false, "Акт уже подписан сотрудником");
 
         // Must have a detached DocumentSignature
-        var docSig = await _db.DocumentSignatures.AnyAsync(s => s.EntityType == "act" && s.EntityId == actId);
-        if (!docSig) return (false, "Сначала подпишите акт КЭП (отсоединённая подпись не найдена)");
+        var hasDocSignature = await _db.DocumentSignatures.AnyAsync(s => s.EntityType == "act" && s.EntityId == actId);
+        if (!hasDocSignature) return (false, "Сначала подпишите акт КЭП (отсоединённая подпись не найдена)");
 
         // Get signer info
         var signer = await _db.Users.FindAsync(userId);
@@ -323,16 +323,16 @@ public class ActSigningService
             .FirstOrDefaultAsync();
         if (patientPep != null && client != null)
         {
-            bool isAdult = !string.IsNullOrWhiteSpace(client.LegalRepLastName) || !string.IsNullOrWhiteSpace(client.LegalRepFirstName) || !string.IsNullOrWhiteSpace(client.LegalRepMiddleName);
+            bool isLegalRep = !string.IsNullOrWhiteSpace(client.LegalRepLastName) || !string.IsNullOrWhiteSpace(client.LegalRepFirstName) || !string.IsNullOrWhiteSpace(client.LegalRepMiddleName);
             var patientFio = $"{client.LastName} {client.FirstName} {client.MiddleName}".Trim();
             var repFio = $"{client.LegalRepLastName} {client.LegalRepFirstName} {client.LegalRepMiddleName}".Trim();
             var mark = new DocxSignatureMark
             {
-                OwnerName = isAdult ? repFio : patientFio,
+                OwnerName = isLegalRep ? repFio : patientFio,
                 SignedAt = patientPep.SignedAt,
                 KeyInfo = MaskPhoneForMark(patientPep.PatientPhone)
             };
-            if (isAdult) ctx.Representative = mark;
+            if (isLegalRep) ctx.Representative = mark;
             else ctx.Patient = mark;
         }
 

@@ -44,8 +44,8 @@ public class SigningService
         var existing = await _db.ContractSignings
             .Where(s => s.ContractId == contractId && (s.Status == "pending" || s.Status == "viewed"))
             .ToListAsync();
-        foreach (var ex in existing)
-            ex.Status = "expired";
+        foreach (var old in existing)
+            old.Status = "expired";
 
         var token = Guid.NewGuid().ToString("N");
         var otpCode = RandomNumberGenerator.GetInt32(100000, 1000000).ToString();
@@ -485,7 +485,6 @@ public class SigningService
 
         var employee = await _db.Users.FindAsync(userId);
         var employeeName = employee?.FullName ?? "Сотрудник";
-        var employeePosition = employee?.Position ?? "";
 
         var htmlContent = contract.HtmlContent ?? "";
         var hash = ComputeSha256(htmlContent);
@@ -503,11 +502,11 @@ public class SigningService
             return (false, "КриптоПро CSP не настроен: тестовая подпись не имеет юридической силы и запрещена. Установите сертификат КЭП.", signResult);
 
         // Build certificate details text for the signature block
-        var sigThumbnail = $"Отпечаток сертификата: {signResult.CertificateThumbprint}; Владелец сертификата: {signResult.CertificateSubject}";
+        var certificateInfo = $"Отпечаток сертификата: {signResult.CertificateThumbprint}; Владелец сертификата: {signResult.CertificateSubject}";
 
         var signedHtml = DocumentTemplateRenderer.ApplySignature(
             htmlContent, "employee", DateTime.UtcNow,
-            employeeName, hash, sigThumbnail);
+            employeeName, hash, certificateInfo);
 
         // Create ContractSigning record (employee role, immediately signed)
         var employeeSigning = new ContractSigning
@@ -609,13 +608,13 @@ public class SigningService
             .OrderByDescending(s => s.CreatedAt)
             .FirstOrDefaultAsync();
 
-        var helperSigText = docSig != null
+        var certificateInfo = docSig != null
             ? $"Отпечаток сертификата: {docSig.CertificateThumbprint}; Владелец сертификата: {docSig.CertificateSubject}"
             : null;
 
         var signedHtml = DocumentTemplateRenderer.ApplySignature(
             htmlContent, "employee", DateTime.UtcNow,
-            employeeName, hash, helperSigText);
+            employeeName, hash, certificateInfo);
 
         // Create ContractSigning record
         var employeeSigning = new ContractSigning
