@@ -4,9 +4,9 @@ namespace Ixdezo.Api.Models;
 public class SignatureJournalEntry
 {
     public int Id { get; set; }
-    /// <summary>"FileSign" | "RawCms" | "SmsInput".</summary>
+    /// <summary>"KEP" | "PEP".</summary>
     public string SignatureType { get; set; } = "";
-    /// <summary>"Attempt" | "Success" | "Fail" | "Locked" | "Deleted".</summary>
+    /// <summary>"otp_sent" | "otp_failed" | "pep_signed" | "kep_signed" | "kep_deleted".</summary>
     public string Event { get; set; } = "";
     public string? EntityType { get; set; }
     public int EntityId { get; set; }
