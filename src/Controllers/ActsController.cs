@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -211,7 +212,7 @@ public class ActsController : ControllerBase
     [Authorize(Roles = "superadmin,admin,head,test")]
     public async Task<IActionResult> MarkEmployeeSigned(int id)
     {
-        var sub = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var sub = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         if (!int.TryParse(sub, out var actorUserId)) return Unauthorized();
 
         var (ok, data) = await _actSigning.MarkEmployeeSignedAsync(id, actorUserId);
@@ -284,7 +285,7 @@ public class ActsController : ControllerBase
     [HttpDelete("{id:int}")]
     public async Task<IActionResult> Delete(int id)
     {
-        var role = User.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")?.Value ?? "";
+        var role = User.FindFirst(ClaimTypes.Role)?.Value ?? "";
         var isSuperAdmin = string.Equals(role, "superadmin", StringComparison.OrdinalIgnoreCase);
         if (!isSuperAdmin && !await _perm.Can(p => p.DataCorrection)) return Forbid();
 
@@ -323,7 +324,7 @@ public class ActsController : ControllerBase
 
     private int? GetCurrentUserId()
     {
-        var sub = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var sub = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         return int.TryParse(sub, out var id) ? id : (int?)null;
     }
 

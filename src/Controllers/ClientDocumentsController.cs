@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -46,10 +47,10 @@ public class ClientDocumentsController : ControllerBase
 
     private (string role, int userId, string username) GetCurrentUserInfo()
     {
-        var role = User.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")?.Value ?? "";
-        var userIdClaim = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var role = User.FindFirst(ClaimTypes.Role)?.Value ?? "";
+        var userIdClaim = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         var userId = int.TryParse(userIdClaim, out var id) ? id : 0;
-        var username = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value ?? "";
+        var username = User.FindFirst(ClaimTypes.Name)?.Value ?? "";
         return (role, userId, username);
     }
 

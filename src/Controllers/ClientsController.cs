@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -254,7 +255,7 @@ public class ClientsController : ControllerBase
 
     private async Task Audit(int entityId, string action, string? diff = null)
     {
-        var sub = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var sub = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         int? userId = int.TryParse(sub, out var uid) ? uid : null;
         if (userId.HasValue)
         {

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -48,7 +49,7 @@ public class PermissionsController : ControllerBase
     [Authorize]
     public async Task<ActionResult<RolePermissions>> GetMine()
     {
-        var role = User.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")?.Value ?? "";
+        var role = User.FindFirst(ClaimTypes.Role)?.Value ?? "";
         if (string.IsNullOrEmpty(role))
             return Unauthorized();
 
@@ -88,7 +89,7 @@ public class PermissionsController : ControllerBase
         _context.RolePermissionsSet.Add(rp);
         await _context.SaveChangesAsync();
 
-        var actorIdStr = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var actorIdStr = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         int? actorId = int.TryParse(actorIdStr, out var aid) ? aid : null;
         _context.AuditLogs.Add(new AuditLog
         {
@@ -149,7 +150,7 @@ public class PermissionsController : ControllerBase
 
         await _context.SaveChangesAsync();
 
-        var actorIdStr = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var actorIdStr = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         int? actorId = int.TryParse(actorIdStr, out var aid) ? aid : null;
         _context.AuditLogs.Add(new AuditLog
         {
@@ -185,7 +186,7 @@ public class PermissionsController : ControllerBase
         _context.RolePermissionsSet.Remove(rp);
         await _context.SaveChangesAsync();
 
-        var actorIdStr = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var actorIdStr = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         int? actorId = int.TryParse(actorIdStr, out var aid) ? aid : null;
         _context.AuditLogs.Add(new AuditLog
         {

@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -381,7 +382,7 @@ public class RouteSheetsController : ControllerBase
         await _context.SaveChangesAsync();
 
         // Авторизующий пользователь берётся только из JWT-токена (ClaimTypes.NameIdentifier)
-        var nameId = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var nameId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         int? userId = int.TryParse(nameId, out int uid) ? uid : (int?)null;
         if (userId.HasValue && !await _context.Users.AsNoTracking().AnyAsync(u => u.Id == userId.Value))
             userId = null;
@@ -417,7 +418,7 @@ public class RouteSheetsController : ControllerBase
         await _context.SaveChangesAsync();
 
         // Автор переоткрытия — из JWT
-        var nameId = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+        var nameId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
         int? userId = int.TryParse(nameId, out int uid) ? uid : (int?)null;
         if (userId.HasValue && !await _context.Users.AsNoTracking().AnyAsync(u => u.Id == userId.Value))
             userId = null;

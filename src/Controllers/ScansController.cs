@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using System.IO;
 using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
@@ -24,12 +25,12 @@ namespace Ixdezo.Api.Controllers
 
         private (string role, int userId, int? deptId, string username) GetCurrentUserInfo()
         {
-            var role = User.FindFirst("http://schemas.microsoft.com/ws/2008/06/identity/claims/role")?.Value ?? "";
-            var userIdString = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            var role = User.FindFirst(ClaimTypes.Role)?.Value ?? "";
+            var userIdString = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             int userId = int.TryParse(userIdString, out var uid) ? uid : 0;
             var deptIdString = User.FindFirst("department_id")?.Value;
             int? deptId = int.TryParse(deptIdString, out var did) ? did : null;
-            var username = User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value ?? "";
+            var username = User.FindFirst(ClaimTypes.Name)?.Value ?? "";
             return (role, userId, deptId, username);
         }
 
