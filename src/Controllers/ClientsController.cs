@@ -51,8 +51,8 @@ public class ClientsController : ControllerBase
         if (!string.IsNullOrEmpty(mobility)) query = query.Where(c => c.Mobility == mobility);
         if (!string.IsNullOrEmpty(letter))
         {
-            var l = letter.Substring(0, 1).ToUpper();
-            query = query.Where(c => c.LastName.StartsWith(l));
+            var firstLetter = letter.Substring(0, 1).ToUpper();
+            query = query.Where(c => c.LastName.StartsWith(firstLetter));
         }
         if (!string.IsNullOrEmpty(disability))
         {
@@ -424,7 +424,7 @@ public class ClientsController : ControllerBase
             var skipped = 0;
             var errors = new List<string>();
 
-            // Проверяем существующих клиентов для дедубликации
+            // Проверяем существующих клиентов для дедупликации
             var existingClients = await _context.Clients
                 .Select(c => new { c.LastName, c.FirstName, c.MiddleName, c.BirthDate })
                 .ToListAsync();

@@ -54,9 +54,9 @@ namespace Ixdezo.Api.Controllers
                 .AnyAsync(b => b.SlotId == dto.SlotId && b.Date == dto.Date && b.Time == dto.Time);
             if (exists)
             {
-                var ex = await _context.CommissionBlockedSlots
+                var existing = await _context.CommissionBlockedSlots
                     .FirstAsync(b => b.SlotId == dto.SlotId && b.Date == dto.Date && b.Time == dto.Time);
-                return Ok(ToJson(ex));
+                return Ok(ToJson(existing));
             }
 
             var b = new CommissionBlockedSlot

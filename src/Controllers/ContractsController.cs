@@ -247,8 +247,7 @@ public class ContractsController : ControllerBase
                 var safeName = string.Join("_", contractNumber.Split(Path.GetInvalidFileNameChars()));
                 var fileName = $"contract_{safeName}_{DateTime.UtcNow:yyyyMMddHHmmss}.docx";
                 docxRelPath = fileName;
-                var saveDir = Path.Combine(Directory.GetCurrentDirectory(), "contracts");
-                var fullPath = Path.Combine(saveDir, fileName);
+                var fullPath = Path.Combine(ContractsDir, fileName);
                 await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
             }
         }
@@ -259,8 +258,7 @@ public class ContractsController : ControllerBase
             var safeName = string.Join("_", contractNumber.Split(Path.GetInvalidFileNameChars()));
             var fileName = $"contract_{safeName}_{DateTime.UtcNow:yyyyMMddHHmmss}.docx";
             docxRelPath = fileName;
-            var saveDir = Path.Combine(Directory.GetCurrentDirectory(), "contracts");
-            var fullPath = Path.Combine(saveDir, fileName);
+            var fullPath = Path.Combine(ContractsDir, fileName);
             await System.IO.File.WriteAllBytesAsync(fullPath, docxBytes);
         }
 
@@ -281,11 +279,11 @@ public class ContractsController : ControllerBase
 
         // Logging creation
         var userIdStr = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        int? auditUserId = int.TryParse(userIdStr, out var uid2) ? uid2 : null;
+        int? auditUserId = int.TryParse(userIdStr, out var uid) ? uid : null;
         if (auditUserId != null)
         {
-            var uaExists = await _context.Users.AsNoTracking().AnyAsync(u => u.Id == auditUserId.Value);
-            if (!uaExists) auditUserId = null;
+            var userExists = await _context.Users.AsNoTracking().AnyAsync(u => u.Id == auditUserId.Value);
+            if (!userExists) auditUserId = null;
         }
         var createAudit = new AuditLog
         {
@@ -432,7 +430,7 @@ public class ContractsController : ControllerBase
         if (client == null) return BadRequest("Клиент не найден");
         var dept = await _context.Departments.FindAsync(dto.DepartmentId);
         if (dept == null) return BadRequest("Отделение не найдено");
-        // Applie code-based number
+        // Apply code-based number
         var contractNumber = NormalizeContractNumber(dto.ContractNumber, dept.Code);
         var signer = await _context.Signers.FindAsync(dto.SignerId);
         if (signer == null) return BadRequest("Подписант не найден");
@@ -464,7 +462,7 @@ public class ContractsController : ControllerBase
         if (client == null) return BadRequest("Клиент не найден");
         var dept = await _context.Departments.FindAsync(dto.DepartmentId);
         if (dept == null) return BadRequest("Отделение не найдено");
-        // Applie code-based number
+        // Apply code-based number
         var contractNumber = NormalizeContractNumber(dto.ContractNumber, dept.Code);
         var signer = await _context.Signers.FindAsync(dto.SignerId);
         if (signer == null) return BadRequest("Подписант не найден");
