@@ -325,7 +325,7 @@ public class ActsController : ControllerBase
     private int? GetCurrentUserId()
     {
         var sub = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        return int.TryParse(sub, out var id) ? id : (int?)null;
+        return int.TryParse(sub, out var id) ? id : null;
     }
 
     // Приводит к единому формату +7XXXXXXXXXX

@@ -34,7 +34,7 @@ public class ClientDocumentsController : ControllerBase
         "other",
     };
 
-    private const long MaxFileSize = 26214400; // 25 МБ
+    private const long MaxFileSize = 25 * 1024 * 1024; // 25 МБ
 
     public ClientDocumentsController(AppDbContext context)
     {
@@ -107,7 +107,7 @@ public class ClientDocumentsController : ControllerBase
             Entity = "client_document",
             EntityId = doc.Id,
             DiffJson = JsonSerializer.Serialize(new { clientId, category = cat, subject = subj, fileName = doc.OriginalFileName }),
-            ActorUserId = userId > 0 ? userId : (int?)null,
+            ActorUserId = userId > 0 ? userId : null,
             CreatedAt = DateTime.UtcNow
         });
         await _context.SaveChangesAsync();
@@ -181,7 +181,7 @@ public class ClientDocumentsController : ControllerBase
             Entity = "client_document",
             EntityId = id,
             DiffJson = JsonSerializer.Serialize(new { clientId = doc.ClientId, category = doc.Category, subject = doc.Subject, fileName = doc.OriginalFileName }),
-            ActorUserId = userId > 0 ? userId : (int?)null,
+            ActorUserId = userId > 0 ? userId : null,
             CreatedAt = DateTime.UtcNow
         });
         await _context.SaveChangesAsync();

@@ -128,8 +128,8 @@ public class DepartmentsController : ControllerBase
 
         await _context.SaveChangesAsync();
 
-        var after = new { before, update = dto };
-        await Audit(dep.Id, "update", JsonSerializer.Serialize(after));
+        var diff = new { before, update = dto };
+        await Audit(dep.Id, "update", JsonSerializer.Serialize(diff));
 
         var signers = dep.Signers
             .OrderBy(s => s.FullName)
@@ -247,8 +247,8 @@ public class DepartmentsController : ControllerBase
 
         await _context.SaveChangesAsync();
 
-        var after = new { before, update = dto };
-        await Audit(signer.Id, "update", JsonSerializer.Serialize(after), "signer");
+        var diff = new { before, update = dto };
+        await Audit(signer.Id, "update", JsonSerializer.Serialize(diff), "signer");
 
         return new SignerDto(
             signer.Id,
@@ -284,7 +284,7 @@ public class DepartmentsController : ControllerBase
     private async Task Audit(int entityId, string action, string diffJson, string entity = "department")
     {
         var userIdClaim = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        int? userId = int.TryParse(userIdClaim, out var parsed) ? parsed : (int?)null;
+        int? userId = int.TryParse(userIdClaim, out var parsed) ? parsed : null;
 
         if (userId.HasValue)
         {
