@@ -114,8 +114,8 @@ public class RouteSheetsController : ControllerBase
             .ThenBy(e => e.Date)
             .ToListAsync();
 
-        var fix = await EnsureEntriesForMissingProcedures(sheet);
-        if (fix > 0)
+        var addedEntries = await EnsureEntriesForMissingProcedures(sheet);
+        if (addedEntries > 0)
         {
             entries = await _context.RouteSheetEntries
                 .Include(e => e.Procedure)
@@ -182,8 +182,8 @@ public class RouteSheetsController : ControllerBase
             .Where(e => e.RouteSheetId == sheet.Id)
             .ToListAsync();
 
-        var fix = await EnsureEntriesForMissingProcedures(sheet);
-        if (fix > 0)
+        var addedEntries = await EnsureEntriesForMissingProcedures(sheet);
+        if (addedEntries > 0)
         {
             entries = await _context.RouteSheetEntries
                 .Include(e => e.Procedure)
@@ -383,7 +383,7 @@ public class RouteSheetsController : ControllerBase
 
         // Авторизующий пользователь берётся только из JWT-токена (ClaimTypes.NameIdentifier)
         var nameId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        int? userId = int.TryParse(nameId, out int uid) ? uid : (int?)null;
+        int? userId = int.TryParse(nameId, out int uid) ? uid : null;
         if (userId.HasValue && !await _context.Users.AsNoTracking().AnyAsync(u => u.Id == userId.Value))
             userId = null;
 
@@ -419,7 +419,7 @@ public class RouteSheetsController : ControllerBase
 
         // Автор переоткрытия — из JWT
         var nameId = User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        int? userId = int.TryParse(nameId, out int uid) ? uid : (int?)null;
+        int? userId = int.TryParse(nameId, out int uid) ? uid : null;
         if (userId.HasValue && !await _context.Users.AsNoTracking().AnyAsync(u => u.Id == userId.Value))
             userId = null;
 

@@ -265,7 +265,7 @@ namespace Ixdezo.Api.Controllers
             return name.Trim('_');
         }
 
-        /// <summary>Архив кредитной документации: все сканы в одном ZIP. Только суперадмин и админ.</summary>
+        /// <summary>Архив сканов: все сканы в одном ZIP. Только суперадмин и админ.</summary>
         [HttpGet("archive")]
         [Authorize(Roles = "superadmin,admin")]
         public async Task<IActionResult> Archive(

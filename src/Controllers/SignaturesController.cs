@@ -279,7 +279,7 @@ public class SignaturesController : ControllerBase
         _context.DocumentSignatures.Remove(signature);
 
         var userIdStr = User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
-        int? userId = int.TryParse(userIdStr, out var delId) ? delId : null;
+        int? userId = int.TryParse(userIdStr, out var uid) ? uid : null;
 
         _context.AuditLogs.Add(new AuditLog
         {

@@ -24,7 +24,7 @@ namespace Ixdezo.Api.Controllers
         private int? CurrentUserId()
         {
             var raw = User.FindFirstValue(ClaimTypes.NameIdentifier);
-            return int.TryParse(raw, out var id) ? id : (int?)null;
+            return int.TryParse(raw, out var id) ? id : null;
         }
 
         private async Task Audit(string action, string entity, int entityId, string? details = null)
