@@ -28,9 +28,8 @@ public sealed class SelletorAuthBridge
         {
             if (context.User.Identity?.IsAuthenticated == true)
             {
-                int userId;
                 var idClaim = context.User.FindFirstValue(ClaimTypes.NameIdentifier);
-                if (int.TryParse(idClaim, out userId))
+                if (int.TryParse(idClaim, out var userId))
                 {
                     var user = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId);
                     if (user != null && user.IsActive)

@@ -497,7 +497,7 @@ public static partial class SelletorModule
                 }
                 catch { /* уже создан */ }
 
-                // Миграция клиентов → единые пользователи.
+                // Перенос пользователей ПУ в единую таблицу пользователей ГЗ.
                 await MigrateToUnifiedUsersAsync(scope.ServiceProvider, db);
 
                 break;

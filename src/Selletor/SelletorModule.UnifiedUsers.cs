@@ -1,5 +1,6 @@
 using Ixdezo.Api.Data;
 using Ixdezo.Api.Selletor.Data;
+using Ixdezo.Api.Selletor.Models;
 using Ixdezo.Api.Selletor.Services;
 using Microsoft.EntityFrameworkCore;
 
@@ -34,7 +35,7 @@ public static partial class SelletorModule
                     PasswordHash = old.PasswordHash,
                     FullName = old.FullName,
                     Position = "Сотрудник",
-                    Role = old.Role == 5 ? "superadmin" : "employee",
+                    Role = old.Role == (int)UserRole.SysAdmin ? "superadmin" : "employee",
                     SelletorRole = old.Role,
                     IsActive = old.IsActive,
                     CreatedAt = old.CreatedAt

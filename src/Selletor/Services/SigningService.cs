@@ -18,7 +18,7 @@ namespace Ixdezo.Api.Selletor.Services;
 /// Сервис подписания договоров в соответствии с 63-ФЗ «Об электронной подписи»:
 /// — усиленная квалифицированная эл. подпись (КЭП) сотрудника;
 /// — простая эл. подпись (ПЭП) заказчика — одноразовый код из SMS.
-/// Каждое действие пишется в журнал signature_journal.
+/// Каждое действие пишется в журнал SignatureJournal.
 /// </summary>
 public class SigningService
 {
@@ -140,10 +140,10 @@ public class SigningService
             var locked = signing.FailedAttempts >= MaxFailedAttempts;
             if (locked) signing.LockedUntil = DateTime.UtcNow.Add(LockoutDuration);
 
-            var jf = JournalFor(signing, contract, "otp_failed", userId, actorName, ip, userAgent, false, "Неверный SMS-код");
-            jf.FailedAttempts = signing.FailedAttempts;
-            jf.IsLocked = locked;
-            await LogAsync(jf);
+            var failedEntry = JournalFor(signing, contract, "otp_failed", userId, actorName, ip, userAgent, false, "Неверный SMS-код");
+            failedEntry.FailedAttempts = signing.FailedAttempts;
+            failedEntry.IsLocked = locked;
+            await LogAsync(failedEntry);
             await _db.SaveChangesAsync();
 
             return (false, locked
@@ -162,11 +162,11 @@ public class SigningService
             .OrderByDescending(s => s.CreatedAt)
             .FirstOrDefaultAsync();
 
-        var ctx = contract.Workflow ?? await _db.ContractWorkflows.FirstOrDefaultAsync(w => w.ContractId == contractId);
-        if (ctx != null && ctx.SignedAt == null)
+        var workflow = contract.Workflow ?? await _db.ContractWorkflows.FirstOrDefaultAsync(w => w.ContractId == contractId);
+        if (workflow != null && workflow.SignedAt == null)
         {
-            ctx.SignedAt = DateTime.UtcNow;
-            ctx.SignedByUserId = userId;
+            workflow.SignedAt = DateTime.UtcNow;
+            workflow.SignedByUserId = userId;
         }
         if (contract.Status == ContractStatus.Concluded)
             contract.Status = ContractStatus.Active;
@@ -184,9 +184,9 @@ public class SigningService
             await BuildSignedPdfAsync(contract, kep, signing, userId);
             await _db.SaveChangesAsync();
         }
-        catch (Exception bex)
+        catch (Exception ex)
         {
-            signedDocError = "Документ подписан, но не удалось сформировать PDF с отметкой об ЭП: " + bex.Message;
+            signedDocError = "Документ подписан, но не удалось сформировать PDF с отметкой об ЭП: " + ex.Message;
         }
 
         return (true, signedDocError, new { signedAt = signing.SignedAt });
@@ -214,10 +214,10 @@ public class SigningService
             {
                 if (!string.IsNullOrEmpty(s.SignatureFilePath) && File.Exists(s.SignatureFilePath))
                 { try { File.Delete(s.SignatureFilePath); } catch { /* ignore */ } }
-                var jk = JournalFor(s, contract, "kep_deleted", userId, actorName, ip, null, true,
+                var kepEntry = JournalFor(s, contract, "kep_deleted", userId, actorName, ip, null, true,
                     $"КЭП сотрудника аннулирована: переход на собственноручное подписание");
-                jk.SignatureType = "KEP"; jk.SignerRole = "employee";
-                await LogAsync(jk);
+                kepEntry.SignatureType = "KEP"; kepEntry.SignerRole = "employee";
+                await LogAsync(kepEntry);
             }
         }
 
@@ -231,11 +231,11 @@ public class SigningService
         _db.Documents.RemoveRange(electronicDocs);
 
         // 3) Жизненный цикл: отмечаем собственноручное подписание
-        var ctx = contract.Workflow ?? await _db.ContractWorkflows.FirstOrDefaultAsync(w => w.ContractId == contractId);
-        if (ctx != null && ctx.SignedAt == null)
+        var workflow = contract.Workflow ?? await _db.ContractWorkflows.FirstOrDefaultAsync(w => w.ContractId == contractId);
+        if (workflow != null && workflow.SignedAt == null)
         {
-            ctx.SignedAt = DateTime.UtcNow;
-            ctx.SignedByUserId = userId;
+            workflow.SignedAt = DateTime.UtcNow;
+            workflow.SignedByUserId = userId;
         }
         if (contract.Status == ContractStatus.Concluded)
             contract.Status = ContractStatus.Active;
@@ -458,7 +458,7 @@ public class SigningService
             FileName = fileName,
             OriginalFileName = $"Договор_{contract.ContractNumber}_подписан_ЭП.pdf",
             FilePath = path,
-            FileSizeKB = (decimal)merged.Length / 1024m,
+            FileSizeKB = merged.Length / 1024m,
             MimeType = "application/pdf",
             CreatedByUserId = userId
         });
