@@ -92,14 +92,11 @@ public class ServicesController : ControllerBase
         return Ok(s);
     }
 
-    private static string NormalizeNameKey(string name)
-        => (name ?? "").Trim().Replace("\u00A0", " ").ToLowerInvariant();
-
     private static string GenerateAutoCode(string name, decimal price)
     {
         var prefix = name.Trim().StartsWith("Комплекс", StringComparison.OrdinalIgnoreCase) ? "KPLX" : "SRV";
         using var sha1 = SHA1.Create();
-        var raw = $"{NormalizeNameKey(name)}|{price:F2}";
+        var raw = $"{NormalizeName(name)}|{price:F2}";
         var bytes = Encoding.UTF8.GetBytes(raw);
         var hash = sha1.ComputeHash(bytes);
         var hex = Convert.ToHexString(hash);
@@ -506,7 +503,7 @@ public class ServicesController : ControllerBase
                     var cells = ws.Row(row).CellsUsed().Take(80).ToList();
                     if (cells.Count == 0) continue;
 
-                    var ccCol = FindBestHeaderColumn(cells, t => t.Contains("код") || t == "code", t => t.Contains("код") ? 2 : 1);
+                    var cCol = FindBestHeaderColumn(cells, t => t.Contains("код") || t == "code", t => t.Contains("код") ? 2 : 1);
                     var nCol = FindBestHeaderColumn(cells,
                         t => (t.Contains("наимен") || t.Contains("назван") || t == "услуга" || t.Contains("услуга")) && !t.Contains("№") && !t.Contains("номер"),
                         t => t.Contains("наимен") || t.Contains("назван") ? 3 : t == "услуга" ? 2 : 1);
@@ -525,7 +522,7 @@ public class ServicesController : ControllerBase
                     {
                         bestDataRows = dataRows;
                         headerRow = row;
-                        codeCol = ccCol;
+                        codeCol = cCol;
                         nameCol = nCol.Value;
                         priceCol = pCol.Value;
                         categoryCol = FindBestHeaderColumn(cells, t => t.Contains("катег") || t.Contains("раздел") || t == "category", t => t.Contains("катег") ? 2 : 1);
@@ -680,7 +677,7 @@ public class ServicesController : ControllerBase
                 decimal? bundleHeaderPrice = null;
                 List<(string? Code, string Name)>? bundleComponents = null;
 
-                var lastRow2 = ws.LastRowUsed()?.RowNumber() ?? 0;
+                var bundleLastRow = ws.LastRowUsed()?.RowNumber() ?? 0;
                 var bundleMaxCols = Math.Min(ws.LastColumnUsed()?.ColumnNumber() ?? 60, 60);
 
                 bool IsBundleHeader(ClosedXML.Excel.IXLRow row, string nameText)
@@ -696,7 +693,7 @@ public class ServicesController : ControllerBase
                     return false;
                 }
 
-                for (var row = 1; row <= lastRow2; row++)
+                for (var row = 1; row <= bundleLastRow; row++)
                 {
                     var r = ws.Row(row);
                     var name = CleanCellText(r.Cell(nameCol).GetString());
