@@ -184,7 +184,7 @@ public class ActsController : ControllerBase
                 existingDoc.FileName = fileName;
                 existingDoc.OriginalFileName = fileName;
                 existingDoc.FilePath = fullPath;
-                existingDoc.FileSizeKB = (decimal)new FileInfo(fullPath).Length / 1024m;
+                existingDoc.FileSizeKB = new FileInfo(fullPath).Length / 1024m;
                 existingDoc.MimeType = DocxMime;
                 existingDoc.CreatedAt = DateTime.UtcNow;
             }
@@ -198,7 +198,7 @@ public class ActsController : ControllerBase
                     FileName = fileName,
                     OriginalFileName = fileName,
                     FilePath = fullPath,
-                    FileSizeKB = (decimal)new FileInfo(fullPath).Length / 1024m,
+                    FileSizeKB = new FileInfo(fullPath).Length / 1024m,
                     MimeType = DocxMime,
                     CreatedByUserId = UserId,
                 });
@@ -338,7 +338,7 @@ public class ActsController : ControllerBase
                     existingDoc.FileName = fileName;
                     existingDoc.OriginalFileName = fileName;
                     existingDoc.FilePath = fullPath;
-                    existingDoc.FileSizeKB = (decimal)new FileInfo(fullPath).Length / 1024m;
+                    existingDoc.FileSizeKB = new FileInfo(fullPath).Length / 1024m;
                     existingDoc.MimeType = DocxMime;
                     existingDoc.CreatedAt = DateTime.UtcNow;
                 }
@@ -352,7 +352,7 @@ public class ActsController : ControllerBase
                         FileName = fileName,
                         OriginalFileName = fileName,
                         FilePath = fullPath,
-                        FileSizeKB = (decimal)new FileInfo(fullPath).Length / 1024m,
+                        FileSizeKB = new FileInfo(fullPath).Length / 1024m,
                         MimeType = DocxMime,
                         CreatedByUserId = UserId,
                     });
@@ -576,7 +576,7 @@ public class ActsController : ControllerBase
                     existingDoc.FileName = fileName;
                     existingDoc.OriginalFileName = fileName;
                     existingDoc.FilePath = fullPath;
-                    existingDoc.FileSizeKB = (decimal)new FileInfo(fullPath).Length / 1024m;
+                    existingDoc.FileSizeKB = new FileInfo(fullPath).Length / 1024m;
                     existingDoc.MimeType = DocxMime;
                     existingDoc.CreatedAt = DateTime.UtcNow;
                 }
@@ -590,7 +590,7 @@ public class ActsController : ControllerBase
                         FileName = fileName,
                         OriginalFileName = fileName,
                         FilePath = fullPath,
-                        FileSizeKB = (decimal)new FileInfo(fullPath).Length / 1024m,
+                        FileSizeKB = new FileInfo(fullPath).Length / 1024m,
                         MimeType = DocxMime,
                         CreatedByUserId = UserId,
                     });

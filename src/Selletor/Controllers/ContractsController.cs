@@ -364,7 +364,7 @@ public class ContractsController : ControllerBase
             // Номер договора в имени файла — без разделителей пути
             var safeNumber = string.Join("_", (contract.ContractNumber ?? "").Split(Path.GetInvalidFileNameChars()));
 
-            // ✅ Удаляем старые файлы generated для этого договора перед генерацией новых
+            // Удаляем старые файлы generated для этого договора перед генерацией новых
             var oldGenerated = await _db.Documents
                 .Where(d => d.ContractId == contract.Id &&
                            (d.Category == "generated" || d.Category == "consent-generated" ||
@@ -703,8 +703,7 @@ public class ContractsController : ControllerBase
         var lastName = new string(clientName.Where(c => char.IsLetterOrDigit(c) || c == ' ').ToArray()).Trim();
         lastName = lastName.Replace(" ", "_");
         var contractDate = contract.ContractDate.ToString("dd.MM.yyyy");
-        var num = contract.ContractNumber;
-        return $"{lastName}_{prefix}_{num}_{contractDate}.{extension}";
+        return $"{lastName}_{prefix}_{contract.ContractNumber}_{contractDate}.{extension}";
     }
 
     // ============================================================
@@ -783,8 +782,8 @@ public class ContractsController : ControllerBase
             }
 
             // Скан/подписанный документ
-            var scannedAct = documents.Where(d => d.Category == "scan" || d.Category == "signed").ToList();
-            foreach (var scan in scannedAct)
+            var scans = documents.Where(d => d.Category == "scan" || d.Category == "signed").ToList();
+            foreach (var scan in scans)
             {
                 var scanPath = scan.FilePath.Contains(":") || scan.FilePath.StartsWith("/")
                     ? scan.FilePath

@@ -96,8 +96,8 @@ public class DocumentsController : ControllerBase
         [FromForm] Guid? contractId,
         [FromForm] string? category)
     {
-        var hasEditContracts = await _permissionService.HasPermissionAsync(UserId, "upload_scans");
-        if (!hasEditContracts)
+        var canUploadScans = await _permissionService.HasPermissionAsync(UserId, "upload_scans");
+        if (!canUploadScans)
         {
             return Forbid();
         }
@@ -177,7 +177,7 @@ public class DocumentsController : ControllerBase
                 var client = await _db.Clients.FindAsync(doc.ClientId);
                 if (client != null && !string.IsNullOrWhiteSpace(client.LastName))
                 {
-                    var client_surname = client.LastName;
+                    var clientSurname = client.LastName;
                     var documentType = doc.Category switch
                     {
                         "generated" => "Договор",
@@ -189,7 +189,7 @@ public class DocumentsController : ControllerBase
                     };
                     var ext = Path.GetExtension(downloadName);
                     if (string.IsNullOrEmpty(ext)) ext = ".docx";
-                    downloadName = $"{client_surname}_{documentType}{ext}";
+                    downloadName = $"{clientSurname}_{documentType}{ext}";
                 }
             }
         }
@@ -260,12 +260,12 @@ public class DocumentsController : ControllerBase
 
         _db.Documents.Add(doc);
 
-        var existingConsent = await _db.Consents
+        var hasMedcardConsent = await _db.Consents
             .AnyAsync(cn => cn.ClientId == clientId && cn.ConsentType == "MEDCARD" 
                 && cn.IsActive && cn.RevokedAt == null
                 && cn.ConsentDate.Year == currentYear);
 
-        if (!existingConsent)
+        if (!hasMedcardConsent)
         {
             _db.Consents.Add(new Consent
             {

@@ -48,11 +48,11 @@ public class IxdezoOfficeController : ControllerBase
             return NotFound(new { message = "Шаблон не найден" });
         }
 
-        string sfdtJson;
+        string html;
         try
         {
             using var stream = new MemoryStream(docxBytes);
-            sfdtJson = DocxHtmlConverter.DocxToHtml(stream);
+            html = DocxHtmlConverter.DocxToHtml(stream);
         }
         catch (Exception ex)
         {
@@ -60,7 +60,7 @@ public class IxdezoOfficeController : ControllerBase
             return StatusCode(500, new { message = "Не удалось прочитать документ" });
         }
 
-        return Ok(new { fileName, html = sfdtJson });
+        return Ok(new { fileName, html });
     }
 
     /// <summary>Сохранить шаблон: HTML из редактора -> DOCX -> DocumentTemplate.DocxData</summary>

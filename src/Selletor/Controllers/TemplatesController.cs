@@ -262,9 +262,9 @@ public class TemplatesController : ControllerBase
             for (int n = 2; ; n++)
             {
                 var candidate = $"{baseName}-{n}.html";
-                var dc = await _db.DocumentTemplates.AnyAsync(t => t.FileName == candidate)
+                var candidateExists = await _db.DocumentTemplates.AnyAsync(t => t.FileName == candidate)
                     || System.IO.File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "Templates", candidate));
-                if (!dc) { fileName = candidate; break; }
+                if (!candidateExists) { fileName = candidate; break; }
             }
         }
 
