@@ -23,18 +23,18 @@ public partial class ReportsController : ControllerBase
 
         var (
             mobileDeptIds, childrenDeptIds, mobileSignerIds, childrenSignerIds, childTypeIds,
-            widgets, funnel, adjustment
+            _, _, _
         ) = await GetDepartmentScopesAsync();
 
-        var adjustments = await _ctx.DashboardAdjustments.AsNoTracking()
+        var adjustments = await _db.DashboardAdjustments.AsNoTracking()
             .Where(a => a.Date.Date >= start && a.Date.Date <= end)
             .ToListAsync();
-        var contracts = await _ctx.Contracts.AsNoTracking()
+        var contracts = await _db.Contracts.AsNoTracking()
             .Where(c => !c.IsDeleted
                      && c.CreatedAt.Date >= start && c.CreatedAt.Date <= end
                      && c.Status != ContractStatus.Cancelled)
             .ToListAsync();
-        var acts = await _ctx.WorkCompletionActs.AsNoTracking()
+        var acts = await _db.WorkCompletionActs.AsNoTracking()
             .Include(a => a.Contract).Include(a => a.Items)
             .Where(a => a.IsGenerated == false
                      && a.ActDate.Date >= start && a.ActDate.Date <= end
@@ -45,9 +45,9 @@ public partial class ReportsController : ControllerBase
         {
             var baseContracts = contracts.Where(contractFilter).ToList();
             var baseActs = acts.Where(actFilter).ToList();
-            var (adjRev, adjContrs, adjActs, adjItems) = AdjustmentService.SumDeltas(adjustments, adjustmentFilter);
+            var (adjRev, adjContracts, adjActs, adjItems) = AdjustmentService.SumDeltas(adjustments, adjustmentFilter);
             var revenue = baseActs.Sum(a => a.TotalAmount) + adjRev;
-            var contractCount = baseContracts.Count + adjContrs;
+            var contractCount = baseContracts.Count + adjContracts;
             var actCount = baseActs.Count + adjActs;
             var patientCount = baseContracts.Select(c => c.ClientId).Distinct().Count();
             var itemsSold = baseActs.SelectMany(a => a.Items).Sum(i => i.Quantity) + adjItems;
@@ -81,25 +81,21 @@ public partial class ReportsController : ControllerBase
         bool ChildrenAdjustment(DashboardAdjustment a) => childrenDeptIds.Contains(a.DepartmentId);
         bool OrganicAdjustment(DashboardAdjustment a) => !MobileAdjustment(a) && !ChildrenAdjustment(a);
 
-        var sparkStart = start;
-        var days = Enumerable.Range(0, (end - sparkStart.Date).Days + 1)
-            .Select(i => sparkStart.Date.AddDays(i))
+        var days = Enumerable.Range(0, (end - start.Date).Days + 1)
+            .Select(i => start.Date.AddDays(i))
             .ToList();
-        var dailyAdjustments = adjustments;
-        var dailyContracts = contracts;
-        var dailyActs = acts;
 
-        object DailySeries(Func<Contract, bool> cf, Func<WorkCompletionAct, bool> af, Func<DashboardAdjustment, bool> adjustmentFilter) =>
+        object DailySeries(Func<Contract, bool> contractFilter, Func<WorkCompletionAct, bool> actFilter, Func<DashboardAdjustment, bool> adjustmentFilter) =>
             days.Select(day =>
             {
-                var (adjRev, adjContrs, adjActs, adjItems) = AdjustmentService.SumDeltas(dailyAdjustments, a => adjustmentFilter(a) && a.Date.Date == day);
+                var (adjRev, adjContracts, adjActs, adjItems) = AdjustmentService.SumDeltas(adjustments, a => adjustmentFilter(a) && a.Date.Date == day);
                 return new
                 {
                     date = day.ToString("yyyy-MM-dd"),
-                    contracts = dailyContracts.Where(cf).Count(c => c.CreatedAt.Date == day) + adjContrs,
-                    revenue = dailyActs.Where(af).Where(a => a.ActDate.Date == day).Sum(a => a.TotalAmount) + adjRev,
-                    acts = dailyActs.Where(af).Count(a => a.ActDate.Date == day) + adjActs,
-                    itemsSold = dailyActs.Where(af).Where(a => a.ActDate.Date == day).SelectMany(a => a.Items).Sum(ii => ii.Quantity) + adjItems
+                    contracts = contracts.Where(contractFilter).Count(c => c.CreatedAt.Date == day) + adjContracts,
+                    revenue = acts.Where(actFilter).Where(a => a.ActDate.Date == day).Sum(a => a.TotalAmount) + adjRev,
+                    acts = acts.Where(actFilter).Count(a => a.ActDate.Date == day) + adjActs,
+                    itemsSold = acts.Where(actFilter).Where(a => a.ActDate.Date == day).SelectMany(a => a.Items).Sum(ii => ii.Quantity) + adjItems
                 };
             }).ToList();
 

@@ -13,7 +13,6 @@ namespace Ixdezo.Api.Selletor.Controllers;
 public partial class ReportsController : ControllerBase
 {
     private readonly SelletorDbContext _db;
-    private SelletorDbContext _ctx => _db;
     private readonly PermissionService _permissionService;
     private readonly ReportExportService _export;
     private readonly AdjustmentService _adjustmentService;
