@@ -35,7 +35,7 @@ public partial class ReportsController : ControllerBase
             {
                 ServiceName = g.Key,
                 TotalQuantity = g.Sum(i => i.Quantity),
-                Revenue = g.Sum(i => (decimal)i.Quantity * i.UnitPrice),
+                Revenue = g.Sum(i => i.Quantity * i.UnitPrice),
                 AverageUnitPrice = g.Average(i => i.UnitPrice),
                 TotalDiscountGiven = g.Sum(i => (i.OriginalUnitPrice ?? i.UnitPrice) * i.Quantity - i.UnitPrice * i.Quantity)
             })
@@ -105,7 +105,7 @@ public partial class ReportsController : ControllerBase
         }
 
         // Также учтём договоры без акта
-        var contractsWithoutAct = await _db.Contracts
+        var dayContracts = await _db.Contracts
             .AsNoTracking()
             .Where(c => !c.IsDeleted
                         && c.DepartmentId == departmentId
@@ -120,8 +120,8 @@ public partial class ReportsController : ControllerBase
             .Select(a => a.ContractId!.Value)
             .ToListAsync()).ToHashSet();
 
-        var contractsOnly = contractsWithoutAct.Where(c => !actContractIds.Contains(c.Id)).ToList();
-        foreach (var contract in contractsOnly)
+        var contractsWithoutAct = dayContracts.Where(c => !actContractIds.Contains(c.Id)).ToList();
+        foreach (var contract in contractsWithoutAct)
         {
             if (contract.Items.Any())
             {

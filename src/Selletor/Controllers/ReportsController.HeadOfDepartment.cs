@@ -51,33 +51,33 @@ public partial class ReportsController : ControllerBase
                         && a.ContractId != null && contractIds.Contains(a.ContractId!.Value))
             .ToListAsync();
 
-        var months = new[] { "", "Январь", "Февраль", "Март", "Апрель", "Май", "Июнь",
+        var monthNames = new[] { "", "Январь", "Февраль", "Март", "Апрель", "Май", "Июнь",
                              "Июль", "Август", "Сентябрь", "Октябрь", "Ноябрь", "Декабрь" };
 
         var reportRows = new List<HeadOfDeptRow>();
         foreach (var c in contracts)
         {
             var contractActs = acts.Where(a => a.ContractId == c.Id).OrderBy(a => a.ActDate).ToList();
-            var ci = c.Client;
-            var phone = ci?.Phone ?? ci?.GuardianPhone ?? "";
+            var client = c.Client;
+            var phone = client?.Phone ?? client?.GuardianPhone ?? "";
 
             if (contractActs.Any())
             {
                 foreach (var act in contractActs)
                 {
-                    foreach (var ai in act.Items)
+                    foreach (var actItem in act.Items)
                     {
                         reportRows.Add(new HeadOfDeptRow
                         {
                             ContractNumber = c.ContractNumber,
                             ContractDate = c.ContractDate,
-                            ClientName = ci?.FullName ?? "",
-                            ServiceName = ai.ServiceName,
-                            Quantity = ai.Quantity,
-                            UnitPrice = ai.UnitPrice,
-                            OriginalUnitPrice = ai.OriginalUnitPrice,
-                            DiscountPercentage = ai.DiscountPercentage,
-                            Amount = ai.Quantity * ai.UnitPrice,
+                            ClientName = client?.FullName ?? "",
+                            ServiceName = actItem.ServiceName,
+                            Quantity = actItem.Quantity,
+                            UnitPrice = actItem.UnitPrice,
+                            OriginalUnitPrice = actItem.OriginalUnitPrice,
+                            DiscountPercentage = actItem.DiscountPercentage,
+                            Amount = actItem.Quantity * actItem.UnitPrice,
                             ActDate = act.ActDate,
                             Phone = phone,
                             SignerName = c.Signer?.FullName ?? "",
@@ -88,17 +88,17 @@ public partial class ReportsController : ControllerBase
             }
             else if (c.Items.Any())
             {
-                foreach (var ci2 in c.Items)
+                foreach (var contractItem in c.Items)
                 {
                     reportRows.Add(new HeadOfDeptRow
                     {
                         ContractNumber = c.ContractNumber,
                         ContractDate = c.ContractDate,
-                        ClientName = ci?.FullName ?? "",
-                        ServiceName = ci2.ServiceName,
-                        Quantity = ci2.Quantity,
-                        UnitPrice = ci2.UnitPrice,
-                        Amount = ci2.Quantity * ci2.UnitPrice,
+                        ClientName = client?.FullName ?? "",
+                        ServiceName = contractItem.ServiceName,
+                        Quantity = contractItem.Quantity,
+                        UnitPrice = contractItem.UnitPrice,
+                        Amount = contractItem.Quantity * contractItem.UnitPrice,
                         ActDate = c.CreatedAt,
                         Phone = phone,
                         SignerName = c.Signer?.FullName ?? "",
@@ -112,7 +112,7 @@ public partial class ReportsController : ControllerBase
                 {
                     ContractNumber = c.ContractNumber,
                     ContractDate = c.ContractDate,
-                    ClientName = ci?.FullName ?? "",
+                    ClientName = client?.FullName ?? "",
                     ServiceName = "Ожидает оказания услуг",
                     Quantity = 0,
                     UnitPrice = 0,
@@ -129,7 +129,7 @@ public partial class ReportsController : ControllerBase
         var deptAddress = department?.Address ?? "";
 
         var excelBytes = _export.ExportHeadOfDepartmentReport(
-            deptName, deptAddress, start, end, reportRows, months);
+            deptName, deptAddress, start, end, reportRows, monthNames);
 
         var fileName = $"head_of_dept_{department?.NumberPrefix ?? "all"}_{start:yyyyMMdd}_{end:yyyyMMdd}.xlsx";
         return File(excelBytes,
