@@ -19,8 +19,8 @@ public partial class ReportsController : ControllerBase
         [FromQuery] DateTime? startDate,
         [FromQuery] DateTime? endDate)
     {
-        var permDash = await _permissionService.HasPermissionAsync(UserId, "view_reports");
-        if (!permDash) return Forbid();
+        var hasPermission = await _permissionService.HasPermissionAsync(UserId, "view_reports");
+        if (!hasPermission) return Forbid();
 
         var start = DateTime.SpecifyKind(startDate ?? new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc), DateTimeKind.Utc);
         var end = DateTime.SpecifyKind(endDate ?? DateTime.UtcNow, DateTimeKind.Utc);
@@ -38,11 +38,6 @@ public partial class ReportsController : ControllerBase
             .Include(a => a.Items)
             .Include(a => a.Contract)
             .Where(a => a.ActDate >= start && a.ActDate <= end)
-            .ToListAsync();
-
-        var workflows = await _db.ContractWorkflows
-            .Where(w => _db.Contracts.Any(c => c.Id == w.ContractId && !c.IsDeleted && c.CreatedAt >= start && c.CreatedAt <= end))
-            .Include(w => w.Contract)
             .ToListAsync();
 
         var adjustments = await _db.DashboardAdjustments
