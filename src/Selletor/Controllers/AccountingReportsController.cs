@@ -235,7 +235,7 @@ public class AccountingReportsController : ControllerBase
             .Select(r => new { r.DepartmentId, Date = r.ReportDate.Date })
             .ToHashSet();
 
-        var missingByDepartment = departments.Select(dept => new
+        var departmentList = departments.Select(dept => new
         {
             departmentId = dept.Id,
             departmentName = dept.Name,
@@ -265,7 +265,7 @@ public class AccountingReportsController : ControllerBase
         {
             startDate = from.ToString("yyyy-MM-dd"),
             endDate = to.ToString("yyyy-MM-dd"),
-            departments = missingByDepartment,
+            departments = departmentList,
             matrix = byDate,
         });
     }

@@ -11,7 +11,7 @@ namespace Ixdezo.Api.Selletor.Controllers;
 public class DashboardAdjustmentRequest
 {
     public Guid DepartmentId { get; set; }
-    public string? AdjustmentType { get; set; } = null!;
+    public string? AdjustmentType { get; set; }
     public decimal Amount { get; set; }
     public decimal RevenueDelta { get; set; }
     public int ContractsDelta { get; set; }

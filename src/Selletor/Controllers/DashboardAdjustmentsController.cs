@@ -166,7 +166,7 @@ public class DashboardAdjustmentsController : ControllerBase
         adjustment.ProceduresDelta = req.ProceduresDelta;
         adjustment.Reason = req.Reason ?? "";
         adjustment.Date = NormalizeToUtc(req.Date);
-        // CreatedByUserId и CreatedAt не обновляем • кто создал, тот и автор истории
+        // CreatedByUserId и CreatedAt не обновляем — кто создал, тот и автор истории
 
         await _db.SaveChangesAsync();
 
