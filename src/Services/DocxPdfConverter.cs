@@ -2,6 +2,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PdfSharpCore.Drawing;
+using PdfSharpCore.Drawing.Layout;
 using PdfSharpCore.Fonts;
 using PdfSharpCore.Pdf;
 
@@ -574,8 +575,6 @@ public static class DocxPdfConverter
             x += textW;
         }
     }
-
-    private enum XParagraphAlignment { Left, Center, Right, Justify }
 
     // ---------------- Таблицы ----------------
     private static void RenderTable(Table table, Renderer r)

@@ -4,6 +4,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PdfSharpCore.Drawing;
+using PdfSharpCore.Drawing.Layout;
 using PdfSharpCore.Pdf;
 
 namespace Ixdezo.Api.Selletor.Services;
@@ -325,14 +326,6 @@ public static class DocxPdfConverter
         public List<bool> SpaceBefore = new(); // есть ли пробел перед сегментом
         public double Ascent, Descent, Width;
         public bool EndsWithBreak;
-    }
-
-    private enum XParagraphAlignment
-    {
-        Left = 0,
-        Center = 1,
-        Right = 2,
-        Justify = 3
     }
 
     /// <summary>Жадный перенос последовательности сегментов по ширине.</summary>
