@@ -1,11 +1,11 @@
 // STAND-IN for the NuGet package DocxTemplater (Amberg), which no registry here serves. Only what the
-// Selletor DocumentGeneratorService calls: ProcessSettings (Culture, BindingErrorHandling.SkipBinding,
+// Selletor DocumentGeneratorService calls: ProcessSettings (Culture, BindingErrorHandling.SkipBindingAndRemoveContent,
 // IgnoreLineBreaksAroundTags), DocxTemplate(stream, settings), BindModel(prefix, model), Process(), Dispose().
 // It fills DOCX templates in the body, headers and footers, also where Word split a tag across runs:
 //   {{m.key}}                      a model value (keys and property names case-insensitive, Cyrillic too);
 //   {{#m.Services}} … {{/m.Services}}  placed in a table row (or from one row to a later one): those rows are
 //                                  repeated for each item of the list; {{.Name}} is an item's field, {{.}} the item.
-// Unknown keys become empty text (SkipBinding). Block tags live only in table rows, which are replaced whole,
+// Unknown keys become empty text (SkipBindingAndRemoveContent). Block tags live only in table rows, which are replaced whole,
 // so no line breaks are left around them (IgnoreLineBreaksAroundTags has nothing more to remove).
 using System.Collections;
 using System.Globalization;
@@ -21,13 +21,13 @@ namespace DocxTemplater;
 public enum BindingErrorHandling
 {
     /// <summary>The tag becomes empty text.</summary>
-    SkipBinding
+    SkipBindingAndRemoveContent
 }
 
 public class ProcessSettings
 {
     public CultureInfo Culture { get; set; } = CultureInfo.CurrentCulture;
-    public BindingErrorHandling BindingErrorHandling { get; set; } = BindingErrorHandling.SkipBinding;
+    public BindingErrorHandling BindingErrorHandling { get; set; } = BindingErrorHandling.SkipBindingAndRemoveContent;
     public bool IgnoreLineBreaksAroundTags { get; set; }
 }
 

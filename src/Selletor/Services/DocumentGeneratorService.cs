@@ -244,7 +244,7 @@ namespace Ixdezo.Api.Selletor.Services
             var processSettings = new DocxTemplater.ProcessSettings
             {
                 Culture = Ru,
-                BindingErrorHandling = DocxTemplater.BindingErrorHandling.SkipBinding,
+                BindingErrorHandling = DocxTemplater.BindingErrorHandling.SkipBindingAndRemoveContent,
                 IgnoreLineBreaksAroundTags = true
             };
             using var template = new DocxTemplater.DocxTemplate(templateStream, processSettings);
