@@ -601,9 +601,8 @@ public static partial class DocxHtmlConverter
             var body = mainPart.Document.Body!;
 
             var parser = new HtmlParser();
-            var html_ = html ?? string.Empty;
-            var doc2 = parser.ParseDocument(html_);
-            var bodyEl = doc2.Body;
+            var htmlDoc = parser.ParseDocument(html ?? string.Empty);
+            var bodyEl = htmlDoc.Body;
 
             var blocks = new List<OpenXmlElement>();
             if (bodyEl is not null)
@@ -664,8 +663,7 @@ public static partial class DocxHtmlConverter
         var bulletAbstract = new AbstractNum { AbstractNumberId = 1 };
         for (var i = 0; i < 9; i++)
         {
-            var use = (i + 1) * 720;
-            var indent = use.ToString();
+            var indent = ((i + 1) * 720).ToString();
             bulletAbstract.Append(new Level(
                     new StartNumberingValue { Val = 1 },
                     new NumberingFormat { Val = NumberFormatValues.Bullet },
@@ -679,8 +677,7 @@ public static partial class DocxHtmlConverter
         var orderedAbstract = new AbstractNum { AbstractNumberId = 2 };
         for (var i = 0; i < 9; i++)
         {
-            var use = (i + 1) * 720;
-            var indent = use.ToString();
+            var indent = ((i + 1) * 720).ToString();
             orderedAbstract.Append(new Level(
                     new StartNumberingValue { Val = 1 },
                     new NumberingFormat { Val = NumberFormatValues.Decimal },
@@ -823,8 +820,8 @@ public static partial class DocxHtmlConverter
             var cls = el.GetAttribute("class") ?? "";
             if (cls.Contains("page-break", StringComparison.OrdinalIgnoreCase)) return true;
         }
-        var flag = el.GetAttribute("data-pagebreak");
-        return flag == "true" || flag == "1";
+        var pageBreakAttr = el.GetAttribute("data-pagebreak");
+        return pageBreakAttr == "true" || pageBreakAttr == "1";
     }
 
     private static Paragraph ConvertHeading(IElement el, MainDocumentPart mainPart, int level)
@@ -1061,13 +1058,6 @@ public static partial class DocxHtmlConverter
             props.FontSizePt = ParseLengthPt(fs);
     }
 
-    private static bool IsCell(IElement el) =>
-        el.LocalName.Equals("td", StringComparison.OrdinalIgnoreCase)
-        || el.LocalName.Equals("th", StringComparison.OrdinalIgnoreCase);
-
-    private static int ParseInt(string? s, int fallback) =>
-        int.TryParse(s, out var v) && v > 0 ? v : fallback;
-
     private static Dictionary<string, string> ParseStyleAttribute(string? style)
     {
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -1101,8 +1091,8 @@ public static partial class DocxHtmlConverter
         return match.Groups[2].Value switch
         {
             "px" => num * 0.75,
-            "em" or "rem" => num * 12,
-            "%" => num * 12 / 100,
+            "em" or "rem" => num * DefaultFontSizePt,
+            "%" => num * DefaultFontSizePt / 100,
             _ => num,
         };
     }
