@@ -293,16 +293,16 @@ namespace Ixdezo.Api.Selletor.Services
             if (contractItems != null && contractItems.Count > 0)
             {
                 var idx = 0;
-                foreach (var ct in contractItems)
+                foreach (var contractItem in contractItems)
                 {
                     idx++;
                     services.Add(new ServiceRow
                     {
                         Idx = idx,
-                        Name = ct.ServiceName,
-                        Price = ct.UnitPrice.ToString("F2"),
-                        Qty = ct.Quantity,
-                        Sum = (ct.Quantity * ct.UnitPrice).ToString("F2")
+                        Name = contractItem.ServiceName,
+                        Price = contractItem.UnitPrice.ToString("F2"),
+                        Qty = contractItem.Quantity,
+                        Sum = (contractItem.Quantity * contractItem.UnitPrice).ToString("F2")
                     });
                 }
                 total = contractItems.Sum(i => i.Quantity * i.UnitPrice);
@@ -313,19 +313,19 @@ namespace Ixdezo.Api.Selletor.Services
             if (actItems != null && actItems.Count > 0)
             {
                 var idx = 0;
-                foreach (var el in actItems)
+                foreach (var actItem in actItems)
                 {
                     idx++;
-                    var priceDisplay = el.DiscountPercentage is > 0
-                        ? $"{el.OriginalUnitPrice:F2} (-{el.DiscountPercentage:0}%) = {el.UnitPrice:F2}"
-                        : $"{el.UnitPrice:F2}";
+                    var priceDisplay = actItem.DiscountPercentage is > 0
+                        ? $"{actItem.OriginalUnitPrice:F2} (-{actItem.DiscountPercentage:0}%) = {actItem.UnitPrice:F2}"
+                        : $"{actItem.UnitPrice:F2}";
                     actServices.Add(new ServiceRow
                     {
                         Idx = idx,
-                        Name = el.ServiceName,
+                        Name = actItem.ServiceName,
                         Price = priceDisplay,
-                        Qty = el.Quantity,
-                        Sum = (el.Quantity * el.UnitPrice).ToString("F2")
+                        Qty = actItem.Quantity,
+                        Sum = (actItem.Quantity * actItem.UnitPrice).ToString("F2")
                     });
                 }
                 actTotal = actItems.Sum(i => i.Quantity * i.UnitPrice);

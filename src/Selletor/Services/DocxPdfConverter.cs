@@ -49,8 +49,8 @@ public static class DocxPdfConverter
             var pg = sect.GetFirstChild<PageSize>();
             if (pg != null)
             {
-                var wTwips = (uint)(pg.Width?.Value ?? 0);
-                var hTwips = (uint)(pg.Height?.Value ?? 0);
+                var wTwips = pg.Width?.Value ?? 0;
+                var hTwips = pg.Height?.Value ?? 0;
                 if (wTwips > 0) pageW = TwipsToPt(wTwips);
                 if (hTwips > 0) pageH = TwipsToPt(hTwips);
             }
@@ -509,15 +509,15 @@ public static class DocxPdfConverter
             double rowTop = r.Y;
             var pen = new XPen(XColors.Black, 0.75);
             int col = 0;
-            for (int c2 = 0; c2 < cellLines.Count && c2 < widths.Count; c2++)
+            for (int cellIndex = 0; cellIndex < cellLines.Count && cellIndex < widths.Count; cellIndex++)
             {
-                int span = cells[c2].TableCellProperties?.GridSpan?.Val?.Value ?? 1;
+                int span = cells[cellIndex].TableCellProperties?.GridSpan?.Val?.Value ?? 1;
                 double cw = 0;
                 for (int k = 0; k < span && col + k < widths.Count; k++) cw += widths[col + k];
                 r.Gfx.DrawRectangle(pen, x, rowTop, cw, rowH);
 
                 double cy = rowTop + 3;
-                foreach (var ln in cellLines[c2])
+                foreach (var ln in cellLines[cellIndex])
                 {
                     double lh = Math.Max(ln.Ascent + ln.Descent, 4) * 1.15;
                     double saveContentX = r.ContentX, saveContentW = r.ContentW, saveY = r.Y;

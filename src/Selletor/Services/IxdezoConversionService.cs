@@ -1,5 +1,4 @@
 namespace Ixdezo.Api.Selletor.Services;
-#nullable disable
 
 /// <summary>
 /// Конвертация документов:

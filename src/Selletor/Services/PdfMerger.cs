@@ -2,7 +2,6 @@ using PdfSharpCore.Pdf;
 using PdfSharpCore.Pdf.IO;
 
 namespace Ixdezo.Api.Selletor.Services;
-#nullable disable
 
 public static class PdfMerger
 {

@@ -95,9 +95,9 @@ public static class SignatureStamps
 
     private static string Msk(DateTime? utc) => utc is null
         ? "—"
-        : utc.Value.AddHours(selletorMskOffsetHours).ToString("dd.MM.yyyy HH:mm:ss") + " (МСК)";
+        : utc.Value.AddHours(MskOffsetHours).ToString("dd.MM.yyyy HH:mm:ss") + " (МСК)";
 
-    private const double selletorMskOffsetHours = 3;
+    private const double MskOffsetHours = 3;
 
     private static Table BuildKepStamp(StampData kep) => BuildStampTable(
         title: "ДОКУМЕНТ ПОДПИСАН УСИЛЕННОЙ КВАЛИФИЦИРОВАННОЙ ЭЛЕКТРОННОЙ ПОДПИСЬЮ",
