@@ -131,7 +131,7 @@ public static class DocxPdfConverter
 
         // Размер страницы и поля из sectPr (если есть)
         double pageW = 595.3, pageH = 841.9; // A4 в пунктах
-        double L = 85.05, R = 42.5, T = 56.7, B = 56.7;
+        double marginLeft = 85.05, marginRight = 42.5, marginTop = 56.7, marginBottom = 56.7;
 
         var sect = body?.Elements<SectionProperties>().LastOrDefault()
                    ?? main?.Document?.Descendants<SectionProperties>().LastOrDefault();
@@ -148,40 +148,40 @@ public static class DocxPdfConverter
             var pgMar = sect.GetFirstChild<PageMargin>();
             if (pgMar != null)
             {
-                if (pgMar.Left?.Value != null) L = TwipsToPt(pgMar.Left.Value);
-                if (pgMar.Right?.Value != null) R = TwipsToPt(pgMar.Right.Value);
-                if (pgMar.Top?.Value != null) T = TwipsToPt(pgMar.Top.Value);
-                if (pgMar.Bottom?.Value != null) B = TwipsToPt(pgMar.Bottom.Value);
+                if (pgMar.Left?.Value != null) marginLeft = TwipsToPt(pgMar.Left.Value);
+                if (pgMar.Right?.Value != null) marginRight = TwipsToPt(pgMar.Right.Value);
+                if (pgMar.Top?.Value != null) marginTop = TwipsToPt(pgMar.Top.Value);
+                if (pgMar.Bottom?.Value != null) marginBottom = TwipsToPt(pgMar.Bottom.Value);
             }
         }
 
-        var R_ = new Renderer
+        var renderer = new Renderer
         {
             Doc = doc,
             PageW = pageW,
             PageH = pageH,
-            ContentX = L,
-            ContentY = T,
-            ContentW = Math.Max(50, pageW - L - R),
-            BottomLimit = pageH - B,
+            ContentX = marginLeft,
+            ContentY = marginTop,
+            ContentW = Math.Max(50, pageW - marginLeft - marginRight),
+            BottomLimit = pageH - marginBottom,
         };
-        R_.NewPage();
+        renderer.NewPage();
 
         if (body != null)
         {
             // Загружаем форматы нумерации (маркеры/счётчики абзацев)
             var numbering = main?.NumberingDefinitionsPart?.Numbering;
-            if (numbering != null) CollectNumberingFormats(numbering, R_);
+            if (numbering != null) CollectNumberingFormats(numbering, renderer);
 
             foreach (var block in FlattenBlocks(body))
             {
                 switch (block)
                 {
                     case Paragraph p:
-                        RenderParagraph(p, R_, indentExtra: 0);
+                        RenderParagraph(p, renderer, indentExtra: 0);
                         break;
                     case Table t:
-                        RenderTable(t, R_);
+                        RenderTable(t, renderer);
                         break;
                 }
             }
@@ -212,11 +212,11 @@ public static class DocxPdfConverter
         var absMap = new Dictionary<int, Dictionary<int, string>>();
         foreach (var abs in numbering.Elements<AbstractNum>())
         {
-            var absId = (int?)abs.AbstractNumberId?.Value ?? -1;
+            var absId = abs.AbstractNumberId?.Value ?? -1;
             var levels = new Dictionary<int, string>();
             foreach (var lvl in abs.Elements<Level>())
             {
-                var ilvl = (int?)lvl.LevelIndex?.Value ?? 0;
+                var ilvl = lvl.LevelIndex?.Value ?? 0;
                 var fmt = lvl.NumberingFormat?.Val?.Value;
                 levels[ilvl] = fmt == NumberFormatValues.Bullet ? "bullet" : "decimal";
             }
@@ -225,11 +225,11 @@ public static class DocxPdfConverter
         // NumberingInstance -> key "numId_ilvl"
         foreach (var inst in numbering.Elements<NumberingInstance>())
         {
-            var numId = (int?)inst.NumberID?.Value ?? -1;
-            var absId = (int?)inst.AbstractNumId?.Val?.Value ?? -1;
-            if (numId >= 0 && absMap.TryGetValue(absId, out var maps))
+            var numId = inst.NumberID?.Value ?? -1;
+            var absId = inst.AbstractNumId?.Val?.Value ?? -1;
+            if (numId >= 0 && absMap.TryGetValue(absId, out var levels))
             {
-                foreach (var kv in maps)
+                foreach (var kv in levels)
                     r.NumberFormats[$"{numId}_{kv.Key}"] = kv.Value;
             }
         }
@@ -272,7 +272,7 @@ public static class DocxPdfConverter
         // Заголовки: по уровню структуры (outline)
         double? forcedSize = null;
         bool forcedBold = false;
-        int? outId = pPr?.OutlineLevel?.Val?.Value switch
+        int? headingLevel = pPr?.OutlineLevel?.Val?.Value switch
         {
             0 => 1, // Heading1
             1 => 2,
@@ -282,10 +282,10 @@ public static class DocxPdfConverter
             5 => 6,
             _ => null,
         };
-        if (outId != null)
+        if (headingLevel != null)
         {
             forcedBold = true;
-            forcedSize = outId switch
+            forcedSize = headingLevel switch
             {
                 1 => 16,
                 2 => 15,
@@ -682,8 +682,8 @@ public static class DocxPdfConverter
     private sealed class Seg
     {
         public string Text = "";
-        public string Family = "Times New Roman";
-        public double Size = 12;
+        public string Family = DefaultFamily;
+        public double Size = DefaultSizePt;
         public bool Bold, Italic, Underline, Strike, Sup, Sub;
         public XColor Color = XColors.Black;
         public double Width;
