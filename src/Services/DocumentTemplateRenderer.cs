@@ -390,7 +390,6 @@ public static class DocumentTemplateRenderer
     public static string SignatureBlock(string signerType, DateTime? signedAt, string? fullName, string? hash)
     {
         var isSigned = signedAt.HasValue && !string.IsNullOrEmpty(fullName);
-        var signerLabel = signerType == "patient" ? "Пациент" : "Сотрудник";
         var typeLabel = signerType == "patient" ? "ПЭП" : "КЭП";
 
         if (isSigned)

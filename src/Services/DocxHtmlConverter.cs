@@ -160,9 +160,9 @@ public static partial class DocxHtmlConverter
                 return n;
 
             var id = s.StyleId?.Value ?? "";
-            var m2 = Regex.Match(id, @"^heading(\d)$", RegexOptions.IgnoreCase);
-            if (m2.Success && int.TryParse(m2.Groups[1].Value, out var n2) && n2 is >= 1 and <= 6)
-                return n2;
+            var idMatch = Regex.Match(id, @"^heading(\d)$", RegexOptions.IgnoreCase);
+            if (idMatch.Success && int.TryParse(idMatch.Groups[1].Value, out var idLevel) && idLevel is >= 1 and <= 6)
+                return idLevel;
         }
         return null;
     }
@@ -611,11 +611,11 @@ public static partial class DocxHtmlConverter
         }
 
         // --- Abstract B: десятичная нумерация на всех уровнях (1., 2., 3.) ---
-        var absNumb = new AbstractNum { AbstractNumberId = 2 };
+        var absDecimal = new AbstractNum { AbstractNumberId = 2 };
         for (int i = 0; i < 9; i++)
         {
             var left = (720 * (i + 1)).ToString();
-            absNumb.Append(new Level(
+            absDecimal.Append(new Level(
                 new StartNumberingValue { Val = 1 },
                 new NumberingFormat { Val = NumberFormatValues.Decimal },
                 new LevelText { Val = $"%{i + 1}." },
@@ -625,7 +625,7 @@ public static partial class DocxHtmlConverter
             { LevelIndex = i });
         }
 
-        numbering.Append(absBullet, absNumb);
+        numbering.Append(absBullet, absDecimal);
 
         // --- Numbering instances: numId=1 → abs 1, numId=2 → abs 2 ---
         numbering.Append(new NumberingInstance(new AbstractNumId { Val = 1 })
@@ -1413,8 +1413,8 @@ public static partial class DocxHtmlConverter
         return unit switch
         {
             "px" => num * 0.75,          // 1px ≈ 0.75pt
-            "em" or "rem" => num * 12,   // 1em ≈ 12pt (базовый размер)
-            "%" => num * 12 / 100,       // 100% ≈ 12pt
+            "em" or "rem" => num * DefaultFontSizePt,   // 1em ≈ 12pt (базовый размер)
+            "%" => num * DefaultFontSizePt / 100,       // 100% ≈ 12pt
             _ => num                      // pt
         };
     }

@@ -280,7 +280,7 @@ public static class DocxTemplateRenderer
             "system.time" => now.ToString("HH:mm", CultureInfo.InvariantCulture),
             "system.dateTime" => now.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture),
 
-            // Пациент (ДОГ.20)
+            // Пациент
             "ФИО_пациента" => client.FullName,
             "ФИО_пациента_подпись" => client.ClientSignature ?? "",
             "Дата_рождения_пациента" => FormatDate(client.BirthDate),

@@ -46,7 +46,7 @@ public static class RouteSheetDocxBuilder
 
         // Узкие столбцы дат (менее 420 twips) — шрифт уменьшается.
         var dateFontPt = dateColW < 420 ? 6 : 8;
-        var totalFont = dateColW < 420 ? 6 : 8;
+        var cellFontPt = dateColW < 420 ? 6 : 8;
 
         // Строим срез колонок для передачи в MakeCell (дата/итого/ФИО)
         var colWidths = new List<int> { procColW };
@@ -85,13 +85,13 @@ public static class RouteSheetDocxBuilder
             var headerRow = new TableRow();
             headerRow.AppendChild(new TableRowProperties(new TableHeader()));
             headerRow.AppendChild(MakeCell("Процедура", procColW, header: true,
-                align: JustificationValues.Left, sizePt: totalFont));
+                align: JustificationValues.Left, sizePt: cellFontPt));
             foreach (var d in dates)
                 headerRow.AppendChild(MakeDateHeaderCell(d, dateColW, dateFontPt));
             headerRow.AppendChild(MakeCell("Итого", sumColW, header: true,
-                align: JustificationValues.Center, sizePt: totalFont));
+                align: JustificationValues.Center, sizePt: cellFontPt));
             headerRow.AppendChild(MakeCell("ФИО специалиста", fioColW, header: true,
-                align: JustificationValues.Left, sizePt: totalFont));
+                align: JustificationValues.Left, sizePt: cellFontPt));
             table.AppendChild(headerRow);
 
             var grouped = entries
@@ -103,7 +103,7 @@ public static class RouteSheetDocxBuilder
             foreach (var g in grouped)
             {
                 var row = new TableRow();
-                row.AppendChild(MakeCell(g.Key.Name, procColW, false, JustificationValues.Left, sizePt: totalFont));
+                row.AppendChild(MakeCell(g.Key.Name, procColW, false, JustificationValues.Left, sizePt: cellFontPt));
 
                 int procTotal = 0;
                 foreach (var d in dates)
@@ -115,17 +115,17 @@ public static class RouteSheetDocxBuilder
                         dateColW,
                         false,
                         JustificationValues.Center,
-                        sizePt: totalFont,
+                        sizePt: cellFontPt,
                         weekend: IsWeekend(d),
                         colorHex: done ? "16A34A" : null,
                         bold: done));
                 }
 
                 row.AppendChild(MakeCell(procTotal.ToString(), sumColW, false,
-                    JustificationValues.Center, sizePt: totalFont, bold: true));
+                    JustificationValues.Center, sizePt: cellFontPt, bold: true));
 
                 var spec = specialists.TryGetValue(g.Key.ProcedureId.ToString(), out var s) ? s : "";
-                row.AppendChild(MakeCell(spec, fioColW, false, JustificationValues.Left, sizePt: totalFont));
+                row.AppendChild(MakeCell(spec, fioColW, false, JustificationValues.Left, sizePt: cellFontPt));
                 table.AppendChild(row);
             }
 
